@@ -1,0 +1,11 @@
+namespace MelraNo.Data;
+
+/// <summary>US-02 change-event seam.</summary>
+public interface IFileChangeSource : IDisposable
+{
+    /// <summary>
+    /// Raised with a string for each change once Start has been called.
+    /// </summary>
+    event Action<string> Changed;
+    void Start();
+}
