@@ -41,7 +41,7 @@ public static class RenewalMailComposer
             Subject: EmailHeaderSanitizer.Subject(it
                 ? $"IxteTro - il Suo abbonamento si rinnova il {Data(n.PeriodEnd)}"
                 : $"IxteTro - your subscription renews on {Data(n.PeriodEnd)}"),
-            TextBody: it ? BodyIt(legal, n) : BodyEn(legal, n),
+            Body: it ? BodyIt(legal, n) : BodyEn(legal, n),
             ReplyTo: legal.PrivacyEmail);
     }
 
@@ -54,8 +54,8 @@ public static class RenewalMailComposer
         var ogni = n.BillingPeriod == "annual" ? "ogni anno" : "ogni mese";
         // Le indicazioni di disdetta: la linea AI offre anche il passaggio a Bronzo, che tiene l'App.
         var vie = n.Line == "ai"
-            ? $"Per non rinnovare solo le analisi con intelligenza artificiale e tenere IxteTro: dall'App,\r\n{AppMenuPath.BackToBronze(it: true)}. Il Bronzo è il gradino gratuito e il cambio ha effetto dal\r\nrinnovo. Per chiudere invece l'intero abbonamento, applicazione compresa: {AppMenuPath.CancelRenewal(it: true)}.\r\nOppure scrivendo a {l.PrivacyEmail}."
-            : $"Dall'App: {AppMenuPath.CancelRenewal(it: true)}. La disdetta chiude l'intero abbonamento, comprese\r\nle analisi con intelligenza artificiale, se le ha. Oppure scrivendo a {l.PrivacyEmail}.";
+            ? $"Per non rinnovare solo le analisi con intelligenza artificiale e tenere IxteTro: dall'App,\r\n{AppMenuPath.BackToBronze(italian: true)}. Il Bronzo è il gradino gratuito e il cambio ha effetto dal\r\nrinnovo. Per chiudere invece l'intero abbonamento, applicazione compresa: {AppMenuPath.CancelRenewal(italian: true)}.\r\nOppure scrivendo a {l.PrivacyEmail}."
+            : $"Dall'App: {AppMenuPath.CancelRenewal(italian: true)}. La disdetta chiude l'intero abbonamento, comprese\r\nle analisi con intelligenza artificiale, se le ha. Oppure scrivendo a {l.PrivacyEmail}.";
 
         // The cancellation day is one day before the Italian day of PeriodEnd. For example, a
         // period ending on the 5th (Italian time) gives "fino al 4", inclusive. Lines break with
@@ -75,7 +75,7 @@ $"sito; se il Suo abbonamento ha lo sconto di un codice, i rinnovi lo applicano 
 $"eventuale cambio di prezzo Le viene comunicato almeno 30 giorni prima.\r\n\r\n" +
 $"Termini di servizio: {MailText.Address("https://subscriptions.example/termini")}\r\n" +
 $"Per sicurezza, digiti l'indirizzo nel browser invece di cliccare su collegamenti ricevuti per email.\r\n\r\n" +
-$"IxteTro support team\r\n\r\n" + MailText.Signature(l, it: true);
+$"IxteTro support team\r\n\r\n" + MailText.Signature(l, italian: true);
     }
 
     /// <summary>
@@ -87,8 +87,8 @@ $"IxteTro support team\r\n\r\n" + MailText.Signature(l, it: true);
         var what = n.Line == "ai" ? "AI analysis subscription" + Gradino(n, it: false) : "IxteTro subscription" + Gradino(n, it: false);
         var every = n.BillingPeriod == "annual" ? "every year" : "every month";
         var ways = n.Line == "ai"
-            ? $"To stop only the AI analyses from renewing and keep IxteTro: in the App,\r\n{AppMenuPath.BackToBronze(it: false)}. Bronze is the free tier and the change takes effect\r\nfrom the renewal. To end the whole subscription instead, application included: {AppMenuPath.CancelRenewal(it: false)}.\r\nOr by writing to {l.PrivacyEmail}."
-            : $"In the App: {AppMenuPath.CancelRenewal(it: false)}. Cancelling ends the whole subscription, including\r\nthe AI analyses if you have them. Or by writing to {l.PrivacyEmail}.";
+            ? $"To stop only the AI analyses from renewing and keep IxteTro: in the App,\r\n{AppMenuPath.BackToBronze(italian: false)}. Bronze is the free tier and the change takes effect\r\nfrom the renewal. To end the whole subscription instead, application included: {AppMenuPath.CancelRenewal(italian: false)}.\r\nOr by writing to {l.PrivacyEmail}."
+            : $"In the App: {AppMenuPath.CancelRenewal(italian: false)}. Cancelling ends the whole subscription, including\r\nthe AI analyses if you have them. Or by writing to {l.PrivacyEmail}.";
 
         return
 $"Dear user,\r\n\r\n" +
@@ -105,7 +105,7 @@ $"find in the App and in the price list on the site; if your subscription has a 
 $"apply it while it lasts. Any price change is communicated to you at least 30 days in advance.\r\n\r\n" +
 $"Terms of Service: {MailText.Address("https://subscriptions.example/en/terms")}\r\n" +
 $"For your safety, type the address into your browser instead of clicking links received by email.\r\n\r\n" +
-$"IxteTro support team\r\n\r\n" + MailText.Signature(l, it: false);
+$"IxteTro support team\r\n\r\n" + MailText.Signature(l, italian: false);
     }
 
     // Sotto la linea AI il gradino AI attuale: "gradino AI: Platino" è più

@@ -53,7 +53,7 @@ public static class SecurityMailComposer
     private static string PasswordBody(DateTimeOffset when) =>
 $"Gentile utente,\r\n" +
 $"\r\n" +
-$"la password del Suo account IxteTro è stata modificata il {ItalianTime.DateAndTime(when, it: true)}.\r\n" +
+$"la password del Suo account IxteTro è stata modificata il {ItalianTime.DateAndTime(when, italian: true)}.\r\n" +
 $"\r\n" +
 $"Se è stato Lei, non deve fare nulla.\r\n" +
 $"\r\n" +
@@ -66,7 +66,7 @@ $"- - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - 
 $"\r\n" +
 $"Dear user,\r\n" +
 $"\r\n" +
-$"the password of your IxteTro account was changed on {ItalianTime.DateAndTime(when, it: false)}.\r\n" +
+$"the password of your IxteTro account was changed on {ItalianTime.DateAndTime(when, italian: false)}.\r\n" +
 $"\r\n" +
 $"If this was you, there is nothing to do.\r\n" +
 $"\r\n" +

@@ -14,7 +14,7 @@ public static class SupportMailComposer
     public static EmailMessage ToSupport(string supportAddress, SupportSubmission s) => new(
         To: supportAddress,
         Subject: EmailHeaderSanitizer.Subject("[IxteTro] " + s.Subject),
-        TextBody: SupportBody(s),
+        Body: SupportBody(s),
         ReplyTo: s.UserEmail);
 
     /// <summary>All'utente: conferma di ricezione con il riepilogo. Nella lingua dell'account.</summary>
@@ -29,7 +29,7 @@ public static class SupportMailComposer
             Subject: EmailHeaderSanitizer.Subject(it
                 ? "Abbiamo ricevuto la sua richiesta: " + s.Subject
                 : "We received your request: " + s.Subject),
-            TextBody: it ? UserBodyIt(s) : UserBodyEn(s),
+            Body: it ? UserBodyIt(s) : UserBodyEn(s),
             ReplyTo: supportAddress);
     }
 

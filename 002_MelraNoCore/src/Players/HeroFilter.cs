@@ -1,4 +1,3 @@
-using MelraNo.Core.Users;
 
 namespace MelraNo.Core.Players;
 

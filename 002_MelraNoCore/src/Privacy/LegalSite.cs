@@ -46,7 +46,7 @@ public static class LegalSite
     /// <summary>
     /// Every language other than Italian falls back to the English pages.
     /// </summary>
-    private static bool IsItalian(UiLanguage language) => language is UiLanguage.It;
+    private static bool IsItalian(UiLanguage language) => language is UiLanguage.Italian;
     public static string PrivacyUrlFor(UiLanguage language) => IsItalian(language) ? PrivacyUrlIt : PrivacyUrlEn;
     public static string TermsUrlFor(UiLanguage language) => IsItalian(language) ? TermsUrlIt : TermsUrlEn;
     public static string UnlimitedTermsUrlFor(UiLanguage language) => IsItalian(language) ? UnlimitedTermsUrlIt : UnlimitedTermsUrlEn;

@@ -35,5 +35,5 @@ public static class PlanNames
     /// Display name in the app wire form (<c>it</c>|<c>en</c>).
     /// </summary>
     public static string For(string? code, string? fallback, UiLanguage language) =>
-        For(code, fallback, language == UiLanguage.It) ?? fallback!;
+        For(code, fallback, language == UiLanguage.Italian) ?? fallback!;
 }

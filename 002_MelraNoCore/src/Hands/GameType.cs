@@ -1,0 +1,7 @@
+namespace MelraNo.Core.Hands;
+
+/// <summary>La modalità del tavolo.</summary>
+public enum GameType
+{
+    Cash
+}

@@ -1,0 +1,15 @@
+namespace MelraNo.Core.Notifications;
+
+/// <summary>I pezzi condivisi dei testi sul recesso: dove sta la funzione nell'app e il nome di chi recede.</summary>
+public static class WithdrawalMailComposer
+{
+    public static string AppFunctionPath(bool italian) =>
+        italian ? "Account › Abbonamento › Recesso" : "Account › Subscription › Withdrawal";
+
+    /// <summary>Il nome ripulito: spazi compressi, niente caratteri di controllo; vuoto se non c'è.</summary>
+    public static string CleanName(string? name) =>
+        string.IsNullOrWhiteSpace(name)
+            ? ""
+            : string.Join(' ', new string(name.Where(c => !char.IsControl(c)).ToArray())
+                .Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+}

@@ -1,0 +1,6 @@
+namespace MelraNo.Core.Subscriptions;
+
+public enum BillingPeriod
+{
+    Monthly, Annual
+}
