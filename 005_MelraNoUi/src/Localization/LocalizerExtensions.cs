@@ -15,7 +15,7 @@ public static class LocalizerExtensions
     /// Substitutes the localized key first, then the format arguments. Substituting into the translated
     /// string — not the key — is what keeps <c>"{0}%"</c> movable within the sentence per language.
     /// </summary>
-    public static string Format(this ILocalizer localizer, string key, IReadOnlyList<object?> args)
+    public static string Format(this ILocalizer localizer, string key, params IReadOnlyList<object?> args)
     {
         if (string.IsNullOrEmpty(key))
             return string.Empty;
@@ -42,7 +42,7 @@ public static class LocalizerExtensions
     /// Renders a structured error code as <c>error.{code}</c>, falling back to the given message when
     /// the code is empty or has no translation.
     /// </summary>
-    public static string Error(this ILocalizer localizer, string? code, string fallbackMessage)
+    public static string Error(this ILocalizer localizer, string? code, string fallbackMessage = "")
     {
         if (string.IsNullOrEmpty(code))
             return fallbackMessage;
