@@ -1,6 +1,6 @@
 namespace MelraNo.Core.Diagnostics;
 
-/// <summary>Livelli del registro attività, dal meno al più grave.</summary>
+/// <summary>Il livello di un messaggio del registro, dal meno al più grave; persistito per nome.</summary>
 public enum LogLevel
 {
     Info, Ok, Warn, Error

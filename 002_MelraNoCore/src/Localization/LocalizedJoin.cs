@@ -1,4 +1,4 @@
 namespace MelraNo.Core.Localization;
 
-/// <summary>Più testi tradotti uniti da un separatore, usato come argomento di un altro testo.</summary>
+/// <summary>Più testi da tradurre, uniti da un separatore.</summary>
 public sealed record LocalizedJoin(IReadOnlyList<LocalizedText> Parts, string Separator);

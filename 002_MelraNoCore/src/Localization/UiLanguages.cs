@@ -1,20 +1,21 @@
 namespace MelraNo.Core.Localization;
 
-/// <summary>Le lingue dell'interfaccia con il loro codice; solo quelle con un catalogo completo sono selezionabili.</summary>
+/// <summary>I codici delle lingue dell'interfaccia.</summary>
 public static class UiLanguages
 {
-    public static readonly IReadOnlyList<UiLanguage> All = [UiLanguage.Italian, UiLanguage.English, UiLanguage.Portuguese];
-
     public static string Code(UiLanguage language) => language switch
     {
+        UiLanguage.Italian => "it",
         UiLanguage.English => "en",
         UiLanguage.Portuguese => "pt",
-        _ => "it",
+        _ => throw new ArgumentOutOfRangeException(nameof(language)),
     };
+
+    public static readonly IReadOnlyList<UiLanguage> All = Enum.GetValues<UiLanguage>();
 
     /// <summary>La lingua di un codice salvato, o null se il codice è sconosciuto.</summary>
     public static UiLanguage? FromCode(string? code) =>
-        All.Cast<UiLanguage?>().FirstOrDefault(l => string.Equals(Code(l!.Value), code, StringComparison.OrdinalIgnoreCase));
+        All.Where(l => string.Equals(Code(l), code, StringComparison.OrdinalIgnoreCase)).Select(l => (UiLanguage?)l).FirstOrDefault();
 
     /// <summary>Only the Italian catalog is complete; the others fall back to it.</summary>
     public static bool IsAvailable(UiLanguage language) => language == UiLanguage.Italian;
