@@ -63,7 +63,7 @@ public static class BankrollAdvice
         if (value == null || profile?.TargetOf(code) is not HeroTarget t) return null;
         // The low and high tolerances are the widths of the band between the Ideal and Far edges,
         // so each side decays at its own rate.
-        return Decay(value.Value, t.Ideal.lo, t.Ideal.hi, t.Ideal.lo - t.Far.lo, t.Far.hi - t.Ideal.hi);
+        return Decay(value.Value, t.Ideal.Lo, t.Ideal.Hi, t.Ideal.Lo - t.Far.Lo, t.Far.Hi - t.Ideal.Hi);
     }
 
     private static double? GapScore(FormatProfile profile, int? gap)
@@ -298,8 +298,8 @@ public static class BankrollAdvice
 
             rows.Add(new AdviceRow(
                 Nl: nl,
-                Stake: stake,
-                InitialCount: initialCount,
+                Buyin: stake,
+                BiAvail: initialCount,
                 Hands: hands,
                 Winrate: winrate is double w ? System.Math.Round(w * 10, System.MidpointRounding.AwayFromZero) / 10 : null,
                 Reliable: reliable,
@@ -443,7 +443,7 @@ public static class BankrollAdvice
 
         return new BankrollAdviceResult(
             SkillScore: skillScore,
-            SkillBand: skillBand,
+            SkillBandCode: skillBand,
             Rows: rows,
             Summary: parts);
     }

@@ -1,5 +1,4 @@
 using MelraNo.Core.Hands;
-using MelraNo.Core.Skill;
 
 namespace MelraNo.Data;
 

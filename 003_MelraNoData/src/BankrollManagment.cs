@@ -1,6 +1,5 @@
 using MelraNo.Core.Hands;
 using MelraNo.Core.Localization;
-using MelraNo.Core.Skill;
 
 namespace MelraNo.Data;
 

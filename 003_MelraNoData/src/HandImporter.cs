@@ -256,12 +256,12 @@ public sealed class HandImporter
             // up in no count.
             if (recountOnly)
                 continue; // a recount never stores a new hand
-            // Only the User and Platform verdicts reject a hand. Any other verdict falls through
-            // to storing it.
+            // Only the OtherPlayer and NicknameUnknown verdicts reject a hand (another player's hand,
+            // or a room whose nickname is not known yet). Own falls through to storing it.
             switch (batchFilter.Judge(platform, hand.Hero))
             {
-                case HeroVerdict.User: userCollisions++; collisionNick ??= hand.Hero; continue;
-                case HeroVerdict.Platform: platformCollisions++; collisionPlatform ??= platform; continue;
+                case HeroVerdict.OtherPlayer: userCollisions++; collisionNick ??= hand.Hero; continue;
+                case HeroVerdict.NicknameUnknown: platformCollisions++; collisionPlatform ??= platform; continue;
             }
             // Over the cap a hand is dropped and counted, never stored.
             if (newHands >= capRemaining) { skippedByCap++; continue; }

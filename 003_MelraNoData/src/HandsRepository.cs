@@ -106,10 +106,10 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
             {
                 var playedAt = DateTime.Parse(reader.GetString(0), CultureInfo.InvariantCulture, DateTimeStyles.None);
                 var rawHeroPlayerId = reader.GetString(1);
-                // hero_player_id may carry a suffix after the first ':'; only the part before it
-                // is kept and passed as Platform, e.g. "abc:123" becomes "abc", and a value with
-                // no ':' is used whole.
-                var sep = rawHeroPlayerId.IndexOf(':');
+                // hero_player_id is '<platform>|<nickname_norm>' (PlayerId); only the platform before
+                // the first '|' is kept and passed as Platform, e.g. "pokerstars.it|hero" becomes
+                // "pokerstars.it", and a value with no '|' is used whole.
+                var sep = rawHeroPlayerId.IndexOf('|');
                 var heroPlayerId = sep >= 0 ? rawHeroPlayerId.Substring(0, sep) : rawHeroPlayerId;
                 var bb = reader.GetInt64(2);
                 var nl = StakeLevel.FromBigBlind(bb / 100m);

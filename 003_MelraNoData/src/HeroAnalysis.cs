@@ -17,8 +17,8 @@ public sealed record HeroAnalysisResult(
 public static class HeroAnalysis
 {
     private static readonly HeroHandType[] TypeOrder =
-        [HeroHandType.Quad, HeroHandType.Turn, HeroHandType.River,
-         HeroHandType.PreFlop, HeroHandType.Other];
+        [HeroHandType.Value, HeroHandType.Bluff, HeroHandType.SemiBluff,
+         HeroHandType.FoldPre, HeroHandType.CallDown, HeroHandType.Cooler];
 
     public static HeroAnalysisResult Compute(IEnumerable<HeroResultRow> rows, AnalysisFilter filter)
     {

@@ -32,7 +32,7 @@ public static class HeroInsights
             var t = profile?.TargetOf(code);
             // Goal arguments are ideal low, ideal high and table size; with no profile or target
             // the tip gets no arguments.
-            return t == null ? [] : [t.Ideal.Low, t.Ideal.High, profile!.Format.TableSize];
+            return t == null ? [] : [t.Ideal.Lo, t.Ideal.Hi, profile!.Format.TableSize];
         }
         // Under 100 hands nothing is judged: leaks and strengths are empty, and tips is the
         // still-empty list.
@@ -146,7 +146,7 @@ public static class HeroInsights
         // The leak side is chosen by comparing with the ideal low bound, so any leak band at or
         // above it counts as high.
         if (HeroTargets.IsLeak(band))
-            leaks.Add(new InsightItem(v < target.Ideal.Low ? low : high, [v]));
+            leaks.Add(new InsightItem(v < target.Ideal.Lo ? low : high, [v]));
         else if (band == HeroBand.Ideal && ideal is not null)
             strengths.Add(new InsightItem(ideal, [v, profile!.Format.TableSize]));
     }
@@ -154,7 +154,7 @@ public static class HeroInsights
     // 표본(N)이 부족하면 판단하지 않음.
     private static bool Reliable(IReadOnlyDictionary<string, Core.Metrics.MetricCounter> heroStats, string code)
         => heroStats.TryGetValue(code, out var c)
-            && StatReliability.Band(c.Opp, false) >= StatReliability.ReliabilityBand.LowN;
+            && StatReliability.Band(c.Opp, false) >= ReliabilityBand.Low;
 
     private static int? Pct(IReadOnlyDictionary<string, Core.Metrics.MetricCounter> hs, string code)
         => hs.TryGetValue(code, out var c) && c.Opp > 0 ? (int)Math.Round(100.0 * c.Num / c.Opp, MidpointRounding.AwayFromZero) : null;

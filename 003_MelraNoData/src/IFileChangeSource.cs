@@ -1,5 +1,3 @@
-using MelraNo.Core.Parsing;
-
 namespace MelraNo.Data;
 
 /// <summary>
@@ -7,10 +5,10 @@ namespace MelraNo.Data;
 /// real implementation wraps <see cref="FileSystemWatcher"/>; tests can
 /// substitute a fake that fires <see cref="Changed"/> directly.
 /// </summary>
-public interface IFileChangeSource
+public interface IFileChangeSource : IDisposable
 {
     /// <summary>Raised with the full path of a file created, modified, or renamed under a watched folder.</summary>
-    event Action<string> Changed;
+    event Action<string>? Changed;
 
     /// <summary>Begins watching.</summary>
     void Start();

@@ -80,7 +80,7 @@ namespace MelraNo.Data
             // are broken by path, descending and ignoring case, so "B.txt" comes before "a.txt".
             order.AddRange(paths.OrderByDescending(modifiedAt)
                 .ThenByDescending(p => p, StringComparer.OrdinalIgnoreCase));
-            return new ReadOnlyListView<string>(order);
+            return order.AsReadOnly();
         }
 
         /// <summary>Files picked by the operator, each as (file name, its text).</summary>

@@ -40,7 +40,7 @@ public sealed class TelemetryConsentScope
     public void Record(TelemetryConsent choice)
     {
         // None cannot be recorded; only an explicit choice is stored.
-        if (choice == TelemetryConsent.None)
+        if (choice == TelemetryConsent.Unknown)
             throw new ArgumentOutOfRangeException(nameof(choice), choice, "Si registra solo una scelta esplicita.");
         // The account is written only while attached; the installation is always written, so it
         // holds the most recent answer.

@@ -20,4 +20,14 @@ public sealed class FormatProfile
     public (int Green, int Red)? ToneOf(string code) => _tones.TryGetValue(code, out var t) ? t : null;
 
     public HeroTarget? TargetOf(string code) => _targets.GetValueOrDefault(code);
+
+    // Le linee dell'eroe vengono dagli obiettivi VPIP/PFR del formato stesso.
+    private HeroTarget Vpip => _targets["VPIP"];
+    private HeroTarget Pfr => _targets["PFR"];
+
+    public HeroProfileRules HeroProfile => new(Vpip.Wide.Lo, Vpip.Wide.Hi, Pfr.Wide.Hi, Vpip.Ideal, 0.75);
+
+    public HeroRelation HeroRelation => new(0.6, 0.8, Pfr.Ideal.Lo);
+
+    public GapRules Gap => new(2, Vpip.Ideal.Lo - Pfr.Ideal.Lo, Vpip.Ideal.Hi - Pfr.Ideal.Lo);
 }
