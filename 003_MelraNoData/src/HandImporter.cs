@@ -125,6 +125,7 @@ public sealed class HandImporter
 
     private ImportResult Run(IEnumerable<string> blocks, string? sourceFile, bool recountOnly)
     {
+        using var gate = _db.Gate.EnterScope();
         var conn = _db.Connection;
         // Every command below is bound to this transaction. If anything throws before Commit,
         // disposing it rolls back the whole batch, including hands already inserted.

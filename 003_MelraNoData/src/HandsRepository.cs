@@ -181,6 +181,7 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
     {
         // All six deletes run in one transaction, so a failure partway leaves every table
         // untouched; disposing without Commit rolls back.
+        using var gate = _db.Gate.EnterScope();
         using var tx = _db.Connection.BeginTransaction();
         foreach (var sql in new[]
         {

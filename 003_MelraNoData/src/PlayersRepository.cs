@@ -92,6 +92,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
         // Foreign keys are on, and the counter table references players_local, so the child rows
         // must go before the parent row. If any statement throws, the transaction is disposed
         // without a commit and nothing is deleted.
+        using var gate = qk.Gate.EnterScope();
         using var tx = qk.Connection.BeginTransaction();
         foreach (var sql in new[]
         {
@@ -141,6 +142,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
     {
         // Clamped the same way as SetNote, so both paths store identical text.
         note = PlayerNotes.Clamp(note);
+        using var gate = qk.Gate.EnterScope();
         using var tx = qk.Connection.BeginTransaction();
         using (var insertCmd = qk.Connection.CreateCommand())
         {

@@ -15,6 +15,12 @@ public sealed class PokerDatabase : IDisposable
     private SqliteConnection _connection;
     public SqliteConnection Connection => _connection;
 
+    /// <summary>
+    /// Taken by every write that opens a transaction and by the background work (watcher imports,
+    /// stats rebuild, account switch): the shared connection runs one transaction at a time.
+    /// </summary>
+    public Lock Gate { get; } = new();
+
     private PokerDatabase(SqliteConnection connection) { _connection = connection; }
 
     public static PokerDatabase Open(string connectionString)
@@ -46,6 +52,7 @@ public sealed class PokerDatabase : IDisposable
     {
         // The new connection is already open and migrated before this runs, so a failure while
         // opening never reaches this point and the old connection stays in use.
+        using var gate = Gate.EnterScope();
         var old = _connection;
         _connection = next;
         // Commands still holding the old connection fail after this; only readers of the property

@@ -62,6 +62,7 @@ public sealed class StatsRebuilder
 
         // Clearing counters and pending marks in one transaction keeps counters from being rebuilt
         // on top of old totals.
+        using var gate = _db.Gate.EnterScope();
         using var tx = _db.Connection.BeginTransaction();
         foreach (var sql in new[]
         {
@@ -83,6 +84,7 @@ public sealed class StatsRebuilder
 
     public RebuildStep Step(int maxHands = 200)
     {
+        using var gate = _db.Gate.EnterScope();
         // Counted is measured as the drop in pending rows, so it includes hands cleared by file
         // recounts, which return no count themselves.
         var before = Pending();

@@ -17,6 +17,7 @@ public sealed class SyncWriteRepository : ISyncSnapshotSink
     {
         // One transaction covers both deletes and every insert, so a failure before Commit leaves
         // the previous external data in place rather than an empty or half-filled table.
+        using var gate = _db.Gate.EnterScope();
         using var tx = _db.Connection.BeginTransaction();
         foreach (var t in new[] { "opponent_format_external", "hero_format_external" })
         {
@@ -68,6 +69,7 @@ public sealed class SyncWriteRepository : ISyncSnapshotSink
     {
         // An empty list returns before opening a transaction, so it never touches the database.
         if (opponents.Count == 0) return;
+        using var gate = _db.Gate.EnterScope();
         using var tx = _db.Connection.BeginTransaction();
         using var cmd = _db.Connection.CreateCommand();
         cmd.Transaction = tx;
@@ -95,6 +97,7 @@ public sealed class SyncWriteRepository : ISyncSnapshotSink
     {
         if (movements.Count == 0 && snapshots.Count == 0) return;
 
+        using var gate = _db.Gate.EnterScope();
         using var tx = _db.Connection.BeginTransaction();
         if (movements.Count > 0)
         {
@@ -224,6 +227,7 @@ WHERE excluded.updated_at > bankroll_snapshots.updated_at
     public void ApplyCloudNotes(IReadOnlyList<CloudNote> cloudNotes)
     {
         if (cloudNotes.Count == 0) return;
+        using var gate = _db.Gate.EnterScope();
         using var tx = _db.Connection.BeginTransaction();
         foreach (var cn in cloudNotes)
         {
