@@ -51,7 +51,7 @@ namespace MelraNo.Data
         /// The batch's <see cref="ParserHealthVerdict"/> — the worst across files, so one bad
         /// file sets the verdict for the whole run.
         /// </summary>
-        public ParserHealthVerdict Health => WorstFile?.Result.Health ?? ParserHealthVerdict.Fine;
+        public ParserHealthVerdict Health => WorstFile?.Result.Health ?? ParserHealthVerdict.Healthy;
 
         /// <summary>The file behind <see cref="Health"/>; null when the batch is empty.</summary>
         public ImportFileResult WorstFile => Files.Count == 0

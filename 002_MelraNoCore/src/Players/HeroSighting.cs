@@ -1,4 +1,4 @@
 namespace MelraNo.Core.Players;
 
-/// <summary>Un nick visto come eroe, con quante mani.</summary>
-public sealed record HeroSighting(string Nickname, int Hands);
+/// <summary>Un nick visto come eroe su una piattaforma, con quante mani.</summary>
+public sealed record HeroSighting(string PlatformCode, string Nickname, int Hands);
