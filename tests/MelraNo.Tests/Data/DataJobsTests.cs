@@ -27,14 +27,22 @@ public sealed class DataJobsTests : IDisposable
 
     private static ImportRunReport Import(ServiceProvider sp) => sp.GetRequiredService<ImportCoordinator>().ImportPaths([Sample]);
 
+    private string HhFolder(ServiceProvider sp)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "hh")).FullName;
+        sp.GetRequiredService<AppConfig>().SetHhFolders([new HhFolder(Stars, folder)]);
+        return folder;
+    }
+
     [Fact]
     public void Imported_file_reads_back_once()
     {
         var sp = Open();
         var first = Import(sp);
-        var again = Import(sp);
+        File.Copy(Sample, Path.Combine(HhFolder(sp), "HH20240501 Alpha II.txt"));
+        var again = sp.GetRequiredService<ImportCoordinator>().AutoImport(Stars);
 
-        Assert.Equal((2, 0), (first.HandsInserted, again.HandsInserted));
+        Assert.Equal((2, 0, 1), (first.HandsInserted, again.HandsInserted, again.FilesProcessed));
         Assert.Equal(2, again.HandsSkipped);
         Assert.True(File.Exists(AccountStore.PathFor(_dir, "user-1")));
         var hands = sp.GetRequiredService<HandsRepository>();
@@ -70,8 +78,7 @@ public sealed class DataJobsTests : IDisposable
     public async Task Watcher_imports_a_file_written_into_a_watched_folder()
     {
         var sp = Open();
-        var folder = Directory.CreateDirectory(Path.Combine(_dir, "hh")).FullName;
-        sp.GetRequiredService<AppConfig>().SetHhFolders([new HhFolder(Stars, folder)]);
+        var folder = HhFolder(sp);
         foreach (var service in sp.GetServices<IHostedService>()) await service.StartAsync(default);
         var watcher = sp.GetRequiredService<HhFolderWatcher>();
         Assert.Equal((1, 1), (watcher.Configured, watcher.Watched));
