@@ -55,7 +55,7 @@ public sealed class ApiCreditsClient : ICreditsClient
                     Plafond: b.Plafond,
                     Topup: b.Topup,
                     PeriodEndUtc: WireTime.ToUtc(b.PeriodEndUtc),
-                    PlafondReference: b.PlafondGranted,
+                    PlafondGranted: b.PlafondGranted,
                     Session: null),
                 Packs: ToPacks(wire!.Packs),
                 DepthCosts: ToCosts(wire.DepthCosts));

@@ -15,7 +15,7 @@ public sealed record EntitlementSnapshot(
     bool FiscalCodeHold = false)
 {
     // Неизвестна снимка → стойността по подразбиране (Applies).
-    public AiAccessGap AiGap => Known ? Entitlement.AiGap : AiAccessGap.Applies;
+    public AiAccessGap AiGap => Known ? Entitlement.AiGap : AiAccessGap.App;
     // Неизвестна снимка → null.
     public int? HandCap => Known ? Entitlement.HandCap : null;
     // false = AI линията е заключена: скрий реда с кредитите. Unknown → true.
@@ -29,7 +29,7 @@ public sealed record EntitlementSnapshot(
     };
 
     // Планът на аналитичната линия.
-    public SubscriptionPlan? AppPlan => Find(State?.App.TierCode, SubscriptionLine.Analytics);
+    public SubscriptionPlan? AppPlan => Find(State?.App.TierCode, SubscriptionLine.App);
     // Планът на AI линията; null, ако няма.
     public SubscriptionPlan? AiPlan => Find(State?.Ai?.TierCode, SubscriptionLine.Ai);
     // Идентичността на хартата; null = без харта (неизвестна снимка или без достъп до тракера).
@@ -64,7 +64,7 @@ public sealed record EntitlementSnapshot(
     {
         // Any line other than Analytics is matched against the AI state, which may be null when no
         // AI subscription exists.
-        var state = plan.Line == SubscriptionLine.Analytics ? State?.App : State?.Ai;
+        var state = plan.Line == SubscriptionLine.App ? State?.App : State?.Ai;
         // A plan is current only when its code matches the stored tier code of its own line; a
         // matching code on the other line never counts.
         if (state is null || state.TierCode != plan.Code) return false;

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using MelraNo.Cloud.Analysis;
-using MelraNo.Core.Abstractions;
 
 namespace MelraNo.Cloud.Subscriptions;
 

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using MelraNo.Cloud.Analysis;
-using MelraNo.Core.Abstractions;
 
 
 namespace MelraNo.Cloud.Subscriptions;

@@ -86,8 +86,8 @@ public sealed class SyncClient : ISyncClient
         {
             list.Add(new CloudContext(
                 Id:          StringProp(row, "id"),
-                ContextHash: StringProp(row, "context_hash"),
-                ContextJson: row.TryGetProperty("context_json", out var cj) ? cj.GetRawText() : ""));
+                Hash:        StringProp(row, "context_hash"),
+                Json:        row.TryGetProperty("context_json", out var cj) ? cj.GetRawText() : ""));
         }
         return list;
     }
