@@ -11,11 +11,11 @@ public static class OpponentClassifier
     private const double PassiveRatio = 0.4;
     private const int FishAboveGreen = 15;
 
-    public static OpponentType? Classify(FormatProfile? profile, int? vpip, int? pfr)
+    public static OpponentType? Classify(FormatProfile? profile, double? vpip, double? pfr)
     {
         if (profile?.ToneOf("VPIP") is not { } line || vpip is not { } v || pfr is not { } p) return null;
         if (v <= line.Red) return OpponentType.Nit;
-        var ratio = (double)p / Math.Max(v, 1);
+        var ratio = p / Math.Max(v, 1);
         if (v >= line.Green)
             return ratio >= AggressiveRatio ? OpponentType.Maniac
                 : v >= line.Green + FishAboveGreen ? OpponentType.Fish
