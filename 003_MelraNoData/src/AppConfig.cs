@@ -33,6 +33,7 @@ public sealed class AppConfig
     /// <summary>Legge un valore per chiave, oppure <c>null</c> se non esiste.</summary>
     public string? Get(string key)
     {
+        using var gate = _db.Gate.EnterScope();
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT value FROM app_config WHERE key = $k";
         cmd.Parameters.Add(new SqliteParameter("$k", key));
@@ -45,6 +46,7 @@ public sealed class AppConfig
     /// <summary>Scrive un valore per chiave (crea o sovrascrive).</summary>
     public void Set(string key, string value)
     {
+        using var gate = _db.Gate.EnterScope();
         using var cmd = _db.Connection.CreateCommand();
         // This is an upsert keyed on the key column: an existing row keeps its key and gets the
         // new value with updated_at refreshed, so each key has one row only.

@@ -24,6 +24,7 @@ public sealed class BankrollRepository
     /// <summary>Рухи; опційно по кімнаті. Порядок — oldest-first по даті.</summary>
     public IReadOnlyList<BankrollMovement> ListMovements(string? platformCode = null)
     {
+        using var gate = _db.Gate.EnterScope();
         var list = new List<BankrollMovement>();
         using var cmd = _db.Connection.CreateCommand();
         // Soft-deleted rows are always excluded; created_at breaks ties between movements with the
@@ -49,6 +50,7 @@ public sealed class BankrollRepository
     /// <summary>Додає рух; id = новий GUID, якщо не задано.</summary>
     public string AddMovement(BankrollMovement m)
     {
+        using var gate = _db.Gate.EnterScope();
         // An empty or null Id gets a fresh GUID; a given Id is inserted as is, so a duplicate
         // makes the insert fail on the key.
         var id = string.IsNullOrEmpty(m.Id) ? NewId() : m.Id;
@@ -63,6 +65,7 @@ public sealed class BankrollRepository
     /// <summary>Редагує невидалений рух.</summary>
     public void UpdateMovement(BankrollMovement m)
     {
+        using var gate = _db.Gate.EnterScope();
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "UPDATE bankroll_movements SET platform_code = $plat, movement_type = $type, amount_cents = $amt,"
             + " currency = $cur, occurred_at = $occ, note = $note, updated_at = datetime('now') WHERE id = $id AND deleted_at IS NULL";
@@ -77,6 +80,7 @@ public sealed class BankrollRepository
     /// <summary>Снапшоти: опційно по кімнаті; найсвіжіші першими.</summary>
     public IReadOnlyList<BankrollSnapshot> ListSnapshots(string? platformCode = null)
     {
+        using var gate = _db.Gate.EnterScope();
         var list = new List<BankrollSnapshot>();
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT id, platform_code, balance_cents, snapshot_at, note FROM bankroll_snapshots WHERE deleted_at IS NULL"
@@ -94,6 +98,7 @@ public sealed class BankrollRepository
     /// <summary>Найсвіжіший <c>BankrollSnapshot</c> кімнати.</summary>
     public BankrollSnapshot? LatestSnapshot(string platformCode)
     {
+        using var gate = _db.Gate.EnterScope();
         using var cmd = _db.Connection.CreateCommand();
         // Same ordering as ListSnapshots, so this returns the first row that ListSnapshots returns
         // for the room.
@@ -107,6 +112,7 @@ public sealed class BankrollRepository
     /// <summary>Фіксує знімок балансу в конкретну дату; id = новий GUID, якщо порожній.</summary>
     public string AddSnapshot(BankrollSnapshot s)
     {
+        using var gate = _db.Gate.EnterScope();
         var id = string.IsNullOrEmpty(s.Id) ? NewId() : s.Id;
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "INSERT INTO bankroll_snapshots (id, platform_code, balance_cents, snapshot_at, note) VALUES ($id, $plat, $bal, $at, $note)";
@@ -139,6 +145,7 @@ public sealed class BankrollRepository
     /// </summary>
     private void SoftDelete(string table, string id)
     {
+        using var gate = _db.Gate.EnterScope();
         using var cmd = _db.Connection.CreateCommand();
         // Already deleted rows keep their original deleted_at because of the deleted_at IS NULL
         // guard, so repeat deletes are no-ops.

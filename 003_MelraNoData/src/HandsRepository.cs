@@ -59,6 +59,7 @@ public sealed class HandsRepository
     /// </summary>
     public IReadOnlyList<HeroHandRow> ListHeroHands()
     {
+        using var gate = _db.Gate.EnterScope();
         var results = new List<HeroHandRow>();
         using (var cmd = _db.Connection.CreateCommand())
         {
@@ -97,6 +98,7 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
     /// <summary>One row per saved hand with the headline columns the stat panels reduce over.</summary>
     public IReadOnlyList<HeroResultRow> ListHeroResults()
     {
+        using var gate = _db.Gate.EnterScope();
         var results = new List<HeroResultRow>();
         using (var cmd = _db.Connection.CreateCommand())
         {
@@ -130,6 +132,7 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
     /// </summary>
     public IReadOnlyList<LiveHandRow> ListLiveHands(string tableName, string sinceIso)
     {
+        using var gate = _db.Gate.EnterScope();
         var results = new List<LiveHandRow>();
         using (var cmd = _db.Connection.CreateCommand())
         {
@@ -166,6 +169,7 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
     /// <summary>Number of hand rows currently stored.</summary>
     public int CountHands()
     {
+        using var gate = _db.Gate.EnterScope();
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT COUNT(*) FROM hands";
         // SQLite returns COUNT(*) as a 64-bit integer; checked makes a count above int.MaxValue

@@ -18,6 +18,7 @@ public sealed class PlayersRepository
     /// </summary>
     public IReadOnlyList<OpponentFormatsRow> ListOpponentFormats()
     {
+        using var gate = qk.Gate.EnterScope();
         // Tutte le metriche, per avversario e formato, da SOMMARE in lettura: locale + cache del
         // cloud (CTX.6). Le righe esterne di chi e' hero di qualche mano restano fuori.
         var avversari = new Dictionary<string, List<(string Format, string Metric, long Num, long Den)>>(System.StringComparer.Ordinal);
@@ -78,6 +79,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
     /// </summary>
     public string? GetNote(string id)
     {
+        using var gate = qk.Gate.EnterScope();
         using var cmd = qk.Connection.CreateCommand();
         cmd.CommandText = "SELECT note FROM players_local WHERE id = $id";
         cmd.Parameters.Add(new SqliteParameter("$id", id));
@@ -117,6 +119,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
     /// </summary>
     public void SetNote(string id, string note)
     {
+        using var gate = qk.Gate.EnterScope();
         // The note is clamped before storing, so the stored text can differ from the argument.
         note = PlayerNotes.Clamp(note);
         using var cmd = qk.Connection.CreateCommand();

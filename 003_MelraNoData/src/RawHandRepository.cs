@@ -15,6 +15,7 @@ public sealed class RawHandRepository
     /// </summary>
     public int EvictOlderThan(DateTime nowLocal, int days = 30)
     {
+        using var gate = qp.Gate.EnterScope();
         // The "s" format gives yyyy-MM-ddTHH:mm:ss, and the cutoff is compared as text. This
         // ordering is correct only while played_at is stored in the same ISO layout.
         var cutoff = nowLocal.AddDays(-days).ToString("s", CultureInfo.InvariantCulture);
@@ -26,6 +27,7 @@ public sealed class RawHandRepository
 
     public HandRawSource? ReadSource(string id)
     {
+        using var gate = qp.Gate.EnterScope();
         using var cmd = qp.Connection.CreateCommand();
         cmd.CommandText = "SELECT hero_player_id, source_file, raw_compressed FROM hands WHERE id = $id";
         cmd.Parameters.Add(new SqliteParameter("$id", id));
@@ -41,6 +43,7 @@ public sealed class RawHandRepository
 
     public void BackfillRaw(string id, byte[] blob)
     {
+        using var gate = qp.Gate.EnterScope();
         using var cmd = qp.Connection.CreateCommand();
         // Fills the blob only when it is empty, so an existing cached text is never overwritten.
         cmd.CommandText = "UPDATE hands SET raw_compressed = $raw WHERE id = $id AND raw_compressed IS NULL";
@@ -56,6 +59,7 @@ public sealed class RawHandRepository
     /// </summary>
     public string? ResolveId(string input)
     {
+        using var gate = qp.Gate.EnterScope();
         var s = input?.Trim();
         if (string.IsNullOrEmpty(s)) return null;
         using var cmd = qp.Connection.CreateCommand();

@@ -31,6 +31,7 @@ public sealed class StatsRepository
 
     public FormatCounters? OpponentIn(string platformCode, string nickname, HandFormat format)
     {
+        using var gate = _db.Gate.EnterScope();
         var metrics = ReadCounters(
             $"SELECT metric_code, SUM(num), SUM(den) FROM ({OpponentRows}) " +
             "WHERE player_id = $k AND format = $f GROUP BY metric_code",
@@ -41,6 +42,7 @@ public sealed class StatsRepository
 
     public FormatCounters HeroIn(HandFormat format, string? level = null)
     {
+        using var gate = _db.Gate.EnterScope();
         var acc = new Dictionary<string, (long Num, long Den)>(StringComparer.Ordinal);
 
         using (var cmd = _db.Connection.CreateCommand())
@@ -68,6 +70,7 @@ public sealed class StatsRepository
 
     public IReadOnlyList<(HandFormat Format, int Hands)> HeroFormats(string? level = null)
     {
+        using var gate = _db.Gate.EnterScope();
         var labels = new List<string>();
         using (var cmd = _db.Connection.CreateCommand())
         {

@@ -13,6 +13,7 @@ public sealed class SyncReadRepository : ISyncSnapshotSource
 
     public IReadOnlyList<SyncContextSnapshot> ReadCounterContexts()
     {
+        using var gate = _db.Gate.EnterScope();
         var result = new List<SyncContextSnapshot>();
 
         // Opponent contexts are added before hero contexts. Within each kind, the SQL ORDER BY
@@ -38,6 +39,7 @@ public sealed class SyncReadRepository : ISyncSnapshotSource
     /// </summary>
     public IReadOnlySet<string> ReadHeroPlayerKeys()
     {
+        using var gate = _db.Gate.EnterScope();
         // The set from ReadHandHeroKeys is a fresh instance created on every call. Adding the
         // configured ids to it here leaves nothing shared behind. Ids already present from hands
         // are not duplicated, since it is a set.
@@ -52,6 +54,7 @@ public sealed class SyncReadRepository : ISyncSnapshotSource
 
     public IReadOnlyList<CloudNote> ReadLocalNotes()
     {
+        using var gate = _db.Gate.EnterScope();
         var notes = new List<CloudNote>();
         using var cmd = _db.Connection.CreateCommand();
         // Only players whose note has been touched are selected. The note itself may still be
@@ -81,6 +84,7 @@ public sealed class SyncReadRepository : ISyncSnapshotSource
     /// </summary>
     public IReadOnlyList<BankrollMovementRow> ReadBankrollMovements()
     {
+        using var gate = _db.Gate.EnterScope();
         var rows = new List<BankrollMovementRow>();
         using var cmd = _db.Connection.CreateCommand();
         // Soft-deleted rows, where deleted_at is set, are included on purpose so that deletions
@@ -113,6 +117,7 @@ public sealed class SyncReadRepository : ISyncSnapshotSource
     /// <summary>Full bankroll snapshot log (id ASC).</summary>
     public IReadOnlyList<BankrollSnapshotRow> ReadBankrollSnapshots()
     {
+        using var gate = _db.Gate.EnterScope();
         var rows = new List<BankrollSnapshotRow>();
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = """
