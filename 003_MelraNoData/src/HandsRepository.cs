@@ -59,6 +59,7 @@ public sealed class HandsRepository
     /// </summary>
     public IReadOnlyList<HeroHandRow> ListHeroHands()
     {
+        using var gate = _db.Gate.EnterScope();
         var results = new List<HeroHandRow>();
         using (var cmd = _db.Connection.CreateCommand())
         {
@@ -97,6 +98,7 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
     /// <summary>One row per saved hand with the headline columns the stat panels reduce over.</summary>
     public IReadOnlyList<HeroResultRow> ListHeroResults()
     {
+        using var gate = _db.Gate.EnterScope();
         var results = new List<HeroResultRow>();
         using (var cmd = _db.Connection.CreateCommand())
         {
@@ -106,10 +108,10 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
             {
                 var playedAt = DateTime.Parse(reader.GetString(0), CultureInfo.InvariantCulture, DateTimeStyles.None);
                 var rawHeroPlayerId = reader.GetString(1);
-                // hero_player_id may carry a suffix after the first ':'; only the part before it
-                // is kept and passed as Platform, e.g. "abc:123" becomes "abc", and a value with
-                // no ':' is used whole.
-                var sep = rawHeroPlayerId.IndexOf(':');
+                // hero_player_id is '<platform>|<nickname_norm>' (PlayerId); only the platform before
+                // the first '|' is kept and passed as Platform, e.g. "pokerstars.it|hero" becomes
+                // "pokerstars.it", and a value with no '|' is used whole.
+                var sep = rawHeroPlayerId.IndexOf('|');
                 var heroPlayerId = sep >= 0 ? rawHeroPlayerId.Substring(0, sep) : rawHeroPlayerId;
                 var bb = reader.GetInt64(2);
                 var nl = StakeLevel.FromBigBlind(bb / 100m);
@@ -130,6 +132,7 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
     /// </summary>
     public IReadOnlyList<LiveHandRow> ListLiveHands(string tableName, string sinceIso)
     {
+        using var gate = _db.Gate.EnterScope();
         var results = new List<LiveHandRow>();
         using (var cmd = _db.Connection.CreateCommand())
         {
@@ -166,6 +169,7 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
     /// <summary>Number of hand rows currently stored.</summary>
     public int CountHands()
     {
+        using var gate = _db.Gate.EnterScope();
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT COUNT(*) FROM hands";
         // SQLite returns COUNT(*) as a 64-bit integer; checked makes a count above int.MaxValue
@@ -181,6 +185,7 @@ WHERE hero_cards IS NOT NULL AND COALESCE(hero_folded_pre, 0) = 0
     {
         // All six deletes run in one transaction, so a failure partway leaves every table
         // untouched; disposing without Commit rolls back.
+        using var gate = _db.Gate.EnterScope();
         using var tx = _db.Connection.BeginTransaction();
         foreach (var sql in new[]
         {
