@@ -19,6 +19,13 @@ public static class MoneyText
         return Sign(per) + Symbol(c) + (Math.Abs(per) / 100m).ToString("0.00", CultureInfo.InvariantCulture);
     });
 
+    /// <summary>La media con segno di più importi (uno per mano).</summary>
+    public static string SignedAverage(IEnumerable<Money> items)
+    {
+        var list = items.ToList();
+        return SignedPerHand(Money.Sum(list), list.Count);
+    }
+
     /// <summary>Il simbolo della valuta dell'importo; quello di default se nessuna o più di una.</summary>
     public static string Symbol(Money money) => Currencies.Symbol(money.Currency ?? default);
 

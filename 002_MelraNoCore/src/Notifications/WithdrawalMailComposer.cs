@@ -12,4 +12,7 @@ public static class WithdrawalMailComposer
             ? ""
             : string.Join(' ', new string(name.Where(c => !char.IsControl(c)).ToArray())
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+
+    /// <summary>La dichiarazione di recesso con il nome al posto di <c>{{nome}}</c>.</summary>
+    public static string FillTemplate(string template, string? name) => template.Replace("{{nome}}", CleanName(name));
 }
