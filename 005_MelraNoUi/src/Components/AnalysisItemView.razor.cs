@@ -42,7 +42,7 @@ public class AnalysisItemView : ComponentBase
         // Each unanalysable status returns early with its own range of sequence numbers. Blazor
         // diffs by sequence number, so numbers must stay unique and fixed per source position
         // across all branches.
-        if (input.Status == AnalysisInputStatus.NotFound)
+        if (input.Status == AnalysisInputStatus.HandNotFound)
         {
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "narrative");
@@ -68,7 +68,7 @@ public class AnalysisItemView : ComponentBase
             return;
         }
 
-        if (input.Status == AnalysisInputStatus.Invalid)
+        if (input.Status == AnalysisInputStatus.InvalidHand)
         {
             builder.OpenElement(10, "div");
             builder.AddAttribute(11, "class", "narrative");

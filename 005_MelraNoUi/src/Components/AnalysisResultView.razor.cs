@@ -240,7 +240,7 @@ namespace MelraNo.Ui.Components
                 gap = entitlement.AiGap;
                 if (gap != AiAccessGap.None)
                 {
-                    Log.Warn($"Analisi IA non avviata: manca {(gap == AiAccessGap.NoApp ? "l'abbonamento App" : "l'add-on IA")} ({Request.Label})");
+                    Log.Warn($"Analisi IA non avviata: manca {(gap == AiAccessGap.App ? "l'abbonamento App" : "l'add-on IA")} ({Request.Label})");
                     phase = Phase.Blocked;
                     return;
                 }
@@ -271,7 +271,7 @@ namespace MelraNo.Ui.Components
                 case HandSharingConsent.Granted:
                     Proceed();
                     break;
-                case HandSharingConsent.Declined:
+                case HandSharingConsent.Denied:
                     phase = Phase.Denied;
                     break;
                 default:
@@ -284,7 +284,7 @@ namespace MelraNo.Ui.Components
         {
             // Raw hands and user input go through different builders; both receive the request
             // depth.
-            computed = Request.Kind == SelectionKind.RawHand
+            computed = Request.Kind == AiRequestKind.RawHand
                 ? InputSvc.BuildFromRawHand(Request.Payload, Request.Depth)
                 : InputSvc.BuildFromUserInput(Request.Payload, Request.Depth);
             if (computed.Status != AnalysisInputStatus.Ok)
@@ -325,7 +325,7 @@ namespace MelraNo.Ui.Components
 
         private void DeclineConsent()
         {
-            Config.SetHandSharingConsent(HandSharingConsent.Declined);
+            Config.SetHandSharingConsent(HandSharingConsent.Denied);
             phase = Phase.Denied;
         }
 
@@ -341,18 +341,18 @@ namespace MelraNo.Ui.Components
         /// </summary>
         private string BlockTitle() => serverUnreachable ? L["ia.block.offline.title"]
             : noCredits ? L["credits.block.title"]
-            : gap == AiAccessGap.NoApp ? L["ia.block.app.title"] : L["ia.block.ai.title"];
+            : gap == AiAccessGap.App ? L["ia.block.app.title"] : L["ia.block.ai.title"];
 
         private string BlockBody() => serverUnreachable ? L["ia.block.offline.body"]
             : noCredits ? L["credits.block.body"]
-            : gap == AiAccessGap.NoApp ? L["ia.block.app.body"] : L["ia.block.ai.body"];
+            : gap == AiAccessGap.App ? L["ia.block.app.body"] : L["ia.block.ai.body"];
 
         /// <summary>
         /// No offline branch is needed here, because the CTA button is not rendered when the server
         /// is unreachable.
         /// </summary>
         private string BlockCta() => noCredits ? L["credits.cta.packs"]
-            : gap == AiAccessGap.NoApp ? L["ia.block.plans"] : L["ia.block.plans_ai"];
+            : gap == AiAccessGap.App ? L["ia.block.plans"] : L["ia.block.plans_ai"];
 
         private async Task DismissBlock()
         {

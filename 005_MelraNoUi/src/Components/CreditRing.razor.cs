@@ -144,7 +144,7 @@ public class CreditRing : ComponentBase, IDisposable
             builder.AddAttribute(46, "r", "9");
             // Cast to object so the double goes through the generic attribute overload, not a
             // string.
-            builder.AddAttribute(47, "stroke-dasharray", (object)Circumference);
+            builder.AddAttribute(47, "stroke-dasharray", Circumference.ToString(CultureInfo.InvariantCulture));
             builder.AddAttribute(48, "stroke-dashoffset", Offset(consumed));
             builder.CloseElement();
         }

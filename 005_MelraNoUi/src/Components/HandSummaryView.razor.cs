@@ -339,7 +339,7 @@ public class HandSummaryView : ComponentBase
         {
             ActionType.Fold => L["ia.hand.act.fold"],
             ActionType.Check => L["ia.hand.act.check"],
-            ActionType.Blind => string.Format(L["ia.hand.act.blind"], Bb(amount)),
+            ActionType.Post => string.Format(L["ia.hand.act.blind"], Bb(amount)),
             ActionType.Call => string.Format(L["ia.hand.act.call"], Bb(amount)),
             ActionType.Bet => string.Format(L["ia.hand.act.bet"], Bb(amount)),
             ActionType.Raise => string.Format(L["ia.hand.act.raise"], Bb(a.CommittedAfter)),

@@ -44,7 +44,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private IActivityLogReader Log { get; set; } = null!;
     [Inject] private AppConfig Config { get; set; } = null!;
     [Inject] private NavigationManager Nav { get; set; } = null!;
-    [Inject] private AppEnvironment Env { get; set; } = null!;
+    [Inject] private AppEnvironment Env { get; set; } = default!;
 
     private const string SupportEmail = "supporto@assistenza.example";
 
@@ -560,7 +560,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
         if (VariantNotifier.Current is { } notice)
         {
-            var unclaimed = notice.Kind == UnsupportedVariantNotifier.NoticeKind.UnclaimedNickname;
+            var unclaimed = notice.Kind == UnsupportedVariantNotifier.NoticeKind.Unclaimed;
             builder.OpenElement(269, "div");
             builder.AddAttribute(270, "class", "card");
             builder.AddAttribute(271, "style", "border-color:var(--amber);margin-bottom:14px");
@@ -980,7 +980,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         // Any startup result other than Session or Offline falls to the login screen.
         gate = result switch
         {
-            StartupAuth.Session => await ResolveAuthedGateAsync(),
+            StartupAuth.Authenticated => await ResolveAuthedGateAsync(),
             StartupAuth.Offline => Gate.Offline,
             _ => Gate.NeedsLogin,
         };
@@ -1019,7 +1019,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         verifyFailureCode = null;
 
         // Consenso diagnostica (Sez. 5): va chiesto in tutti i casi, non solo con username assente.
-        if (TelemetryConsentSvc.State == TelemetryConsent.Unset)
+        if (TelemetryConsentSvc.State == TelemetryConsent.Unknown)
             return Gate.ConsentPrompt;
 
         // Porta tutti gli utenti autenticati dentro l'app, anche il blocco tracker, lo vedono con il paywall al posto di
@@ -1384,14 +1384,14 @@ public class MainLayout : LayoutComponentBase, IDisposable
             return;
 
         var label = ParserRegistry.Label(notice.PlatformCode);
-        var unclaimed = notice.Kind == UnsupportedVariantNotifier.NoticeKind.UnclaimedNickname;
+        var unclaimed = notice.Kind == UnsupportedVariantNotifier.NoticeKind.Unclaimed;
 
         // The localized strings take the platform label as {0}, and the message also takes the
         // file name as {1}.
         Support.SetPrefill(new SupportService.ContactPrefill(
             string.Format(Localizer[unclaimed ? "unclaimed.contact.subject" : "variant.contact.subject"], label),
             string.Format(Localizer[unclaimed ? "unclaimed.contact.message" : "variant.contact.message"], label, notice.FileName),
-            Sample: notice.Sample));
+            Attachment: notice.Sample));
 
         // The banner is dismissed before navigating, so it doesn't show again above the contact
         // form it just filled.

@@ -988,14 +988,14 @@ public class Analisi : ComponentBase, IDisposable
     private string Reliability(HeroStatRow row) => row.Opp == 0 ? L["rel.none"] : string.Format(L["rel.detail"], L[ReliabilityText.BandKey(StatReliability.Band(row.Opp, false))], row.Opp);
 
     /// <summary>Tonalità CSS di un giudizio della tabella di valutazione.</summary>
-    private static string GradeCls(StatGrade g) => g switch { StatGrade.Good => "green", StatGrade.Leak => "bordeaux", _ => "" };
+    private static string GradeCls(StatGrade g) => g switch { StatGrade.Good => "green", StatGrade.Bad => "bordeaux", _ => "" };
 
     /// <summary>Colore del badge di affidabilità nella testata.</summary>
     private static string WeightColor(SampleWeight w) => w switch
     {
-        SampleWeight.High => "var(--green)",
-        SampleWeight.Medium => "var(--amber)",
-        SampleWeight.Low => "var(--bordeaux)",
+        SampleWeight.Full => "var(--green)",
+        SampleWeight.Partial => "var(--amber)",
+        SampleWeight.Insufficient => "var(--bordeaux)",
         _ => "var(--text3)",
     };
 

@@ -45,7 +45,7 @@ public class Piani : ComponentBase, IDisposable
 
     private EntitlementSnapshot snapshot = EntitlementSnapshot.Unknown;
     private IReadOnlyList<CreditPack> packs = Array.Empty<CreditPack>();
-    private TopUpEligibility topUp = TopUpEligibility.None;
+    private TopUpEligibility topUp = TopUpEligibility.Unknown;
     private bool loading = true;
     private bool busy;
     private string? busyKey;
@@ -357,7 +357,7 @@ public class Piani : ComponentBase, IDisposable
         builder.AddAttribute(96, "style", "max-width:720px;margin:0 0 12px");
         builder.AddContent(97, L["plans.ai.desc"]);
         builder.CloseElement();
-        builder.AddContent(98, PlanRow(snapshot.Purchasable(SubscriptionLine.Bot)));
+        builder.AddContent(98, PlanRow(snapshot.Purchasable(SubscriptionLine.Ai)));
 
         builder.AddMarkupContent(99, "<hr class=\"plan-split\">");
         builder.OpenElement(100, "div");
@@ -775,9 +775,9 @@ public class Piani : ComponentBase, IDisposable
     /// <summary>The refusal key shown beside the credit packs when they cannot be bought.</summary>
     private string PacksGateKey => topUp switch
     {
-        TopUpEligibility.NotActiveTrial => "plans.packs.gate.trial",
-        TopUpEligibility.PaidSubscriptionCanceled => "plans.packs.gate.canceled",
-        TopUpEligibility.PastDueDunning => "plans.packs.gate.past_due",
+        TopUpEligibility.Trial => "plans.packs.gate.trial",
+        TopUpEligibility.Canceled => "plans.packs.gate.canceled",
+        TopUpEligibility.PastDue => "plans.packs.gate.past_due",
         _ => "plans.packs.requires_paid_ai",
     };
 
@@ -909,7 +909,7 @@ public class Piani : ComponentBase, IDisposable
     /// notice disappears.
     /// </summary>
     private bool AppCanceling => snapshot.Known
-        && snapshot.State?.App.Status == SubscriptionStatus.Canceling
+        && snapshot.State?.App.Status == SubscriptionStatus.Canceled
         && SubscriptionPresence.Exists(snapshot.State?.App, DateTime.UtcNow);
 
     /// <summary>
@@ -917,7 +917,7 @@ public class Piani : ComponentBase, IDisposable
     /// button. A current AI plan is always treated as paid.
     /// </summary>
     private bool IsPaidCurrent(SubscriptionPlan p)
-        => IsCurrent(p) && (p.Line == SubscriptionLine.Bot || snapshot.State?.App.Status != SubscriptionStatus.Trialing);
+        => IsCurrent(p) && (p.Line == SubscriptionLine.Ai || snapshot.State?.App.Status != SubscriptionStatus.Trial);
 
     private bool AppPastDue => snapshot.Known
         && snapshot.State?.App.Status == SubscriptionStatus.PastDue;
@@ -1111,12 +1111,12 @@ public class Piani : ComponentBase, IDisposable
     /// Only these two values make the pack button clickable. Every other value shows the
     /// PacksGateKey text instead.
     /// </summary>
-    private bool PackButtonLive => topUp is TopUpEligibility.Paid or TopUpEligibility.PaidUnlimited;
+    private bool PackButtonLive => topUp is TopUpEligibility.Allowed or TopUpEligibility.Unlimited;
 
     private Task BuyPack(CreditPack pack)
     {
         // With PaidUnlimited the button is live but opens an explanation instead of a checkout.
-        if (topUp == TopUpEligibility.PaidUnlimited)
+        if (topUp == TopUpEligibility.Unlimited)
         {
             outcome = UnlimitedPacksPopup();
             return Task.CompletedTask;
@@ -1207,7 +1207,7 @@ public class Piani : ComponentBase, IDisposable
             // The balance is read with force before the checkout opens. TopUpArrival.Seen later
             // compares it with a fresh balance, and reading it after the browser opens could
             // already include the credits.
-            var creditsBefore = pack is null ? null : (await Credits.GetAsync(force: true))?.Total;
+            var creditsBefore = pack is null ? null : (await Credits.GetAsync(forceRefresh: true))?.Total;
 
             var what = aiCode is null ? $"{kind} {code}" : $"{kind} {code}+{aiCode}";
             switch (await Billing.StartCheckoutAsync(kind, code, withPeriod, country, aiCode))
@@ -1281,7 +1281,7 @@ public class Piani : ComponentBase, IDisposable
 
         var plan = snapshot.Plans.FirstOrDefault(p => string.Equals(p.Code, code, StringComparison.OrdinalIgnoreCase));
         // A code not found in the plans falls back to the app text.
-        return plan?.Line == SubscriptionLine.Bot
+        return plan?.Line == SubscriptionLine.Ai
             ? string.Format(L["plans.outcome.success.ai"], PlanName(code))
             : string.Format(L["plans.outcome.success.app"], PlanName(code));
     }
@@ -1743,7 +1743,7 @@ public class Piani : ComponentBase, IDisposable
         // Un pacchetto si dimostra da fuori: il saldo che cresce di quel tanto.
         if (awaited is { Pack: { } pack } waiting)
         {
-            var after = (await Credits.GetAsync(force: true))?.Total;
+            var after = (await Credits.GetAsync(forceRefresh: true))?.Total;
             arrived = MelraNo.Cloud.Credits.TopUpArrival.Seen(waiting.CreditsBefore, after, pack.Credits);
         }
         else
@@ -2107,7 +2107,7 @@ public class Piani : ComponentBase, IDisposable
         builder.AddAttribute(9, "class", "plan-name");
         builder.AddContent(10, p.NameIn(L.Current).ToUpperInvariant());
         builder.CloseElement();
-        if (p.Line == SubscriptionLine.Bot)
+        if (p.Line == SubscriptionLine.Ai)
         {
             builder.OpenElement(11, "div");
             builder.AddAttribute(12, "class", "plan-ceiling");
@@ -2175,11 +2175,11 @@ public class Piani : ComponentBase, IDisposable
             {
                 builder.OpenElement(40, "div");
                 builder.AddAttribute(41, "class", "plan-quota");
-                builder.AddContent(42, string.Format(daily.Exact ? L["plans.analyses.day"] : L["plans.analyses.day_about"], daily.Analyses));
+                builder.AddContent(42, string.Format(daily.Exact ? L["plans.analyses.day"] : L["plans.analyses.day_about"], daily.PerDay));
                 builder.CloseElement();
             }
         }
-        else if (p.MonthlyCredits is { } credits && credits > 0)
+        else if (p.MonthlyCreditGrant is { } credits && credits > 0)
         {
             builder.OpenElement(43, "div");
             builder.AddAttribute(44, "class", "plan-credits");
@@ -2217,7 +2217,7 @@ public class Piani : ComponentBase, IDisposable
             builder.AddContent(57, L["plans.active"]);
             builder.CloseElement();
         }
-        else if (p.Line == SubscriptionLine.Bot && IsAppPaid)
+        else if (p.Line == SubscriptionLine.Ai && IsAppPaid)
         {
             if (p.PriceMonthCents > 0)
             {
@@ -2230,7 +2230,7 @@ public class Piani : ComponentBase, IDisposable
                 PlanButton(builder, "btn plan-btn", p.Code, L["plans.remove_ai"], () => ChangeTo(p));
             }
         }
-        else if (p.Line == SubscriptionLine.Bot && p.PriceMonthCents > 0)
+        else if (p.Line == SubscriptionLine.Ai && p.PriceMonthCents > 0)
         {
             // Without a paid app, an AI plan can only be bought together with the app.
             PlanButton(builder, "btn primary plan-btn", p.Code, L["plans.activate_with_app"], () => BuyWithApp(p));
@@ -2259,7 +2259,7 @@ public class Piani : ComponentBase, IDisposable
     /// <summary>Quante analisi al mese valgono i crediti del piano, al costo dell'analisi
     /// offerta. Nulla se il costo non e' ancora noto.</summary>
     private long? MonthlyAnalyses(SubscriptionPlan p)
-        => AnalysisQuota.Of(p.MonthlyCredits, analysisCost ?? 0);
+        => AnalysisQuota.Of(p.MonthlyCreditGrant, analysisCost ?? 0);
 
     /// <summary>La fascia di gioco per cui il piano e' pensato: niente ancora, niente riga.</summary>
     private string? BuyInLabel(SubscriptionPlan p)
@@ -2310,7 +2310,7 @@ public class Piani : ComponentBase, IDisposable
         }
 
         // Sull'annuale il prezzo scritto in grande e' quello del periodo, non il residuo di mese.
-        var key = p.Line == SubscriptionLine.Bot
+        var key = p.Line == SubscriptionLine.Ai
             ? (annual ? "plans.price_addon_year" : "plans.price_addon")
             : (annual ? "plans.price_year" : "plans.price_month");
         return string.Format(L[key], Euro(amount));

@@ -1,7 +1,6 @@
 using MelraNo.Cloud;
 using MelraNo.Cloud.Versions;
 using MelraNo.Core.Installer;
-using MelraNo.Core.IO;
 using MelraNo.Core.Updates;
 
 namespace MelraNo.Ui.Services;
