@@ -1,0 +1,85 @@
+using MelraNo.Cloud.Access;
+using MelraNo.Cloud.Auth;
+using MelraNo.Cloud.Sync;
+using MelraNo.Core.Diagnostics;
+using LogLevel = MelraNo.Core.Diagnostics.LogLevel;
+using MelraNo.Core.Overlay;
+using MelraNo.Core.Tracking;
+using MelraNo.Core.Updates;
+using MelraNo.Data;
+using MelraNo.Stubs.Desktop;
+using MelraNo.Ui.Services;
+
+namespace MelraNo.App.Host;
+
+/// <summary>
+/// What the host runs by itself (the HH folder watcher and the stats rebuild are started by the Data
+/// part on every account switch): the live table tracking from the window source into the seating and
+/// the HUD, the sync at sign-in and the push at exit, and the periodic server-contact and version check.
+/// </summary>
+public sealed class HostJobs(IServiceProvider sp, JsonWindowSource windows, AuthService auth, AccountStore store, DeviceInfo device,
+    SyncOrchestrator sync, ServerContactWatchdog watchdog, ClientVersionService versions, ClientOutdatedSignal outdated,
+    AppConfig config, IActivityLogReader logReader, IActivityLog log, string dataDirectory) : IHostedService
+{
+    private readonly CancellationTokenSource _stop = new();
+    private bool _signedIn;
+
+    public Task StartAsync(CancellationToken ct)
+    {
+        var overlay = sp.GetRequiredService<OverlayManager>();
+        var seating = sp.GetRequiredService<LiveSeatingService>();
+        sp.GetRequiredService<LiveSessionService>();
+        seating.SeatingChanged += overlay.UpdateSeating;
+        sp.GetRequiredService<HhFolderWatcher>().Imported += (text, _) => seating.OnFileImported(text);
+        store.Switched += () =>
+        {
+            device.DatabasePath = store.UserId is { } id ? AccountStore.PathFor(dataDirectory, id) : null;
+            logReader.MinLevel = config.GetLogMinLevel(LogLevel.Info);
+            overlay.SetStatCodes(config.GetHudStatCodes());
+            overlay.SetStatLabels(config.GetHudStatLabels());
+        };
+        auth.StateChanged += OnAuthChanged;
+        windows.Start();
+        _ = Task.Run(() => WatchContactAsync(_stop.Token));
+        return Task.CompletedTask;
+    }
+
+    private void OnAuthChanged()
+    {
+        var signedIn = auth.IsAuthenticated;
+        if (signedIn == _signedIn) return;
+        _signedIn = signedIn;
+        if (signedIn) _ = Run(() => sync.LoginSyncAsync(device.DeviceId), "sync al login");
+    }
+
+    /// <summary>Probes the server once per watchdog interval and rechecks the version, so an outdated client learns it in the background.</summary>
+    private async Task WatchContactAsync(CancellationToken ct)
+    {
+        using var timer = new PeriodicTimer(ServerContactWatchdog.MinProbeInterval);
+        try
+        {
+            do
+            {
+                await watchdog.PokeAsync(ct: ct);
+                var decision = await versions.CheckAsync(ct);
+                if (decision.Verdict == ClientVersionVerdict.Blocked) outdated.Raise(decision.Latest);
+            }
+            while (await timer.WaitForNextTickAsync(ct));
+        }
+        catch (OperationCanceledException) { }
+    }
+
+    private async Task Run(Func<Task> work, string what)
+    {
+        try { await work(); }
+        catch (Exception e) { log.Error($"Host: {what} non riuscito: {e.Message}"); }
+    }
+
+    public async Task StopAsync(CancellationToken ct)
+    {
+        _stop.Cancel();
+        windows.Dispose();
+        auth.StateChanged -= OnAuthChanged;
+        if (auth.IsAuthenticated) await Run(() => sync.ExitPushAsync(device.DeviceId, ct), "push a chiusura");
+    }
+}
