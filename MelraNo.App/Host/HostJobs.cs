@@ -26,6 +26,7 @@ public sealed class HostJobs(IServiceProvider sp, JsonWindowSource windows, Auth
 
     public Task StartAsync(CancellationToken ct)
     {
+        sp.GetRequiredService<ILanguageService>();
         var overlay = sp.GetRequiredService<OverlayManager>();
         var seating = sp.GetRequiredService<LiveSeatingService>();
         sp.GetRequiredService<LiveSessionService>();

@@ -7,20 +7,23 @@ using MelraNo.Ui.Services;
 namespace MelraNo.App.Host;
 
 /// <summary>
-/// The UI language: saved in the configuration, applied to the localizer and to the culture (dates
-/// and numbers follow the interface language).
+/// The UI language: saved in the account's configuration (applied again at every account switch),
+/// applied to the localizer and to the culture (dates and numbers follow the interface language).
 /// </summary>
 public sealed class LanguageService : ILanguageService
 {
     private readonly CatalogLocalizer _localizer;
     private readonly AppConfig _config;
 
-    public LanguageService(CatalogLocalizer localizer, AppConfig config)
+    public LanguageService(CatalogLocalizer localizer, AppConfig config, AccountStore store)
     {
         _localizer = localizer;
         _config = config;
-        Apply(UiLanguages.FromCode(config.GetLanguageCode()) ?? UiLanguage.Italian);
+        store.Switched += ApplySaved;
+        ApplySaved();
     }
+
+    private void ApplySaved() => Apply(UiLanguages.FromCode(_config.GetLanguageCode()) ?? UiLanguage.Italian);
 
     public UiLanguage Current => _localizer.Current;
 

@@ -1,0 +1,66 @@
+using Bunit;
+using MelraNo.Cloud.Accounts;
+using MelraNo.Core.Diagnostics;
+using MelraNo.Tests.Cloud;
+using MelraNo.Ui.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MelraNo.Tests.Ui;
+
+[Collection(StandInCollection.Name)]
+public class ShellGateTests(StandIn server)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    [Fact]
+    public async Task New_account_signs_up_confirms_consents_picks_a_username_and_reaches_the_page()
+    {
+        await using var app = new UiApp(server);
+        await app.StartAsync();
+        var shell = app.Shell();
+        var cut = (IRenderedComponent<IComponent>)shell;
+        var email = StandIn.NewEmail();
+
+        app.Button(cut, "login.btn.to_signup").Click();
+        shell.Find("input[type=email]").Input(email);
+        shell.Find("input[type=password]").Input(StandIn.Password);
+        shell.Find("input[type=checkbox]").Change(true);
+        shell.Find("button.btn.primary").Click();
+        shell.WaitForElement("input[autocomplete=one-time-code]", Wait).Input(await server.CodeAsync(email, "signup"));
+        shell.Find("button.btn.primary").Click();
+
+        app.Button(cut, "layout.consent.accept").Click();
+        shell.WaitForElement("input[maxlength='20']", Wait).Input("gate_user" + Random.Shared.Next(1000));
+        app.Button(cut, "username.btn.confirm").Click();
+
+        shell.WaitForElement("#page", Wait);
+        Assert.Equal(TelemetryConsent.Granted, app.Services.GetRequiredService<ITelemetryConsentService>().State);
+        Assert.IsType<UsernameResult.Ok>(await app.Services.GetRequiredService<AccountService>().GetUsernameAsync());
+    }
+
+    [Fact]
+    public async Task Declined_consent_is_recorded_and_the_username_gate_follows()
+    {
+        await using var app = new UiApp(server);
+        await app.StartAsync();
+        await server.SignedInAsync(app.Services);
+        var shell = app.Shell();
+
+        app.Button((IRenderedComponent<IComponent>)shell, "layout.consent.decline").Click();
+
+        shell.WaitForElement("input[maxlength='20']", Wait);
+        Assert.Equal(TelemetryConsent.Denied, app.Services.GetRequiredService<ITelemetryConsentService>().State);
+    }
+
+    [Fact]
+    public async Task Signed_out_user_sees_the_login()
+    {
+        await using var app = new UiApp(server);
+        await app.StartAsync();
+        var shell = app.Shell();
+
+        shell.WaitForElement(".login-card input[type=password]", Wait);
+        Assert.Empty(shell.FindAll("#page"));
+    }
+}
