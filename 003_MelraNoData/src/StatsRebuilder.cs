@@ -42,6 +42,7 @@ public sealed class StatsRebuilder
 
     public int Pending()
     {
+        using var gate = _db.Gate.EnterScope();
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT COUNT(*) FROM hands WHERE stats_gen IS NULL";
         return checked((int)(long)cmd.ExecuteScalar()!);
@@ -53,6 +54,7 @@ public sealed class StatsRebuilder
     /// </summary>
     public bool ResetIfOtherGeneration()
     {
+        using var gate = _db.Gate.EnterScope();
         using (var probe = _db.Connection.CreateCommand())
         {
             probe.CommandText = "SELECT 1 FROM hands WHERE stats_gen IS NOT NULL AND stats_gen <> $g LIMIT 1";
@@ -62,7 +64,6 @@ public sealed class StatsRebuilder
 
         // Clearing counters and pending marks in one transaction keeps counters from being rebuilt
         // on top of old totals.
-        using var gate = _db.Gate.EnterScope();
         using var tx = _db.Connection.BeginTransaction();
         foreach (var sql in new[]
         {
