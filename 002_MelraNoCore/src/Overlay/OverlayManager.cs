@@ -35,7 +35,14 @@ public sealed class OverlayManager : IDisposable
     /// Handles the renderer refused. They stay hidden on reveal until the window closes.
     /// </summary>
     private readonly HashSet<nint> _blocked = new();
+    private readonly Dictionary<nint, OverlayView> _shown = new();
     private bool _disposed;
+
+    /// <summary>The last view given to the renderer per open window, as the Session page shows it; replaced whole at each change.</summary>
+    public IReadOnlyList<OverlayView> Views { get; private set; } = [];
+
+    /// <summary>Raised after <see cref="Views"/> changes.</summary>
+    public event Action? ViewsChanged;
 
     /// <summary>Sollevato quando il renderer rifiuta l'aggancio del rettangolo a una finestra tracciata.</summary>
     public event Action<TrackedTable>? HudBlocked;
@@ -75,13 +82,13 @@ public sealed class OverlayManager : IDisposable
     {
         // Stored before building the view, so HasOpenWindow and refreshes see the new bounds.
         _open[t.Handle] = t;
-        _renderer.Create(BuildView(t));
+        _renderer.Create(Shown(BuildView(t)));
     }
 
     private void OnMoved(TrackedTable t)
     {
         _open[t.Handle] = t;
-        _renderer.Update(BuildView(t));
+        _renderer.Update(Shown(BuildView(t)));
     }
 
     // Il rettangolo resta creato, solo non visibile finché il tavolo non torna sopra.
@@ -122,6 +129,20 @@ public sealed class OverlayManager : IDisposable
             _format.Remove(t.Table);
         }
         _renderer.Destroy(t.Handle);
+        if (_shown.Remove(t.Handle)) Publish();
+    }
+
+    private OverlayView Shown(OverlayView view)
+    {
+        _shown[view.Handle] = view;
+        Publish();
+        return view;
+    }
+
+    private void Publish()
+    {
+        Views = [.. _shown.Values];
+        ViewsChanged?.Invoke();
     }
 
     private bool HasOpenWindow(TableRef table)
@@ -139,7 +160,7 @@ public sealed class OverlayManager : IDisposable
         _stake[ts.Table] = ts.StakeLevel;
         _format[ts.Table] = ts.Format;
         foreach (var tt in _open.Values)
-            if (tt.Table.Equals(ts.Table)) _renderer.Update(BuildView(tt));
+            if (tt.Table.Equals(ts.Table)) _renderer.Update(Shown(BuildView(tt)));
     }
 
     /// <summary>
@@ -148,7 +169,7 @@ public sealed class OverlayManager : IDisposable
     /// </summary>
     public void RefreshAll()
     {
-        foreach (var tt in _open.Values) _renderer.Update(BuildView(tt));
+        foreach (var tt in _open.Values) _renderer.Update(Shown(BuildView(tt)));
     }
 
     /// <summary>Riconfigura le stat mostrate e ridipinge sotto lo stesso id.</summary>
