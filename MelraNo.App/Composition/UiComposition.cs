@@ -20,7 +20,7 @@ namespace MelraNo.App.Composition;
 
 /// <summary>
 /// Creates and registers the UI's own services and the host services of <c>MelraNo.Ui.Services</c>,
-/// over the Cloud and Data registrations; the live tracking reads its table windows from
+/// over the Cloud and Data registrations; the live tracking (started by HostJobs) reads its table windows from
 /// <c>{data}/table-windows.json</c> (stand-in) and draws the HUD through a renderer that keeps the views.
 /// </summary>
 public static class UiComposition
@@ -69,7 +69,6 @@ public static class UiComposition
         s.AddSingleton(sp => new LiveTableSet(sp.GetRequiredService<HandParserRegistry>().Enabled));
         s.AddSingleton(sp => new LiveSeatingService(sp.GetRequiredService<LiveTableSet>(), sp.GetRequiredService<HandParserRegistry>().Enabled));
         s.AddSingleton<KeptOverlayRenderer>();
-        s.AddSingleton(sp => new JsonWindowSource(Path.Combine(dataDirectory, "table-windows.json"), sp.GetRequiredService<LiveTableSet>()));
         s.AddSingleton(sp =>
         {
             var config = sp.GetRequiredService<AppConfig>();

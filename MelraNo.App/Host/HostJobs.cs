@@ -17,11 +17,14 @@ namespace MelraNo.App.Host;
 /// part on every account switch): the live table tracking from the window source into the seating and
 /// the HUD, the sync at sign-in and the push at exit, and the periodic server-contact and version check.
 /// </summary>
-public sealed class HostJobs(IServiceProvider sp, JsonWindowSource windows, AuthService auth, AccountStore store, DeviceInfo device,
+public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthService auth, AccountStore store, DeviceInfo device,
     SyncOrchestrator sync, ServerContactWatchdog watchdog, ClientVersionService versions, ClientOutdatedSignal outdated,
     AppConfig config, IActivityLogReader logReader, IActivityLog log, string dataDirectory) : IHostedService
 {
     private readonly CancellationTokenSource _stop = new();
+    /// <summary>The one sequence of the live tracking: window polls, watcher imports and HUD settings never overlap.</summary>
+    private readonly object _live = new();
+    private JsonWindowSource? _windows;
     private bool _signedIn;
 
     public Task StartAsync(CancellationToken ct)
@@ -31,16 +34,20 @@ public sealed class HostJobs(IServiceProvider sp, JsonWindowSource windows, Auth
         var seating = sp.GetRequiredService<LiveSeatingService>();
         sp.GetRequiredService<LiveSessionService>();
         seating.SeatingChanged += overlay.UpdateSeating;
-        sp.GetRequiredService<HhFolderWatcher>().Imported += (text, _) => seating.OnFileImported(text);
+        sp.GetRequiredService<HhFolderWatcher>().Imported += (text, _) => Post(() => seating.OnFileImported(text));
         store.Switched += () =>
         {
             device.DatabasePath = store.UserId is { } id ? AccountStore.PathFor(dataDirectory, id) : null;
             logReader.MinLevel = config.GetLogMinLevel(LogLevel.Info);
-            overlay.SetStatCodes(config.GetHudStatCodes());
-            overlay.SetStatLabels(config.GetHudStatLabels());
+            Post(() =>
+            {
+                overlay.SetStatCodes(config.GetHudStatCodes());
+                overlay.SetStatLabels(config.GetHudStatLabels());
+            });
         };
         auth.StateChanged += OnAuthChanged;
-        windows.Start();
+        _windows = new JsonWindowSource(Path.Combine(dataDirectory, "table-windows.json"), tables, post: Post);
+        _windows.Start();
         _ = Task.Run(() => WatchContactAsync(_stop.Token));
         return Task.CompletedTask;
     }
@@ -70,6 +77,11 @@ public sealed class HostJobs(IServiceProvider sp, JsonWindowSource windows, Auth
         catch (OperationCanceledException) { }
     }
 
+    private void Post(Action work)
+    {
+        lock (_live) work();
+    }
+
     private async Task Run(Func<Task> work, string what)
     {
         try { await work(); }
@@ -79,7 +91,7 @@ public sealed class HostJobs(IServiceProvider sp, JsonWindowSource windows, Auth
     public async Task StopAsync(CancellationToken ct)
     {
         _stop.Cancel();
-        windows.Dispose();
+        _windows?.Dispose();
         auth.StateChanged -= OnAuthChanged;
         if (auth.IsAuthenticated) await Run(() => sync.ExitPushAsync(device.DeviceId, ct), "push a chiusura");
     }
