@@ -20,13 +20,15 @@ public sealed class UiApp : BunitContext
     public UiApp(StandIn server)
     {
         Server = server;
-        var dir = server.NewDataDirectory();
+        var dir = DataDirectory = server.NewDataDirectory();
         Services.AddMelraNoCloud(AppEnvironment.Development, server.Url, dir).AddMelraNoData(dir)
             .AddMelraNoUi(AppEnvironment.Development, dir, Path.Combine(dir, "history"));
         JSInterop.Mode = JSRuntimeMode.Loose;
     }
 
     public StandIn Server { get; }
+
+    public string DataDirectory { get; }
 
     public ILocalizer L => Services.GetRequiredService<ILocalizer>();
 
