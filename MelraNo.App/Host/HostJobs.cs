@@ -32,8 +32,10 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
         sp.GetRequiredService<ILanguageService>();
         var overlay = sp.GetRequiredService<OverlayManager>();
         var seating = sp.GetRequiredService<LiveSeatingService>();
-        sp.GetRequiredService<LiveSessionService>();
+        var live = sp.GetRequiredService<LiveSessionService>();
         seating.SeatingChanged += overlay.UpdateSeating;
+        // The hands held for a missing nickname are stored once it is fixed: the board and the HUD read them again.
+        sp.GetRequiredService<AccountNicknameService>().Changed += () => Post(() => { live.Refresh(); overlay.RefreshAll(); });
         sp.GetRequiredService<HhFolderWatcher>().Imported += (text, _) => Post(() => seating.OnFileImported(text));
         store.Switched += () =>
         {
