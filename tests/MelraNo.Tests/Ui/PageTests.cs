@@ -34,26 +34,49 @@ public class PageTests(StandIn server)
     public async Task Sessione_shows_a_table_window_its_players_and_the_hud_after_a_watched_hand_history()
     {
         await using var app = await ReadyAsync();
+        var cut = app.Render<Sessione>();
+
+        await PlayAtTableAsync(app);
+
+        cut.WaitForAssertion(() => ShowsTheTable(app, cut), Wait);
+    }
+
+    [Fact]
+    public async Task Sessione_asks_the_nickname_of_held_hands_and_then_shows_them()
+    {
+        await using var app = new UiApp(server);
+        await app.ReadyAsync();
+        var cut = app.Render<Sessione>();
+
+        await PlayAtTableAsync(app);
+        app.Button((IRenderedComponent<IComponent>)cut, "nickname.ask.cta").Click();
+        cut.WaitForAssertion(() => Assert.Single(app.Services.GetRequiredService<AccountNicknameService>().Questions), Wait);
+        app.Services.GetRequiredService<AccountNicknameService>().Choose(Stars, "Hero");
+
+        cut.WaitForAssertion(() => ShowsTheTable(app, cut), Wait);
+    }
+
+    /// <summary>A watched folder, a PokerStars table window, then ten copies of the sample's first hand, dated now, in the folder.</summary>
+    private static async Task PlayAtTableAsync(UiApp app)
+    {
         var folder = Directory.CreateDirectory(Path.Combine(app.DataDirectory, "hh")).FullName;
         app.Services.GetRequiredService<AppConfig>().SetHhFolders([new HhFolder(Stars, folder)]);
         app.Services.GetRequiredService<ILiveSystemsHost>().ReloadHhFolders();
+        await app.Services.GetRequiredService<AccountNicknameService>().FoldersChangedAsync();
         File.WriteAllText(Path.Combine(app.DataDirectory, "table-windows.json"),
             """[{"title":"Alpha II - €0.01/€0.02 EUR No Limit Hold'em","process":"PokerStars.exe","width":1000,"height":700}]""");
-        var cut = app.Render<Sessione>();
-
-        // ten copies of the sample's first hand, dated now
         var hand = Regex.Replace(File.ReadAllText(Sample).Split("\n\n\n")[0], @"\d{4}/\d\d/\d\d [\d:]+ CET \[.+?\]",
             DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture));
         File.WriteAllText(Path.Combine(folder, "HH20240501 Alpha II.txt"),
             string.Concat(Enumerable.Range(10, 10).Select(i => hand.Replace("#250000000001", $"#2500000000{i}") + "\n\n\n")));
+    }
 
-        cut.WaitForAssertion(() =>
-        {
-            Assert.Contains(string.Format(app.L["live.table.hands"], 10), cut.Markup);
-            Assert.Contains("<td>100%</td><td>0%</td>", cut.Markup); // Villain1: VPIP, PFR
-            Assert.Contains("HUD · Alpha II", cut.Markup);
-            Assert.Contains("VPIP 100 PFR 0", cut.Markup);
-        }, Wait);
+    private static void ShowsTheTable(UiApp app, IRenderedComponent<Sessione> cut)
+    {
+        Assert.Contains(string.Format(app.L["live.table.hands"], 10), cut.Markup);
+        Assert.Contains("<td>100%</td><td>0%</td>", cut.Markup); // Villain1: VPIP, PFR
+        Assert.Contains("HUD · Alpha II", cut.Markup);
+        Assert.Contains("VPIP 100 PFR 0", cut.Markup);
     }
 
     [Fact]
