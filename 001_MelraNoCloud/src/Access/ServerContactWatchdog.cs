@@ -127,7 +127,7 @@ public sealed class ServerContactWatchdog
             if (ok) _lastSuccessMs = _lastProbeMs;
             attempted = true;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Chiusura in corso: non conta come fallimento del server.
             return _state;

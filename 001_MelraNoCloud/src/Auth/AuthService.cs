@@ -276,7 +276,7 @@ public sealed class AuthService
         {
             return Current.AccessToken;
         }
-        // Here any failed refresh clears the session, network errors included, unlike at start-up.
+        // A rejected refresh clears the session; a network error keeps it, as at start-up.
         var refreshed = await _client.RefreshTokenAsync(Current.RefreshToken, ct)
                                      .ConfigureAwait(false);
         if (refreshed is AuthResult.Success ok)
@@ -284,6 +284,7 @@ public sealed class AuthService
             await AdoptAsync(ok.Session, ct).ConfigureAwait(false);
             return ok.Session.AccessToken;
         }
+        if (refreshed is AuthResult.Failure fail && IsNetworkError(fail.Code)) return null;
         await ClearAsync(ct).ConfigureAwait(false);
         return null;
     }

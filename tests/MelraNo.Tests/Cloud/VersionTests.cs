@@ -36,4 +36,11 @@ public class VersionTests(StandIn server)
         Assert.Equal(ServerContactState.Warn, await watchdog.PokeAsync(force: true));
         Assert.True(watchdog.TimeUntilBlock > TimeSpan.Zero);
     }
+
+    [Fact]
+    public async Task A_probe_that_times_out_counts_as_a_failed_contact()
+    {
+        var watchdog = new ServerContactWatchdog(_ => throw new TaskCanceledException("timeout"), () => 0);
+        Assert.Equal(ServerContactState.Warn, await watchdog.PokeAsync(force: true));
+    }
 }
