@@ -854,13 +854,13 @@ public class MainLayout : LayoutComponentBase, IDisposable
         }
 
         // Versione che il server non ha potuto confermare: l'app non prosegue.
-        if (decision.Verdict == ClientVersionVerdict.Degraded)
+        if (decision.Verdict is ClientVersionVerdict.Degraded or ClientVersionVerdict.Unverifiable)
         {
             gate = Gate.VersionUnverified;
             return;
         }
 
-        // Only an accepted version reaches the login gate. Blocked and Degraded both stop above.
+        // Only an accepted version reaches the login gate. Blocked, Degraded and Unverifiable stop above.
         await RunGate();
     }
 
@@ -1108,7 +1108,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         gate = Gate.Ready;
         if (await Account.GetUsernameAsync() is UsernameResult.Ok ok
             && !string.IsNullOrWhiteSpace(ok.Username))
-            accountUsername = ok.Username;
+            Config.SetAccountUsername(accountUsername = ok.Username);
         StateHasChanged();
     }
 
