@@ -73,8 +73,12 @@ public static class UiComposition
         {
             var config = sp.GetRequiredService<AppConfig>();
             var calibration = sp.GetRequiredService<SeatCalibrationStore>();
+            var stats = sp.GetRequiredService<StatsRepository>();
+            // The account's own nickname reads the hero's counters; everyone else the opponents'.
             return new OverlayManager(sp.GetRequiredService<LiveTableSet>(), sp.GetRequiredService<KeptOverlayRenderer>(),
-                sp.GetRequiredService<StatsRepository>().OpponentIn, config.GetHudStatCodes(), StatReliability.MinShown,
+                (platform, nick, format) => config.GetAccountNickname(platform) is { } own && PlayerId.Normalize(own) == PlayerId.Normalize(nick)
+                    ? stats.HeroIn(format) : stats.OpponentIn(platform, nick, format),
+                config.GetHudStatCodes(), StatReliability.MinShown,
                 () => new HudTexts(localizer["hud.hands"], localizer["hud.low_sample"], localizer["hud.calibrate"],
                     localizer["hud.exit_calibration"], localizer["hud.updating"]),
                 sp.GetRequiredService<StatsRebuildStatus>(), (platform, seats) => calibration.Get(platform, seats) ?? [],
