@@ -49,7 +49,7 @@ public class PageTests(StandIn server)
         var cut = app.Render<Sessione>();
 
         await PlayAtTableAsync(app);
-        app.Button((IRenderedComponent<IComponent>)cut, "nickname.ask.cta").Click();
+        await app.ClickAsync((IRenderedComponent<IComponent>)cut, "nickname.ask.cta");
         cut.WaitForAssertion(() => Assert.Single(app.Services.GetRequiredService<AccountNicknameService>().Questions), Wait);
         app.Services.GetRequiredService<AccountNicknameService>().Choose(Stars, "Hero");
 
@@ -85,9 +85,9 @@ public class PageTests(StandIn server)
         await using var app = await ReadyAsync();
         var cut = app.Render<Contatti>();
 
-        cut.Find("input.input").Input("Prova");
-        cut.Find("textarea").Input("Il messaggio");
-        cut.Find("button.btn.primary").Click();
+        await cut.InvokeAsync(() => cut.Find("input.input").Input("Prova"));
+        await cut.InvokeAsync(() => cut.Find("textarea").Input("Il messaggio"));
+        await cut.InvokeAsync(() => cut.Find("button.btn.primary").Click());
 
         cut.WaitForAssertion(() => Assert.Contains(app.L["contact.sent.title"], cut.Markup), Wait);
     }
@@ -98,7 +98,7 @@ public class PageTests(StandIn server)
         await using var app = await ReadyAsync();
         var cut = app.Render<Impostazioni>();
 
-        app.Button((IRenderedComponent<IComponent>)cut, "settings.appearance.dark").Click();
+        await app.ClickAsync((IRenderedComponent<IComponent>)cut, "settings.appearance.dark");
 
         Assert.Equal("dark", app.Services.GetRequiredService<AppConfig>().GetTheme());
         Assert.Contains(app.JSInterop.Invocations, i => i.Identifier == "melrano.setTheme" && Equals(i.Arguments[0], "dark"));
@@ -111,8 +111,9 @@ public class PageTests(StandIn server)
         var cut = app.Render<Account>();
         var name = "renamed_" + Random.Shared.Next(100000);
 
-        cut.WaitForElement("input[maxlength='20']", Wait).Input(name);
-        app.Button((IRenderedComponent<IComponent>)cut, "account.profile.save").Click();
+        cut.WaitForElement("input[maxlength='20']", Wait);
+        await cut.InvokeAsync(() => cut.Find("input[maxlength='20']").Input(name));
+        await app.ClickAsync((IRenderedComponent<IComponent>)cut, "account.profile.save");
 
         cut.WaitForAssertion(() => Assert.Contains(app.L["account.msg.username_updated"], cut.Markup), Wait);
     }
@@ -158,7 +159,7 @@ public class PageTests(StandIn server)
 
         var cut = app.Render<Avversari>();
 
-        cut.FindAll("button").Single(b => b.GetAttribute("title") == app.L["opponents.group.all_title"]).Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.GetAttribute("title") == app.L["opponents.group.all_title"]).Click());
         cut.WaitForAssertion(() => Assert.Contains("Villain1", cut.Markup), Wait);
     }
 
@@ -179,9 +180,9 @@ public class PageTests(StandIn server)
         await using var app = await ReadyAsync();
         var cut = app.Render<Bankroll>();
 
-        app.Button((IRenderedComponent<IComponent>)cut, "bankroll.add_movement").Click();
-        cut.Find(".modal-card input[type=number]").Change("100");
-        app.Button((IRenderedComponent<IComponent>)cut, "bankroll.modal.add").Click();
+        await app.ClickAsync((IRenderedComponent<IComponent>)cut, "bankroll.add_movement");
+        await cut.InvokeAsync(() => cut.Find(".modal-card input[type=number]").Change("100"));
+        await app.ClickAsync((IRenderedComponent<IComponent>)cut, "bankroll.modal.add");
 
         Assert.Equal(10000, Assert.Single(app.Services.GetRequiredService<BankrollRepository>().ListMovements()).AmountCents);
     }
@@ -193,9 +194,9 @@ public class PageTests(StandIn server)
         var cut = app.Render<Coaching>();
         var hand = File.ReadAllText(Sample).Split("\n\n\n")[0];
 
-        cut.Find("#iaComposer").Input(hand);
-        app.Button((IRenderedComponent<IComponent>)cut, "ia.analyze").Click();
-        app.Button((IRenderedComponent<IComponent>)cut, "ia.consent.accept").Click();
+        await cut.InvokeAsync(() => cut.Find("#iaComposer").Input(hand));
+        await app.ClickAsync((IRenderedComponent<IComponent>)cut, "ia.analyze");
+        await app.ClickAsync((IRenderedComponent<IComponent>)cut, "ia.consent.accept");
 
         cut.WaitForAssertion(() => Assert.Contains("ia-analysis-text", cut.Markup), Wait);
     }

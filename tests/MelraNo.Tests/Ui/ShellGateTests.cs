@@ -22,17 +22,21 @@ public class ShellGateTests(StandIn server)
         var cut = (IRenderedComponent<IComponent>)shell;
         var email = StandIn.NewEmail();
 
-        app.Button(cut, "login.btn.to_signup").Click();
-        shell.Find("input[type=email]").Input(email);
-        shell.Find("input[type=password]").Input(StandIn.Password);
-        shell.Find("input[type=checkbox]").Change(true);
-        shell.Find("button.btn.primary").Click();
-        shell.WaitForElement("input[autocomplete=one-time-code]", Wait).Input(await server.CodeAsync(email, "signup"));
-        shell.Find("button.btn.primary").Click();
+        await app.ClickAsync(cut, "login.btn.to_signup");
+        await shell.InvokeAsync(() => shell.Find("input[type=email]").Input(email));
+        await shell.InvokeAsync(() => shell.Find("input[type=password]").Input(StandIn.Password));
+        await shell.InvokeAsync(() => shell.Find("input[type=checkbox]").Change(true));
+        await shell.InvokeAsync(() => shell.Find("button.btn.primary").Click());
+        shell.WaitForElement("input[autocomplete=one-time-code]", Wait);
+        var code = await server.CodeAsync(email, "signup");
+        await shell.InvokeAsync(() => shell.Find("input[autocomplete=one-time-code]").Input(code));
+        await shell.InvokeAsync(() => shell.Find("button.btn.primary").Click());
 
-        app.Button(cut, "layout.consent.accept").Click();
-        shell.WaitForElement("input[maxlength='20']", Wait).Input("gate_user" + Random.Shared.Next(1000));
-        app.Button(cut, "username.btn.confirm").Click();
+        await app.ClickAsync(cut, "layout.consent.accept");
+        shell.WaitForElement("input[maxlength='20']", Wait);
+        var username = "gate_user" + Random.Shared.Next(1000);
+        await shell.InvokeAsync(() => shell.Find("input[maxlength='20']").Input(username));
+        await app.ClickAsync(cut, "username.btn.confirm");
 
         shell.WaitForElement("#page", Wait);
         Assert.Equal(TelemetryConsent.Granted, app.Services.GetRequiredService<ITelemetryConsentService>().State);
@@ -47,7 +51,7 @@ public class ShellGateTests(StandIn server)
         await server.SignedInAsync(app.Services);
         var shell = app.Shell();
 
-        app.Button((IRenderedComponent<IComponent>)shell, "layout.consent.decline").Click();
+        await app.ClickAsync((IRenderedComponent<IComponent>)shell, "layout.consent.decline");
 
         shell.WaitForElement("input[maxlength='20']", Wait);
         Assert.Equal(TelemetryConsent.Denied, app.Services.GetRequiredService<ITelemetryConsentService>().State);

@@ -1,5 +1,4 @@
 using System.Globalization;
-using AngleSharp.Dom;
 using Bunit;
 using MelraNo.App.Composition;
 using MelraNo.Cloud.Accounts;
@@ -58,11 +57,10 @@ public sealed class UiApp : BunitContext
     public IRenderedComponent<MainLayout> Shell() =>
         Render<MainLayout>(p => p.Add(x => x.Body, (RenderFragment)(b => b.AddMarkupContent(0, "<p id=\"page\">page</p>"))));
 
-    /// <summary>The button whose text is the catalog text of <paramref name="key"/>, once it is there.</summary>
-    public IElement Button(IRenderedComponent<IComponent> cut, string key)
+    /// <summary>Clicks the button whose text is the catalog text of <paramref name="key"/>, once it is there; found and clicked in one step on the renderer's thread.</summary>
+    public async Task ClickAsync(IRenderedComponent<IComponent> cut, string key)
     {
-        IElement? found = null;
-        cut.WaitForAssertion(() => found = Assert.Single(cut.FindAll("button"), b => b.TextContent.Trim() == L[key]), TimeSpan.FromSeconds(10));
-        return found!;
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll("button"), b => b.TextContent.Trim() == L[key]), TimeSpan.FromSeconds(10));
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == L[key]).Click());
     }
 }
