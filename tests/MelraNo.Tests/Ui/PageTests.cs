@@ -111,7 +111,8 @@ public class PageTests(StandIn server)
         var cut = app.Render<Account>();
         var name = "renamed_" + Random.Shared.Next(100000);
 
-        cut.WaitForElement("input[maxlength='20']", Wait);
+        // The field unlocks once the current username has loaded.
+        cut.WaitForAssertion(() => Assert.False(cut.Find("input[maxlength='20']").HasAttribute("disabled")), Wait);
         await cut.InvokeAsync(() => cut.Find("input[maxlength='20']").Input(name));
         await app.ClickAsync((IRenderedComponent<IComponent>)cut, "account.profile.save");
 
