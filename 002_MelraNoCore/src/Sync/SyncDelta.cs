@@ -1,3 +1,5 @@
+using MelraNo.Core.Players;
+
 namespace MelraNo.Core.Sync;
 
 /// <summary>
@@ -8,7 +10,7 @@ namespace MelraNo.Core.Sync;
 public static class SyncDelta
 {
     /// <summary>La chiave di un giocatore, <c>piattaforma|nickname_norm</c> (la stessa di <c>PlayerId.Of</c>).</summary>
-    public static string Key(SyncPlayer p) => p.PlatformCode + "|" + p.NicknameNorm;
+    public static string Key(SyncPlayer p) => PlayerId.Of(p.PlatformCode, p.NicknameNorm);
 
     /// <summary>Righe del cloud raggruppate per giocatore; le piattaforme ignote alla mappa si scartano.</summary>
     public static IReadOnlyList<SyncPlayer> ReshapeBaseline(
