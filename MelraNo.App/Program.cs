@@ -8,7 +8,7 @@ var builder = WebApplication.CreateBuilder(args);
 // Started from the README (dotnet run, launchSettings) this is Development: every cloud client talks to the local stand-in.
 var env = builder.Environment.IsDevelopment() ? AppEnvironment.Development : AppEnvironment.Production;
 builder.Services.AddRazorComponents().AddInteractiveServerComponents(o => o.DetailedErrors = env == AppEnvironment.Development);
-var data = builder.Configuration["MelraNo:DataDirectory"] ?? AppPaths.ResolveDataDirectory(env);
+var data = AppPaths.ResolveDataDirectory(env);
 builder.Services.AddMelraNoCloud(env, builder.Configuration["MelraNo:ServerUrl"], data);
 builder.Services.AddMelraNoData(data);
 builder.Services.AddMelraNoUi(env, data);

@@ -1,3 +1,5 @@
+using MelraNo.Core.Parsing;
+
 namespace MelraNo.Data;
 
 /// <summary>
@@ -8,7 +10,7 @@ namespace MelraNo.Data;
 public interface IFileChangeSource : IDisposable
 {
     /// <summary>Raised with the full path of a file created, modified, or renamed under a watched folder.</summary>
-    event Action<string>? Changed;
+    event Action<string> Changed;
 
     /// <summary>Begins watching.</summary>
     void Start();

@@ -43,10 +43,10 @@ public sealed class SyncWriteRepository : ISyncSnapshotSink
         {
             var h = key.Owner == ContextOwner.Heroes;
             var cmd = h ? hins : ins;
-            cmd.Parameters["$fmt"].Value = key.Format;
+            cmd.Parameters["$fmt"].Value = key.Format.Label;
             // Hero contexts must carry a big blind; a null BigBlindCents throws here and the whole
             // replacement rolls back.
-            if (h) cmd.Parameters["$bb"].Value = key.BbCents!.Value;
+            if (h) cmd.Parameters["$bb"].Value = key.BigBlindCents!.Value;
             foreach (var p in players)
             {
                 cmd.Parameters["$k"].Value = SyncDelta.Key(p);

@@ -39,7 +39,7 @@ public sealed class TelemetryConsentScope
 
     public void Record(TelemetryConsent choice)
     {
-        // None cannot be recorded; only an explicit choice is stored.
+        // Unknown cannot be recorded; only an explicit choice is stored.
         if (choice == TelemetryConsent.Unknown)
             throw new ArgumentOutOfRangeException(nameof(choice), choice, "Si registra solo una scelta esplicita.");
         // The account is written only while attached; the installation is always written, so it

@@ -202,7 +202,14 @@ public sealed class CreditBalanceService : IDisposable
     /// </summary>
     private bool PeriodUnchanged(DateTime? periodEndUtc)
         => _cached?.PeriodEndUtc is not { } current || periodEndUtc is not { } reported
-            || (WireTime.ToUtc(current) - WireTime.ToUtc(reported)).Duration() < TimeSpan.FromSeconds(1);
+            || (ToUtc(current) - ToUtc(reported)).Duration() < TimeSpan.FromSeconds(1);
+
+    private static DateTime ToUtc(DateTime value) => value.Kind switch
+    {
+        DateTimeKind.Utc => value,
+        DateTimeKind.Local => value.ToUniversalTime(),
+        _ => DateTime.SpecifyKind(value, DateTimeKind.Utc),
+    };
 
     private void Reconcile(long total)
     {

@@ -14,7 +14,7 @@ public sealed record EntitlementSnapshot(
     // Абонаментът чака фискален код.
     bool FiscalCodeHold = false)
 {
-    // Неизвестна снимка → стойността по подразбиране (Applies).
+    // Неизвестна снимка → стойността по подразбиране (App).
     public AiAccessGap AiGap => Known ? Entitlement.AiGap : AiAccessGap.App;
     // Неизвестна снимка → null.
     public int? HandCap => Known ? Entitlement.HandCap : null;
@@ -62,7 +62,7 @@ public sealed record EntitlementSnapshot(
     // Текущ план: същият код в съответната линия, активен или още съществуващ.
     public bool IsCurrentPlan(SubscriptionPlan plan, System.DateTime nowUtc)
     {
-        // Any line other than Analytics is matched against the AI state, which may be null when no
+        // Any line other than App is matched against the AI state, which may be null when no
         // AI subscription exists.
         var state = plan.Line == SubscriptionLine.App ? State?.App : State?.Ai;
         // A plan is current only when its code matches the stored tier code of its own line; a

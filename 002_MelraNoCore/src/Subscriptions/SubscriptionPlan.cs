@@ -8,7 +8,7 @@ public sealed record SubscriptionPlan(
     SubscriptionLine Line,
     string DisplayName,
     int? StakeCeilingCents,
-    long? MonthlyCreditGrant,
+    long? MonthlyCredits,
     int? PriceMonthCents,
     int? PriceYearCents,
     int SortOrder,
@@ -16,7 +16,7 @@ public sealed record SubscriptionPlan(
     string? Accent)
 {
     /// <summary>Un piano IA senza tetto di crediti mensili.</summary>
-    public bool HasUnlimitedAnalyses => Line == SubscriptionLine.Ai && MonthlyCreditGrant is null;
+    public bool HasUnlimitedAnalyses => Line == SubscriptionLine.Ai && MonthlyCredits is null;
 
     /// <summary>Un piano senza prezzo non si mostra tra quelli acquistabili.</summary>
     public bool Hidden => PriceMonthCents is null;

@@ -9,17 +9,17 @@ namespace MelraNo.Core.Sync;
 /// La chiave di un contesto cloud: proprietario, formato e (per gli hero) il grande buio in
 /// centesimi. <see cref="Json"/> è la forma canonica, <see cref="Hash"/> il suo SHA-256.
 /// </summary>
-public sealed record ContextKey(ContextOwner Owner, string Format, int? BbCents)
+public sealed record ContextKey(ContextOwner Owner, HandFormat Format, int? BigBlindCents)
 {
-    public string Json => BbCents is { } bb
-        ? $"{{\"owner\":\"{OwnerToken(Owner)}\",\"format\":\"{Format}\",\"bb\":{bb}}}"
-        : $"{{\"owner\":\"{OwnerToken(Owner)}\",\"format\":\"{Format}\"}}";
+    public string Json => BigBlindCents is { } bb
+        ? $"{{\"owner\":\"{OwnerToken(Owner)}\",\"format\":\"{Format.Label}\",\"bb\":{bb}}}"
+        : $"{{\"owner\":\"{OwnerToken(Owner)}\",\"format\":\"{Format.Label}\"}}";
 
     public string Hash => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Json)));
 
-    public static ContextKey ForOpponents(HandFormat format) => new(ContextOwner.Total, format.Label, null);
+    public static ContextKey ForOpponents(HandFormat format) => new(ContextOwner.Total, format, null);
 
-    public static ContextKey ForHero(HandFormat format, int bbCents) => new(ContextOwner.Heroes, format.Label, bbCents);
+    public static ContextKey ForHero(HandFormat format, int bbCents) => new(ContextOwner.Heroes, format, bbCents);
 
     public static bool TryParse(string? json, out ContextKey key)
     {
@@ -31,7 +31,7 @@ public sealed record ContextKey(ContextOwner Owner, string Format, int? BbCents)
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object
                 || !root.TryGetProperty("owner", out var o) || !root.TryGetProperty("format", out var f)
-                || f.GetString() is not { } format || !HandFormat.TryParse(format, out _))
+                || f.GetString() is not { } label || !HandFormat.TryParse(label, out var format))
                 return false;
             ContextOwner? owner = o.GetString() switch { "total" => ContextOwner.Total, "heroes" => ContextOwner.Heroes, _ => null };
             int? bb = root.TryGetProperty("bb", out var b) && b.TryGetInt32(out var v) ? v : null;

@@ -142,8 +142,8 @@ public class CreditRing : ComponentBase, IDisposable
             builder.AddAttribute(44, "cx", "12");
             builder.AddAttribute(45, "cy", "12");
             builder.AddAttribute(46, "r", "9");
-            // Cast to object so the double goes through the generic attribute overload, not a
-            // string.
+            // Written with the invariant culture: in the current one the double may read "56,5",
+            // which is not an SVG length.
             builder.AddAttribute(47, "stroke-dasharray", Circumference.ToString(CultureInfo.InvariantCulture));
             builder.AddAttribute(48, "stroke-dashoffset", Offset(consumed));
             builder.CloseElement();

@@ -560,7 +560,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
         if (VariantNotifier.Current is { } notice)
         {
-            var unclaimed = notice.Kind == UnsupportedVariantNotifier.NoticeKind.Unclaimed;
+            var unclaimed = notice.Kind == UnsupportedVariantNotifier.NoticeKind.UnclaimedNickname;
             builder.OpenElement(269, "div");
             builder.AddAttribute(270, "class", "card");
             builder.AddAttribute(271, "style", "border-color:var(--amber);margin-bottom:14px");
@@ -1384,7 +1384,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             return;
 
         var label = ParserRegistry.Label(notice.PlatformCode);
-        var unclaimed = notice.Kind == UnsupportedVariantNotifier.NoticeKind.Unclaimed;
+        var unclaimed = notice.Kind == UnsupportedVariantNotifier.NoticeKind.UnclaimedNickname;
 
         // The localized strings take the platform label as {0}, and the message also takes the
         // file name as {1}.

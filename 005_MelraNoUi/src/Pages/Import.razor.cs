@@ -1,6 +1,7 @@
 using System.Text;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
+using MelraNo.Cloud.Subscriptions;
 using MelraNo.Core.Diagnostics;
 using MelraNo.Core.Localization;
 using MelraNo.Core.Parsing;
@@ -25,6 +26,7 @@ public partial class Import : ComponentBase, IDisposable
     [Inject] private IReadOnlyList<PlatformOption> Platforms { get; set; } = Array.Empty<PlatformOption>();
     [Inject] private HandsRepository Hands { get; set; } = null!;
     [Inject] private ImportCoordinator Coord { get; set; } = null!;
+    [Inject] private EntitlementService Entitlements { get; set; } = null!;
 
     private string platform = "";
     private int handsCount;
@@ -131,6 +133,8 @@ public partial class Import : ComponentBase, IDisposable
         // Prima si decide il nickname dell'account per la cartella (o si
         // rinvia alla domanda), poi si importa.
         var decision = await Nicknames.EnsureForFolderAsync(platform);
+        // The hand cap is read from the entitlement: it is fetched before the import.
+        await Entitlements.GetAsync();
         switch (decision)
         {
             // The import is deferred, not refused. Recording the platform lets OnNicknamesChanged
@@ -236,6 +240,7 @@ public partial class Import : ComponentBase, IDisposable
         busy = true;
         nicknameNotice = null;
         var questions = await Nicknames.QuestionsForChosenFilesAsync(texts);
+        await Entitlements.GetAsync();
         if (questions.Count == 0)
         {
             RunManualImport(importNow);
@@ -386,7 +391,7 @@ public partial class Import : ComponentBase, IDisposable
         {
             Log.Warn($"Hand history illeggibile ({unclaimed}): {unclaimedFile}");
             ParserAlert.RaiseUnclaimed(unclaimed, "import", AppInfo.Version);
-            VariantNotifier.Report(unclaimed, unclaimedFile, rep.UnclaimedSample, UnsupportedVariantNotifier.NoticeKind.Unclaimed);
+            VariantNotifier.Report(unclaimed, unclaimedFile, rep.UnclaimedSample, UnsupportedVariantNotifier.NoticeKind.UnclaimedNickname);
         }
 
         // Salute del parser: l'import prosegue comunque, ma si aggiunge

@@ -2175,11 +2175,11 @@ public class Piani : ComponentBase, IDisposable
             {
                 builder.OpenElement(40, "div");
                 builder.AddAttribute(41, "class", "plan-quota");
-                builder.AddContent(42, string.Format(daily.Exact ? L["plans.analyses.day"] : L["plans.analyses.day_about"], daily.PerDay));
+                builder.AddContent(42, string.Format(daily.Exact ? L["plans.analyses.day"] : L["plans.analyses.day_about"], daily.Analyses));
                 builder.CloseElement();
             }
         }
-        else if (p.MonthlyCreditGrant is { } credits && credits > 0)
+        else if (p.MonthlyCredits is { } credits && credits > 0)
         {
             builder.OpenElement(43, "div");
             builder.AddAttribute(44, "class", "plan-credits");
@@ -2259,7 +2259,7 @@ public class Piani : ComponentBase, IDisposable
     /// <summary>Quante analisi al mese valgono i crediti del piano, al costo dell'analisi
     /// offerta. Nulla se il costo non e' ancora noto.</summary>
     private long? MonthlyAnalyses(SubscriptionPlan p)
-        => AnalysisQuota.Of(p.MonthlyCreditGrant, analysisCost ?? 0);
+        => AnalysisQuota.Of(p.MonthlyCredits, analysisCost ?? 0);
 
     /// <summary>La fascia di gioco per cui il piano e' pensato: niente ancora, niente riga.</summary>
     private string? BuyInLabel(SubscriptionPlan p)

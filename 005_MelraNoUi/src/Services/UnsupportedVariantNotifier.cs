@@ -6,7 +6,7 @@ namespace MelraNo.Ui.Services;
 /// </summary>
 public sealed class UnsupportedVariantNotifier
 {
-    public enum NoticeKind { UnsupportedVariant, Unclaimed }
+    public enum NoticeKind { UnsupportedVariant, UnclaimedNickname }
 
     public sealed record Notice(NoticeKind Kind, string PlatformCode, string FileName, string? Sample);
 
