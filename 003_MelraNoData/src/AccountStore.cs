@@ -5,9 +5,17 @@ namespace MelraNo.Data;
 /// <c>&lt;data&gt;/accounts/&lt;userId&gt;/melrano.db</c> on sign-in and to an empty in-memory
 /// database on sign-out, so one account never sees another's hands.
 /// </summary>
-public sealed class AccountStore(PokerDatabase db, string dataDirectory)
+public sealed class AccountStore
 {
     public const string FileName = "melrano.db";
+    private readonly PokerDatabase _db;
+    private readonly string _dataDirectory;
+
+    public AccountStore(PokerDatabase db, string dataDirectory)
+    {
+        _db = db;
+        _dataDirectory = dataDirectory;
+    }
 
     public string? UserId { get; private set; }
 
@@ -20,9 +28,9 @@ public sealed class AccountStore(PokerDatabase db, string dataDirectory)
     public void SignIn(string userId)
     {
         if (UserId == userId) return;
-        var path = PathFor(dataDirectory, userId);
+        var path = PathFor(_dataDirectory, userId);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        db.SwitchTo(path);
+        _db.SwitchTo(path);
         UserId = userId;
         Switched?.Invoke();
     }
@@ -30,7 +38,7 @@ public sealed class AccountStore(PokerDatabase db, string dataDirectory)
     public void SignOut()
     {
         if (UserId is null) return;
-        db.SwitchToInMemory();
+        _db.SwitchToInMemory();
         UserId = null;
         Switched?.Invoke();
     }

@@ -4,18 +4,35 @@ namespace MelraNo.Data;
 
 /// <summary>
 /// Watches the configured HH folders (<see cref="FileSystemWatcherSource"/>) and imports each file
-/// once it has been quiet for <c>settle</c>: the poker clients append to files they keep open, so
-/// one save raises several events. Hands held for a missing nickname are handed to
+/// once it has been quiet for <see cref="Settle"/>: the poker clients append to files they keep open, so
+/// one save raises several events. A file is imported only while the tracker is open
+/// (<c>trackerOpen</c>, asked before each import). Hands held for a missing nickname are handed to
 /// <see cref="AccountNicknameService.NoteAwaiting"/>. <see cref="Configured"/> and
 /// <see cref="Watched"/> are the folder counts the host shows.
 /// </summary>
-public sealed class HhFolderWatcher(AppConfig config, HandParserRegistry registry, HandImporter importer,
-    AccountNicknameService nicknames, Func<string, string> readFile, TimeSpan? settle = null) : IDisposable
+public sealed class HhFolderWatcher : IDisposable
 {
-    private readonly TimeSpan _settle = settle ?? TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan Settle = TimeSpan.FromSeconds(1);
+    private readonly AppConfig _config;
+    private readonly HandParserRegistry _registry;
+    private readonly HandImporter _importer;
+    private readonly AccountNicknameService _nicknames;
+    private readonly Func<string, string> _readFile;
+    private readonly Func<Task<bool>> _trackerOpen;
     private readonly Dictionary<string, Timer> _pending = new(StringComparer.OrdinalIgnoreCase);
     private IFileChangeSource? _source;
     private IReadOnlyList<HhFolder> _folders = [];
+
+    public HhFolderWatcher(AppConfig config, HandParserRegistry registry, HandImporter importer,
+        AccountNicknameService nicknames, Func<string, string> readFile, Func<Task<bool>> trackerOpen)
+    {
+        _config = config;
+        _registry = registry;
+        _importer = importer;
+        _nicknames = nicknames;
+        _readFile = readFile;
+        _trackerOpen = trackerOpen;
+    }
 
     public int Configured { get; private set; }
 
@@ -31,8 +48,8 @@ public sealed class HhFolderWatcher(AppConfig config, HandParserRegistry registr
     public void Reload()
     {
         _source?.Dispose();
-        _folders = config.GetHhFolders();
-        var targets = HhWatchTarget.For(_folders, registry);
+        _folders = _config.GetHhFolders();
+        var targets = HhWatchTarget.For(_folders, _registry);
         Configured = targets.Count;
         Watched = targets.Count(t => Directory.Exists(t.Path));
         _source = new FileSystemWatcherSource(targets);
@@ -47,19 +64,20 @@ public sealed class HhFolderWatcher(AppConfig config, HandParserRegistry registr
     {
         lock (_pending)
         {
-            if (_pending.TryGetValue(path, out var timer)) timer.Change(_settle, Timeout.InfiniteTimeSpan);
-            else _pending[path] = new Timer(_ => Import(path, attempt), null, _settle, Timeout.InfiniteTimeSpan);
+            if (_pending.TryGetValue(path, out var timer)) timer.Change(Settle, Timeout.InfiniteTimeSpan);
+            else _pending[path] = new Timer(_ => _ = ImportAsync(path, attempt), null, Settle, Timeout.InfiniteTimeSpan);
         }
     }
 
-    private void Import(string path, int attempt)
+    private async Task ImportAsync(string path, int attempt)
     {
         lock (_pending)
         {
             if (_pending.Remove(path, out var timer)) timer.Dispose();
         }
+        if (!await _trackerOpen()) return;
         string text;
-        try { text = readFile(path); }
+        try { text = _readFile(path); }
         catch (IOException) when (File.Exists(path))
         {
             // still being written: try again once quiet, a few times
@@ -68,10 +86,10 @@ public sealed class HhFolderWatcher(AppConfig config, HandParserRegistry registr
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return; }
         ImportResult result;
-        try { result = importer.ImportFile(text, Path.GetFileName(path), HhFolder.PlatformCodeFor(_folders, path)); }
+        try { result = _importer.ImportFile(text, Path.GetFileName(path), HhFolder.PlatformCodeFor(_folders, path)); }
         catch (Exception e) { result = new ImportResult(0, 0, 0, 0, e.Message); } // a timer thread must not throw
         if (result.HandsAwaitingNickname > 0 && result.AwaitingNicknamePlatform is { } platform)
-            nicknames.NoteAwaiting(path, platform);
+            _nicknames.NoteAwaiting(path, platform);
         Imported?.Invoke(text, result);
     }
 

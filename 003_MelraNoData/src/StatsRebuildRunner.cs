@@ -6,9 +6,17 @@ namespace MelraNo.Data;
 /// Runs <see cref="StatsRebuilder"/> on a background thread while hands are pending (stored before
 /// their counters, or of another stats generation), with <see cref="StatsRebuildStatus"/> set meanwhile.
 /// </summary>
-public sealed class StatsRebuildRunner(StatsRebuilder rebuilder, StatsRebuildStatus status)
+public sealed class StatsRebuildRunner
 {
+    private readonly StatsRebuilder _rebuilder;
+    private readonly StatsRebuildStatus _status;
     private int _running;
+
+    public StatsRebuildRunner(StatsRebuilder rebuilder, StatsRebuildStatus status)
+    {
+        _rebuilder = rebuilder;
+        _status = status;
+    }
 
     /// <summary>Starts a pass unless one is running; the task ends when nothing is pending.</summary>
     public Task RunAsync() =>
@@ -16,15 +24,15 @@ public sealed class StatsRebuildRunner(StatsRebuilder rebuilder, StatsRebuildSta
         {
             try
             {
-                rebuilder.Restart();
-                rebuilder.ResetIfOtherGeneration();
-                if (rebuilder.Pending() == 0) return;
-                status.Set(true);
-                while (!rebuilder.Step().Done) { }
+                _rebuilder.Restart();
+                _rebuilder.ResetIfOtherGeneration();
+                if (_rebuilder.Pending() == 0) return;
+                _status.Set(true);
+                while (!_rebuilder.Step().Done) { }
             }
             finally
             {
-                status.Set(false);
+                _status.Set(false);
                 Volatile.Write(ref _running, 0);
             }
         });

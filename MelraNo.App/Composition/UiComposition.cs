@@ -25,8 +25,7 @@ namespace MelraNo.App.Composition;
 /// </summary>
 public static class UiComposition
 {
-    /// <param name="historyRoot">Folder of the local analysis history; by default the one the account page names.</param>
-    public static IServiceCollection AddMelraNoUi(this IServiceCollection s, AppEnvironment env, string dataDirectory, string? historyRoot = null)
+    public static IServiceCollection AddMelraNoUi(this IServiceCollection s, AppEnvironment env, string dataDirectory)
     {
         var localizer = new CatalogLocalizer(EmbeddedCatalogLoader.LoadAll(), UiLanguage.Italian);
         s.AddSingleton(localizer);
@@ -38,7 +37,8 @@ public static class UiComposition
         s.AddSingleton(new DeviceInfo(DeviceId(dataDirectory)));
 
         s.AddSingleton<AiConversation>();
-        s.AddSingleton(new AnalysisHistoryStore(historyRoot ?? Path.Combine(
+        // The folder of the local analysis history the account page names.
+        s.AddSingleton(new AnalysisHistoryStore(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxteTro", "IAHistoryAnalysis")));
         s.AddSingleton<TrialCounter>();
         s.AddSingleton<PendingAnalysisRecovery>();

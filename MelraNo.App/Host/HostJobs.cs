@@ -1,5 +1,6 @@
 using MelraNo.Cloud.Access;
 using MelraNo.Cloud.Auth;
+using MelraNo.Cloud.Subscriptions;
 using MelraNo.Cloud.Sync;
 using MelraNo.Core.Diagnostics;
 using LogLevel = MelraNo.Core.Diagnostics.LogLevel;
@@ -15,10 +16,11 @@ namespace MelraNo.App.Host;
 /// <summary>
 /// What the host runs by itself (the HH folder watcher and the stats rebuild are started by the Data
 /// part on every account switch): the live table tracking from the window source into the seating and
-/// the HUD, the sync at sign-in and the push at exit, and the periodic server-contact and version check.
+/// the HUD (only while the tracker paywall is open), the sync at sign-in and the push at exit, and the
+/// periodic server-contact and version check.
 /// </summary>
 public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthService auth, AccountStore store, DeviceInfo device,
-    SyncOrchestrator sync, ServerContactWatchdog watchdog, ClientVersionService versions, ClientOutdatedSignal outdated,
+    EntitlementService entitlements, SyncOrchestrator sync, ServerContactWatchdog watchdog, ClientVersionService versions, ClientOutdatedSignal outdated,
     AppConfig config, IActivityLogReader logReader, IActivityLog log, string dataDirectory) : IHostedService
 {
     private readonly CancellationTokenSource _stop = new();
@@ -48,8 +50,8 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
             });
         };
         auth.StateChanged += OnAuthChanged;
-        _windows = new JsonWindowSource(Path.Combine(dataDirectory, "table-windows.json"), tables, post: Post);
-        _windows.Start();
+        entitlements.Changed += OnEntitlementChanged;
+        OnEntitlementChanged();
         _ = Task.Run(() => WatchContactAsync(_stop.Token));
         return Task.CompletedTask;
     }
@@ -61,6 +63,32 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
         _signedIn = signedIn;
         if (signedIn) _ = Run(() => sync.LoginSyncAsync(device.DeviceId), "sync al login");
     }
+
+    /// <summary>
+    /// The tracker paywall as the shell applies it (MainLayout): while a known entitlement has the tracker off,
+    /// no table window is read and the open tables close; tracking starts again when the entitlement opens it.
+    /// </summary>
+    private void OnEntitlementChanged() => Post(() =>
+    {
+        var snap = entitlements.Current;
+        var open = !(snap.Known && !snap.Entitlement.TrackerEnabled);
+        if (open == _windows is not null) return;
+        if (open)
+        {
+            JsonWindowSource? source = null;
+            // A poll already under way when the tracker closes finds its source replaced and feeds nothing.
+            source = new JsonWindowSource(Path.Combine(dataDirectory, "table-windows.json"), tables,
+                post: feed => Post(() => { if (_windows == source) feed(); }));
+            _windows = source;
+            _windows.Start();
+        }
+        else
+        {
+            _windows!.Dispose();
+            _windows = null;
+            tables.Apply([]);
+        }
+    });
 
     /// <summary>Probes the server once per watchdog interval and rechecks the version, so an outdated client learns it in the background.</summary>
     private async Task WatchContactAsync(CancellationToken ct)
@@ -93,7 +121,8 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
     public async Task StopAsync(CancellationToken ct)
     {
         _stop.Cancel();
-        _windows?.Dispose();
+        entitlements.Changed -= OnEntitlementChanged;
+        Post(() => _windows?.Dispose());
         auth.StateChanged -= OnAuthChanged;
         if (auth.IsAuthenticated) await Run(() => sync.ExitPushAsync(device.DeviceId, ct), "push a chiusura");
     }

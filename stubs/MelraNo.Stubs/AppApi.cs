@@ -181,6 +181,12 @@ internal static class AppApi
         g.MapGet("/test/codes/{email}", (string email) => s.ByEmail(email) is { } a
             ? Results.Json(a.Codes.ToDictionary(c => c.Key, c => c.Value.Code))
             : Refuse(404, "not_found", "No such account."));
+        g.MapPost("/test/accounts/{id}/trial-ended", (string id) =>
+        {
+            if (!s.Accounts.TryGetValue(id, out var a)) return Refuse(404, "not_found", "No such account.");
+            a.ConfirmedAt = DateTime.UtcNow.AddMonths(-1).AddDays(-1);
+            return Results.Json(new { id, trialEndsAtUtc = a.TrialEnds });
+        });
     }
 
     /// <summary>What the account may do now: the trial until it ends, then only lines that are paid through.</summary>

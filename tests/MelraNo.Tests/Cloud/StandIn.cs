@@ -53,6 +53,10 @@ public sealed class StandIn : IAsyncLifetime
     public async Task PaidAsync(string userId, string? ai = null) =>
         (await _http.PostAsJsonAsync($"{Url}/test/accounts/{userId}/paid", new { ai })).EnsureSuccessStatusCode();
 
+    /// <summary>Moves the account's trial end into the past (test-only route).</summary>
+    public async Task TrialEndedAsync(string userId) =>
+        (await _http.PostAsync($"{Url}/test/accounts/{userId}/trial-ended", null)).EnsureSuccessStatusCode();
+
     /// <summary>A new account, signed up and confirmed through <see cref="AuthService"/>, signed in on <paramref name="sp"/>.</summary>
     public async Task<AuthService> SignedInAsync(IServiceProvider sp, string? email = null)
     {

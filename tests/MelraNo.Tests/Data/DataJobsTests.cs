@@ -16,9 +16,9 @@ public sealed class DataJobsTests : IDisposable
     private static string Sample => Path.Combine(AppContext.BaseDirectory, "Parsing", "Samples", "HH20240501 Alpha II.txt");
 
     /// <summary>The Data part as the App joins it, signed in to a fresh account file.</summary>
-    private ServiceProvider Open(int? handCap = null, string? nickname = "Hero")
+    private ServiceProvider Open(string? nickname = "Hero")
     {
-        var sp = new ServiceCollection().AddMelraNoData(_dir, _ => () => handCap).BuildServiceProvider();
+        var sp = new ServiceCollection().AddMelraNoData(_dir).BuildServiceProvider();
         _providers.Add(sp);
         sp.GetRequiredService<AccountStore>().SignIn("user-" + _providers.Count);
         if (nickname is not null) sp.GetRequiredService<AppConfig>().SetAccountNickname(Stars, nickname);
@@ -64,14 +64,6 @@ public sealed class DataJobsTests : IDisposable
 
         Assert.Equal((0, otherPlayer, awaiting), (report.HandsInserted, report.HandsOtherPlayer, report.HandsAwaitingNickname));
         Assert.Equal(0, sp.GetRequiredService<HandsRepository>().CountHands());
-    }
-
-    [Fact]
-    public void Hand_cap_refuses_hands_beyond_it()
-    {
-        var report = Import(Open(handCap: 1));
-
-        Assert.Equal((1, 1), (report.HandsInserted, report.HandsCapped));
     }
 
     [Fact]

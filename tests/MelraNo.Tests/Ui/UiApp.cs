@@ -21,7 +21,7 @@ public sealed class UiApp : BunitContext
         Server = server;
         var dir = DataDirectory = server.NewDataDirectory();
         Services.AddMelraNoCloud(AppEnvironment.Development, server.Url, dir).AddMelraNoData(dir)
-            .AddMelraNoUi(AppEnvironment.Development, dir, Path.Combine(dir, "history"));
+            .AddMelraNoUi(AppEnvironment.Development, dir);
         JSInterop.Mode = JSRuntimeMode.Loose;
     }
 
