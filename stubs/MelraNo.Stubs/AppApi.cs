@@ -12,17 +12,18 @@ public sealed record Pack(string Code, string Name, long Credits, int Price, int
 
 internal static class AppApi
 {
+    /// <summary>Grants and packs in credits, five to a standard analysis as the app counts them (PurchaseMailComposer.Analyses).</summary>
     public static readonly Plan[] Plans =
     [
         new("app", "app", "PokerImprove", null, null, 990, 9900, 0, "app"),
-        new("ia_nl2", "ai", "Bronze", 2, 6000, 200, 2000, 1, "bronze"),
-        new("ia_nl5", "ai", "Silver", 5, 9000, 500, 5000, 2, "silver"),
-        new("ia_nl10", "ai", "Gold", 10, 12000, 1000, 10000, 3, "gold"),
-        new("ia_nl25", "ai", "Diamond", 25, 15000, 2500, 25000, 4, "diamond"),
-        new("ia_nl50", "ai", "Challenger", 50, 18000, 5000, 50000, 5, "challenger"),
+        new("ia_nl2", "ai", "Bronze", 2, 300, 200, 2000, 1, "bronze"),
+        new("ia_nl5", "ai", "Silver", 5, 450, 500, 5000, 2, "silver"),
+        new("ia_nl10", "ai", "Gold", 10, 600, 1000, 10000, 3, "gold"),
+        new("ia_nl25", "ai", "Diamond", 25, 750, 2500, 25000, 4, "diamond"),
+        new("ia_nl50", "ai", "Challenger", 50, 900, 5000, 50000, 5, "challenger"),
     ];
 
-    public static readonly Pack[] Packs = [new("pack_10", "10 analyses", 1000, 500, 1), new("pack_30", "30 analyses", 3000, 1200, 2)];
+    public static readonly Pack[] Packs = [new("pack_10", "10 analyses", 50, 500, 1), new("pack_30", "30 analyses", 150, 1200, 2)];
 
     private const int SupportCap = 5, SupportGlobalCap = 200;
 
@@ -62,8 +63,9 @@ internal static class AppApi
         g.MapPost("/me/referral-code", (HttpRequest r, JsonObject? body) => Authed(s, r, (a, _) =>
         {
             var owner = s.ReferralOwner(Str(body, "code"));
-            if (owner is null) return Refuse(404, "unknown_code", "No such code.");
-            if (owner == a) return Refuse(409, "self_code", "An account cannot use its own code.");
+            // Refusals are answered as outcomes: the client reads only a 2xx answer's outcome.
+            if (owner is null) return Results.Json(new { outcome = "unknown_code", code = (string?)null });
+            if (owner == a) return Results.Json(new { outcome = "self_code", code = (string?)owner.ReferralCode });
             if (a.App is not null) return Results.Json(new { outcome = "already_purchased", code = owner.ReferralCode });
             if (a.Discount is { } d) return Results.Json(new { outcome = "already_resolved", code = d.Code });
             a.Discount = (Store.DiscountPercent, DateTime.UtcNow.AddDays(Store.DiscountDays), owner.ReferralCode);
@@ -164,7 +166,7 @@ internal static class AppApi
         g.MapGet("/client-version/setup", () => Results.Bytes(setup, "application/octet-stream"));
 
         if (!s.TestRoutes) return;
-        // Test-only (--Stub:TestRoutes=true): the one way an account becomes paid, and the codes the stand-in "mailed".
+        // Test-only (--Stub:TestRoutes=true): the one way an account becomes paid (with the invoice of the period), and the codes the stand-in "mailed".
         g.MapPost("/test/accounts/{id}/paid", (string id, JsonObject? body) =>
         {
             var period = Str(body, "period") ?? "monthly";
@@ -176,6 +178,8 @@ internal static class AppApi
             a.App = new Line { Tier = "app", Period = period, Start = now, End = end };
             a.Ai = ai is null ? null : new Line { Tier = ai.Code, Period = period, Start = now, End = end };
             (a.Plafond, a.PlafondGranted, a.CreditsEnd) = (ai?.Grant ?? 0, ai?.Grant ?? 0, end);
+            var what = string.Join(" + ", new[] { Plan("app"), ai }.OfType<Plan>().Select(p => p.Name)) + $" ({period})";
+            a.Invoices.Add(new Invoice($"{a.Id[..8].ToUpperInvariant()}-{a.Invoices.Count + 1:D4}", now, what, Billing.Renewal(a, ai?.Code)));
             return Results.Json(new { id, app = "app", ai = ai?.Code, periodEndUtc = end });
         });
         g.MapGet("/test/codes/{email}", (string email) => s.ByEmail(email) is { } a

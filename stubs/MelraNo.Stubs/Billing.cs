@@ -30,8 +30,23 @@ internal static class Billing
 
         g.MapGet("/billing/summary", (HttpRequest r) => Authed(s, r, (a, _) => Summary(a, DateTime.UtcNow)));
 
-        // No payment is ever taken here, so there is never a receipt.
-        g.MapGet("/billing/invoices", (HttpRequest r) => Authed(s, r, (_, _) => Results.Json(new { invoices = Array.Empty<object>() })));
+        // No payment is ever taken here: the invoices are those of the periods the test-only route set paid.
+        g.MapGet("/billing/invoices", (HttpRequest r) => Authed(s, r, (a, _) => Results.Json(new
+        {
+            invoices = a.Invoices.Select(i => new
+            {
+                number = i.Number, createdUtc = i.Created, totalCents = i.TotalCents, currency = "eur", status = "paid",
+                url = $"{r.Scheme}://{r.Host}/billing/receipts/{i.Number}", pdfUrl = (string?)null, refundedCents = 0,
+            }),
+        })));
+
+        g.MapGet("/billing/receipts/{number}", (string number) => s.Accounts.Values.SelectMany(a => a.Invoices).FirstOrDefault(i => i.Number == number) is { } i
+            ? Results.Content($"""
+                <!doctype html><meta charset="utf-8"><title>Stand-in receipt {i.Number}</title>
+                <h1>Stand-in receipt {i.Number}</h1>
+                <p>{i.Created:yyyy-MM-dd} &mdash; {WebUtility.HtmlEncode(i.What)} &mdash; {i.TotalCents / 100m:0.00} EUR</p>
+                """, "text/html")
+            : Results.NotFound());
 
         g.MapPost("/billing/profile", (HttpRequest r, JsonObject? body) => Authed(s, r, (a, _) =>
         {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Bunit;
+using MelraNo.Cloud.Auth;
 using MelraNo.Data;
 using MelraNo.Tests.Cloud;
 using MelraNo.Ui.Pages;
@@ -117,6 +118,16 @@ public class PageTests(StandIn server)
         await app.ClickAsync((IRenderedComponent<IComponent>)cut, "account.profile.save");
 
         cut.WaitForAssertion(() => Assert.Contains(app.L["account.msg.username_updated"], cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task Account_lists_the_receipts_of_a_paid_account()
+    {
+        await using var app = await ReadyAsync();
+        await server.PaidAsync(app.Services.GetRequiredService<AuthService>().Current!.UserId, "ia_nl5");
+        var cut = app.Render<Account>();
+
+        cut.WaitForAssertion(() => Assert.Contains(app.L["account.receipts.status.paid"], cut.Markup), Wait);
     }
 
     [Fact]
