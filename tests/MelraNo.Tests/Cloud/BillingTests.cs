@@ -1,4 +1,6 @@
+using MelraNo.Cloud.Credits;
 using MelraNo.Cloud.Subscriptions;
+using MelraNo.Core.Links;
 using MelraNo.Core.Subscriptions;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -28,7 +30,7 @@ public class BillingTests(StandIn server)
         Assert.StartsWith("RSS", Assert.IsType<BillingProfileResult.Ok>(await billing.SaveProfileAsync(Profile)).FiscalCodeMasked);
 
         var page = Assert.IsType<CheckoutResult.Ok>(await billing.StartCheckoutAsync("subscription", "app", "monthly", "IT", "ia_nl5")).Url;
-        Assert.Contains("takes no payment", await new HttpClient().GetStringAsync(page));
+        Assert.True(ExternalLinkPolicy.Allows(page));
         Assert.Equal("no_payment", Assert.IsType<ResyncResult.Ok>(await billing.ResyncAsync()).Outcome);
         Assert.Equal(SubscriptionStatus.Trial, (await entitlement.RefreshStateAsync()).State!.App.Status);
 
@@ -68,6 +70,22 @@ public class BillingTests(StandIn server)
     }
 
     [Fact]
+    public async Task A_pack_top_up_opens_a_page_at_the_pack_price_and_adds_no_credits()
+    {
+        using var sp = server.Services();
+        var auth = await server.SignedInAsync(sp);
+        await server.PaidAsync(auth.Current!.UserId, "ia_nl5");
+        var (billing, credits) = (sp.GetRequiredService<BillingService>(), sp.GetRequiredService<CreditBalanceService>());
+        await billing.SaveProfileAsync(Profile);
+        var pack = (await credits.GetPacksAsync())[0];
+        var before = (await credits.GetAsync(forceRefresh: true))!.Total;
+
+        var page = Assert.IsType<CheckoutResult.Ok>(await billing.StartCheckoutAsync("topup", pack.Code, null, "IT")).Url;
+        Assert.Contains($"{pack.PriceCents / 100m:0.00} EUR", await new HttpClient().GetStringAsync(page));
+        Assert.Equal(before, (await credits.GetAsync(forceRefresh: true))!.Total);
+    }
+
+    [Fact]
     public async Task Referral_code_resolves_once_and_a_bad_token_is_unauthorized()
     {
         string code;
@@ -75,10 +93,13 @@ public class BillingTests(StandIn server)
         {
             await server.SignedInAsync(owner);
             code = await StandIn.ReferralCodeAsync(owner);
+            // A refused code is an outcome the page does not name, shown as an unknown code; not a failure.
+            Assert.IsType<ReferralCodeResult.Ok>(await owner.GetRequiredService<BillingService>().ResolveReferralCodeAsync(code));
         }
         using var sp = server.Services();
         await server.SignedInAsync(sp);
         var billing = sp.GetRequiredService<BillingService>();
+        Assert.IsType<ReferralCodeResult.Ok>(await billing.ResolveReferralCodeAsync("NO-SUCH-CODE"));
         Assert.Equal("resolved", Assert.IsType<ReferralCodeResult.Ok>(await billing.ResolveReferralCodeAsync(code)).Outcome);
         Assert.Equal("already_resolved", Assert.IsType<ReferralCodeResult.Ok>(await billing.ResolveReferralCodeAsync(code)).Outcome);
         Assert.NotNull((await sp.GetRequiredService<EntitlementService>().GetAsync(forceRefresh: true)).PendingDiscount);
