@@ -36,12 +36,16 @@ public sealed class OverlayManager : IDisposable
     /// </summary>
     private readonly HashSet<nint> _blocked = new();
     private readonly Dictionary<nint, OverlayView> _shown = new();
+    private readonly HashSet<nint> _hidden = new();
     private bool _disposed;
 
     /// <summary>The last view given to the renderer per open window, as the Session page shows it; replaced whole at each change.</summary>
     public IReadOnlyList<OverlayView> Views { get; private set; } = [];
 
-    /// <summary>Raised after <see cref="Views"/> changes.</summary>
+    /// <summary>The open windows whose HUD is hidden (obscured or refused), replaced whole at each change.</summary>
+    public IReadOnlyCollection<nint> Hidden { get; private set; } = [];
+
+    /// <summary>Raised after <see cref="Views"/> or <see cref="Hidden"/> changes.</summary>
     public event Action? ViewsChanged;
 
     /// <summary>Sollevato quando il renderer rifiuta l'aggancio del rettangolo a una finestra tracciata.</summary>
@@ -95,12 +99,14 @@ public sealed class OverlayManager : IDisposable
     private void OnObscured(TrackedTable t)
     {
         _renderer.SetVisible(t.Handle, false);
+        Hide(t.Handle, true);
     }
 
     private void OnRevealed(TrackedTable t)
     {
         if (_blocked.Contains(t.Handle)) return; // negato dal renderer: resta non visibile
         _renderer.SetVisible(t.Handle, true);
+        Hide(t.Handle, false);
     }
 
     // Una finestra già chiusa è irrilevante: il prossimo `Create` sullo stesso handle riparte pulito.
@@ -111,6 +117,7 @@ public sealed class OverlayManager : IDisposable
         // once per handle while it stays open.
         if (!_blocked.Add(handle)) return; // già noto: niente allarme ripetuto
         _renderer.SetVisible(handle, false);
+        Hide(handle, true);
         HudBlocked?.Invoke(t);
     }
 
@@ -129,7 +136,13 @@ public sealed class OverlayManager : IDisposable
             _format.Remove(t.Table);
         }
         _renderer.Destroy(t.Handle);
+        _hidden.Remove(t.Handle);
         if (_shown.Remove(t.Handle)) Publish();
+    }
+
+    private void Hide(nint handle, bool hidden)
+    {
+        if (hidden ? _hidden.Add(handle) : _hidden.Remove(handle)) Publish();
     }
 
     private OverlayView Shown(OverlayView view)
@@ -142,6 +155,7 @@ public sealed class OverlayManager : IDisposable
     private void Publish()
     {
         Views = [.. _shown.Values];
+        Hidden = [.. _hidden];
         ViewsChanged?.Invoke();
     }
 

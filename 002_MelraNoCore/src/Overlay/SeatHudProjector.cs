@@ -6,8 +6,9 @@ namespace MelraNo.Core.Overlay;
 /// <summary>Dispone i box dei posti sopra la finestra del tavolo e ne compone i testi delle statistiche.</summary>
 public static class SeatHudProjector
 {
-    // Box size as a share of the window; the default ring is an ellipse at these radii.
-    private const double BoxWidth = 0.22, BoxHeight = 0.08, RadiusX = 0.40, RadiusY = 0.36;
+    // Box size as a share of the window; the default ring is an ellipse at these radii, with each radius plus half
+    // a box under 0.5 so every box stays inside the window.
+    private const double BoxWidth = 0.22, BoxHeight = 0.08, RadiusX = 0.38, RadiusY = 0.36;
 
     public static IReadOnlyList<SeatBox> Project(
         WindowRect bounds,

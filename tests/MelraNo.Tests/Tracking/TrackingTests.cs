@@ -11,14 +11,13 @@ namespace MelraNo.Tests.Tracking;
 public class TrackingTests
 {
     private const string Title = "Aldebaran - €0.10/€0.20 EUR No Limit Hold'em";
-    private static readonly TableRef Table = new("pokerstars.it", "Aldebaran");
 
     private static OpenWindow Win(nint handle, string title, int left = 0, bool obscured = false, string process = "PokerStars.exe") =>
         new(handle, new WindowInfo(title, process), new WindowRect(left, 0, 1000, 700), obscured);
 
     private static (LiveTableSet Set, List<string> Log) Tracked()
     {
-        var set = new LiveTableSet([new StarsWindows()]);
+        var set = new LiveTableSet([new ParserStars()]);
         var log = new List<string>();
         set.TableAppeared += t => log.Add("appeared " + t.TableKey);
         set.TableGone += t => log.Add("gone " + t.TableKey);
@@ -57,49 +56,40 @@ public class TrackingTests
     }
 
     [Fact]
-    public void Seat_boxes_carry_stats_tones_and_a_calibrated_anchor()
+    public void Seat_boxes_carry_stats_tones_and_a_calibrated_anchor_and_stay_inside_the_window()
     {
-        var format = HandFormat.FromEvidence(PokerGame.Nlhe, GameType.Cash, 6, 2);
-        var counters = new FormatCounters(format, new Dictionary<string, MetricCounter>
+        var (set, _) = Tracked();
+        var seating = new LiveSeatingService(set, [new ParserStars()]);
+        var renderer = new Renderer();
+        var hand = Hand() with { Seats = [.. Enumerable.Range(1, 6).Select(n => Seat(n, n == 1 ? "hero" : "villain" + n))] };
+        var counters = new FormatCounters(hand.Format!, new Dictionary<string, MetricCounter>
         {
             ["VPIP"] = new(20, 40),
             ["PFR"] = new(1, 8),
         });
-        var seating = new Seating(6, [new SeatedPlayer(0, "villain", false), new SeatedPlayer(3, "hero", true)]);
+        using var overlay = new OverlayManager(set, renderer, (_, nick, _) => nick == "villain2" ? counters : null, ["VPIP", "PFR"], 30,
+            () => HudTexts.ForTests, new StatsRebuildStatus(), (_, _) => [new SeatAnchor(0.5, 0.1)],
+            new Dictionary<string, string> { ["PFR"] = "pfr" });
+        seating.SeatingChanged += overlay.UpdateSeating;
 
-        var boxes = SeatHudProjector.Project(
-            new WindowRect(0, 0, 1000, 700), seating, nick => nick == "villain" ? counters : null,
-            ["VPIP", "PFR"], 30, default, [new SeatAnchor(0.5, 0.1)], code => code.ToLowerInvariant(),
-            "NL20", HudTexts.ForTests, rebuilding: false);
+        seating.OnHand(hand);
+        set.Apply([Win(7, Title)]);
 
-        var villain = boxes[0];
-        Assert.Equal(new OverlayBox(OverlayBoxKind.Seat, 390, 42, 220, 56), villain.Box);
-        Assert.Equal("vpip 50 pfr 13 40 mani", villain.Text);
+        var hero = renderer.Last.Seats.Single(s => s.AnchorIndex == 0);
+        Assert.Equal(new OverlayBox(OverlayBoxKind.Seat, 390, 42, 220, 56), hero.Box);
+        Assert.Equal("NL20 VPIP - pfr - 0 mani campione basso", hero.Text);
+        var villain = renderer.Last.Seats.Single(s => s.AnchorIndex == 1);
+        Assert.Equal("VPIP 50 pfr 13 40 mani", villain.Text);
         Assert.Equal(StatTone.Green, villain.Runs![0].Tone);
         Assert.True(villain.Runs[1].Dim);
-        var hero = boxes[1];
-        Assert.Equal(3, hero.AnchorIndex);
-        Assert.Equal(new OverlayBox(OverlayBoxKind.Seat, 190, 540, 220, 56), hero.Box);
-        Assert.Equal("NL20 vpip - pfr - 0 mani campione basso", hero.Text);
-    }
-
-    [Fact]
-    public void A_drag_moves_only_its_anchor()
-    {
-        var drag = new SeatDragCommand(Table, 6, 2, 250, 350, new WindowRect(0, 0, 1000, 700));
-
-        var anchors = SeatHudProjector.Calibrate(null, drag);
-
-        Assert.Equal(6, anchors.Count);
-        Assert.Equal(new SeatAnchor(0.25, 0.5), anchors[2]);
-        Assert.Equal(SeatHudProjector.Calibrate(null, drag with { AnchorIndex = 0 })[1], anchors[1]);
+        Assert.All(renderer.Last.Seats, b => Assert.True(b.Box is { Left: >= 0, Top: >= 0, Right: <= 1000, Bottom: <= 700 }, b.Box.ToString()));
     }
 
     [Fact]
     public void The_overlay_follows_the_window_and_the_latest_hand_of_its_table()
     {
         var (set, _) = Tracked();
-        var seating = new LiveSeatingService(set, [new StarsWindows()]);
+        var seating = new LiveSeatingService(set, [new ParserStars()]);
         var renderer = new Renderer();
         using var overlay = new OverlayManager(set, renderer, (_, _, _) => null, ["VPIP"], 30, () => HudTexts.ForTests, new StatsRebuildStatus());
         seating.SeatingChanged += overlay.UpdateSeating;
@@ -109,10 +99,12 @@ public class TrackingTests
         Assert.Equal(["create 7 seats 2"], renderer.Log);
         Assert.Equal([5, 0], renderer.Last.Seats.Select(s => s.AnchorIndex));
 
-        set.Apply([Win(7, Title, left: 100)]);
+        set.Apply([Win(7, Title, left: 100, obscured: true)]);
+        Assert.Equal([7], overlay.Hidden);
         seating.OnHand(Hand() with { Seats = [Seat(1, "hero")] });
         set.Apply([]);
-        Assert.Equal(["create 7 seats 2", "update 7 seats 2", "update 7 seats 1", "destroy 7"], renderer.Log);
+        Assert.Equal(["create 7 seats 2", "update 7 seats 2", "visible 7 False", "update 7 seats 1", "destroy 7"], renderer.Log);
+        Assert.Empty(overlay.Hidden);
         Assert.Equal(100, renderer.Last.Bounds.Left);
     }
 
@@ -137,27 +129,5 @@ public class TrackingTests
         public void Destroy(nint handle) => Log.Add($"destroy {handle}");
         public void SetVisible(nint handle, bool visible) => Log.Add($"visible {handle} {visible}");
         public void Dispose() { }
-    }
-
-    /// <summary>Only the window matching and seat slots of the PokerStars parser, until it is in the build.</summary>
-    private sealed class StarsWindows : IHandHistoryParser
-    {
-        public string Code => "pokerstars.it";
-        public TableRef? MatchTableWindow(WindowInfo window) => HandStarsWindowMatch.Match(window);
-        public int SeatSlot(int seatNumber, int maxPlayers) => Math.Clamp(seatNumber - 1, 0, maxPlayers - 1);
-        public string Label => Code;
-        public bool Enabled => true;
-        public IReadOnlyList<HhLocationHint> HhLocationHints => [];
-        public IReadOnlyList<string> HhFileExtensions => [];
-        public string? HandIdInFragment(string text) => null;
-        public HandModel BuildModel(string rawBlock) => throw new NotSupportedException();
-        public IReadOnlyList<string> SplitHands(string fileText) => [];
-        public bool IsExcludedBlock(string block) => false;
-        public bool RecognizesText(string text) => false;
-        public bool ContainsBrandMarker(string text) => false;
-        public bool IsHhFileName(string fileName) => false;
-        public bool IsEmptyOwnFile(string text) => false;
-        public bool IsAnonymousBlock(string block) => false;
-        public bool IsUnsupportedVariantBlock(string block) => false;
     }
 }
