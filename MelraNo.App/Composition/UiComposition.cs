@@ -21,7 +21,8 @@ namespace MelraNo.App.Composition;
 /// <summary>
 /// Creates and registers the UI's own services and the host services of <c>MelraNo.Ui.Services</c>,
 /// over the Cloud and Data registrations; the live tracking (started by HostJobs) reads its table windows from
-/// <c>{data}/table-windows.json</c> (stand-in) and draws the HUD through a renderer that keeps the views.
+/// <c>{data}/table-windows.json</c> (stand-in) and draws the HUD through a stand-in renderer whose calibration
+/// drags (<c>{data}/seat-drags.json</c>) move the stored seat anchors.
 /// </summary>
 public static class UiComposition
 {
@@ -74,8 +75,9 @@ public static class UiComposition
             var config = sp.GetRequiredService<AppConfig>();
             var calibration = sp.GetRequiredService<SeatCalibrationStore>();
             var stats = sp.GetRequiredService<StatsRepository>();
+            var renderer = sp.GetRequiredService<KeptOverlayRenderer>();
             // The account's own nickname reads the hero's counters; everyone else the opponents'.
-            return new OverlayManager(sp.GetRequiredService<LiveTableSet>(), sp.GetRequiredService<KeptOverlayRenderer>(),
+            var overlay = new OverlayManager(sp.GetRequiredService<LiveTableSet>(), renderer,
                 (platform, nick, format) => config.GetAccountNickname(platform) is { } own && PlayerId.Normalize(own) == PlayerId.Normalize(nick)
                     ? stats.HeroIn(format) : stats.OpponentIn(platform, nick, format),
                 config.GetHudStatCodes(), StatReliability.MinShown,
@@ -83,6 +85,14 @@ public static class UiComposition
                     localizer["hud.exit_calibration"], localizer["hud.updating"]),
                 sp.GetRequiredService<StatsRebuildStatus>(), (platform, seats) => calibration.Get(platform, seats) ?? [],
                 config.GetHudStatLabels());
+            // A seat box dragged in calibration moves its anchor in the platform's stored layout, and every window is redrawn.
+            renderer.SeatDragged += drag =>
+            {
+                calibration.Set(drag.Table.PlatformCode, drag.RingSize,
+                    SeatHudProjector.Calibrate(calibration.Get(drag.Table.PlatformCode, drag.RingSize), drag));
+                overlay.RefreshAll();
+            };
+            return overlay;
         });
         s.AddSingleton<ILiveSystemsHost, LiveSystemsHost>();
         s.AddHostedService(sp => ActivatorUtilities.CreateInstance<HostJobs>(sp, dataDirectory));

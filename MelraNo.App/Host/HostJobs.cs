@@ -34,6 +34,8 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
         var seating = sp.GetRequiredService<LiveSeatingService>();
         var live = sp.GetRequiredService<LiveSessionService>();
         seating.SeatingChanged += overlay.UpdateSeating;
+        // The seat boxes dragged in calibration come on the same sequence (stand-in: {data}/seat-drags.json).
+        sp.GetRequiredService<KeptOverlayRenderer>().Start(Path.Combine(dataDirectory, "seat-drags.json"), Post);
         // The hands held for a missing nickname are stored once it is fixed: the board and the HUD read them again.
         sp.GetRequiredService<AccountNicknameService>().Changed += () => Post(() => { live.Refresh(); overlay.RefreshAll(); });
         sp.GetRequiredService<HhFolderWatcher>().Imported += (text, _) => Post(() => seating.OnFileImported(text));

@@ -16,21 +16,19 @@ public sealed class JsonWindowSource : IDisposable
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
     private readonly string _path;
     private readonly LiveTableSet _tables;
-    private readonly TimeSpan _interval;
     private readonly Action<Action> _post;
     private readonly CancellationTokenSource _stop = new();
 
-    public JsonWindowSource(string path, LiveTableSet tables, TimeSpan? interval = null, Action<Action>? post = null)
+    public JsonWindowSource(string path, LiveTableSet tables, Action<Action>? post = null)
     {
         _path = path;
         _tables = tables;
-        _interval = interval ?? TimeSpan.FromSeconds(1);
         _post = post ?? (action => action());
     }
 
     public void Start() => _ = Task.Run(async () =>
     {
-        using var timer = new PeriodicTimer(_interval);
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
         do Poll(); while (await timer.WaitForNextTickAsync(_stop.Token).ConfigureAwait(false));
     });
 
