@@ -94,6 +94,7 @@ public static class UiComposition
             };
             return overlay;
         });
+        s.AddSingleton(TimeProvider.System);
         s.AddSingleton<ILiveSystemsHost, LiveSystemsHost>();
         s.AddHostedService(sp => ActivatorUtilities.CreateInstance<HostJobs>(sp, dataDirectory));
         return s;

@@ -324,7 +324,7 @@ public partial class Avversari : ComponentBase, IDisposable
     private string? SilenceText(OppView o) =>
         o.Silent && o.Shown?.Format is { } f ? FormatNames.NoThresholds(L, f) : null;
 
-    private static string TypeLabel(OpponentType? t) => t switch
+    internal static string TypeLabel(OpponentType? t) => t switch
     {
         OpponentType.Tag => "TAG",
         OpponentType.Lag => "LAG",

@@ -133,7 +133,7 @@ public partial class Mani
     private int DetailPages => Math.Max(1, (CellHands().Count + DetailPageSize - 1) / DetailPageSize);
 
     // Libellé métier du type de main. Étiquettes fixes mono-locale.
-    private static string HandTypeLabel(HeroHandType? t) => t switch
+    internal static string HandTypeLabel(HeroHandType? t) => t switch
     {
         HeroHandType.Value => "Value",
         HeroHandType.Bluff => "Bluff",

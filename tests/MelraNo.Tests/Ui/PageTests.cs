@@ -1,6 +1,9 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Bunit;
+using MelraNo.App.Host;
+using MelraNo.Core.Overlay;
+using MelraNo.Core.Parsing;
 using MelraNo.Data;
 using MelraNo.Tests.Cloud;
 using MelraNo.Ui.Pages;
@@ -56,6 +59,59 @@ public class PageTests(StandIn server)
         cut.WaitForAssertion(() => ShowsTheTable(app, cut), Wait);
     }
 
+    [Fact]
+    public async Task Sessione_moves_a_dragged_seat_box_and_keeps_it()
+    {
+        await using var app = await ReadyAsync();
+        var cut = app.Render<Sessione>();
+        await PlayAtTableAsync(app);
+        cut.WaitForAssertion(() => ShowsTheTable(app, cut), Wait);
+        var overlay = app.Services.GetRequiredService<OverlayManager>();
+        var (dragged, other) = (overlay.Views.Single().Seats[0], overlay.Views.Single().Seats[1]);
+
+        File.WriteAllText(Path.Combine(app.DataDirectory, "seat-drags.json"), $$"""[{"handle":1,"anchor":{{dragged.AnchorIndex}},"x":500,"y":100}]""");
+
+        cut.WaitForAssertion(() => Assert.Contains("390, 72 · 220 × 56", cut.Markup), Wait);
+        Assert.Equal(other.Box, overlay.Views.Single().Seats[1].Box);
+        var kept = app.Services.GetRequiredService<SeatCalibrationStore>().Get(Stars, overlay.Views.Single().RingSize);
+        Assert.Equal(new SeatAnchor(0.5, 100 / 700.0), kept![dragged.AnchorIndex]);
+    }
+
+    [Fact]
+    public async Task Sessione_lists_a_client_whose_open_table_brings_no_hands()
+    {
+        var clock = new Clock();
+        await using var app = new UiApp(server);
+        app.Services.AddSingleton<TimeProvider>(clock);
+        await app.ReadyAsync();
+        app.Services.GetRequiredService<AppConfig>().SetAccountNickname(Stars, "Hero");
+        var cut = app.Render<Sessione>();
+        var notSaving = string.Format(app.L["live.not_saving"], app.Services.GetRequiredService<HandParserRegistry>().Label(Stars));
+        await PlayAtTableAsync(app);
+        cut.WaitForAssertion(() => ShowsTheTable(app, cut), Wait);
+
+        clock.Ahead = LiveSystemsHost.SavingGrace + TimeSpan.FromMinutes(1);
+        cut.Render();
+        Assert.DoesNotContain(notSaving, cut.Markup);
+
+        File.WriteAllText(Path.Combine(app.DataDirectory, "table-windows.json"), """
+            [{"title":"Alpha II - €0.01/€0.02 EUR No Limit Hold'em","process":"PokerStars.exe","width":1000,"height":700},
+             {"title":"Beta - €0.01/€0.02 EUR No Limit Hold'em","process":"PokerStars.exe","width":1000,"height":700}]
+            """);
+        cut.WaitForAssertion(() => Assert.Contains("HUD · Beta", cut.Markup), Wait);
+        clock.Ahead *= 2;
+        cut.Render();
+        Assert.Contains(notSaving, cut.Markup);
+    }
+
+    /// <summary>The real clock, put forward by the test.</summary>
+    private sealed class Clock : TimeProvider
+    {
+        public TimeSpan Ahead { get; set; }
+
+        public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + Ahead;
+    }
+
     /// <summary>A watched folder, a PokerStars table window, then ten copies of the sample's first hand, dated now, in the folder.</summary>
     private static async Task PlayAtTableAsync(UiApp app)
     {
@@ -77,6 +133,9 @@ public class PageTests(StandIn server)
         Assert.Contains("<td>100%</td><td>0%</td>", cut.Markup); // Villain1: VPIP, PFR
         Assert.Contains("HUD · Alpha II", cut.Markup);
         Assert.Contains("VPIP 100 PFR 0", cut.Markup);
+        Assert.Contains($"<th>{app.L["live.recent.cards"]}</th>", cut.Markup);
+        Assert.Contains("<td>Ah Kd</td>", cut.Markup); // Hero's recent hands
+        Assert.Contains("<td>Value</td>", cut.Markup);
     }
 
     [Fact]
