@@ -20,9 +20,12 @@ public sealed class StandIn : IAsyncLifetime
 
     public string Url { get; private set; } = "";
 
+    /// <summary>More stand-in settings for a test's own server (e.g. <c>--Stub:ReleaseVersion=9.0.0</c>).</summary>
+    public string[] Settings { get; init; } = [];
+
     public async Task InitializeAsync()
     {
-        _app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Stub:TestRoutes=true"]);
+        _app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Stub:TestRoutes=true", .. Settings]);
         await _app.StartAsync();
         Url = _app.Urls.First();
     }

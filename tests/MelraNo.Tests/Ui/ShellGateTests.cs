@@ -1,6 +1,8 @@
+using System.Security.Cryptography;
 using Bunit;
 using MelraNo.Cloud.Accounts;
 using MelraNo.Core.Diagnostics;
+using MelraNo.Core.Installer;
 using MelraNo.Tests.Cloud;
 using MelraNo.Ui.Services;
 using Microsoft.AspNetCore.Components;
@@ -66,5 +68,34 @@ public class ShellGateTests(StandIn server)
 
         shell.WaitForElement(".login-card input[type=password]", Wait);
         Assert.Empty(shell.FindAll("#page"));
+    }
+
+    [Fact]
+    public async Task A_newer_release_stops_at_the_update_screen_and_installs_only_a_package_matching_its_hash()
+    {
+        var newer = new StandIn { Settings = ["--Stub:ReleaseVersion=9.0.0"] };
+        await newer.InitializeAsync();
+        try
+        {
+            await using var app = new UiApp(newer);
+            await app.StartAsync();
+            var shell = app.Shell();
+
+            await app.ClickAsync((IRenderedComponent<IComponent>)shell, "layout.update.now");
+
+            var release = app.Services.GetRequiredService<ClientVersionService>().LastRelease!;
+            var package = Path.Combine(app.DataDirectory, "updates", "melrano-9.0.0.pkg");
+            shell.WaitForAssertion(() => Assert.Equal(release.PackageSha256, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(package)))), Wait);
+            Assert.Empty(shell.FindAll("#page"));
+
+            var forged = release with { Version = "9.0.1", PackageSha256 = new string('0', 64) };
+            var refused = await app.Services.GetRequiredService<IUpdateInstaller>().InstallAsync(forged);
+            Assert.Equal(UpdatePinVerdict.Mismatch, Assert.IsType<UpdateInstallResult.Refused>(refused).Reason);
+            Assert.False(File.Exists(Path.Combine(app.DataDirectory, "updates", "melrano-9.0.1.pkg")));
+        }
+        finally
+        {
+            await newer.DisposeAsync();
+        }
     }
 }
