@@ -164,15 +164,85 @@ public class PageTests(StandIn server)
         cut.WaitForAssertion(() => Assert.Contains("Villain1", cut.Markup), Wait);
     }
 
+    /// <summary>Two more hands at the sample's table: Hero calls a raise and folds the flop (-€0.06), then folds first in (€0).</summary>
+    private const string CallAndFold = """
+        PokerStars Hand #250000000005:  Hold'em No Limit (€0.01/€0.02 EUR) - 2024/05/01 21:03:00 CET [2024/05/01 15:03:00 ET]
+        Table 'Alpha II' 6-max Seat #1 is the button
+        Seat 1: Villain1 (€2 in chips)
+        Seat 2: Hero (€2.50 in chips)
+        Seat 4: Villain3 (€2 in chips)
+        Hero: posts small blind €0.01
+        Villain3: posts big blind €0.02
+        *** HOLE CARDS ***
+        Dealt to Hero [9c 8c]
+        Villain1: raises €0.04 to €0.06
+        Hero: calls €0.05
+        Villain3: folds
+        *** FLOP *** [As Kd 2h]
+        Hero: checks
+        Villain1: bets €0.08
+        Hero: folds
+        Uncalled bet (€0.08) returned to Villain1
+        Villain1 collected €0.14 from pot
+        *** SUMMARY ***
+        Total pot €0.14 | Rake €0
+        Board [As Kd 2h]
+        Seat 1: Villain1 (button) collected (€0.14)
+        Seat 2: Hero (small blind) folded on the Flop
+        Seat 4: Villain3 (big blind) folded before Flop
+
+
+
+        PokerStars Hand #250000000006:  Hold'em No Limit (€0.01/€0.02 EUR) - 2024/05/01 21:04:00 CET [2024/05/01 15:04:00 ET]
+        Table 'Alpha II' 6-max Seat #2 is the button
+        Seat 1: Villain1 (€2.14 in chips)
+        Seat 2: Hero (€2.44 in chips)
+        Seat 4: Villain3 (€2 in chips)
+        Villain3: posts small blind €0.01
+        Villain1: posts big blind €0.02
+        *** HOLE CARDS ***
+        Dealt to Hero [7h 2c]
+        Hero: folds
+        Villain3: folds
+        Uncalled bet (€0.01) returned to Villain1
+        Villain1 collected €0.02 from pot
+        *** SUMMARY ***
+        Total pot €0.02 | Rake €0
+        Seat 1: Villain1 (big blind) collected (€0.02)
+        Seat 2: Hero (button) folded before Flop (didn't bet)
+        Seat 4: Villain3 (small blind) folded before Flop
+        """;
+
     [Fact]
-    public async Task Analisi_counts_the_hands_of_the_period()
+    public async Task Analisi_shows_the_heros_vpip_pfr_net_and_bb_per_100()
     {
         await using var app = await ReadyAsync();
         Import(app);
+        var extra = Path.Combine(app.DataDirectory, "HH20240501 Alpha II b.txt");
+        File.WriteAllText(extra, CallAndFold);
+        Assert.Equal(2, app.Services.GetRequiredService<ImportCoordinator>().ImportPaths([extra]).HandsInserted);
 
         var cut = app.Render<Analisi>();
 
-        cut.WaitForAssertion(() => Assert.Contains(string.Format(app.L["analysis.hands_in_period"], 2), cut.Markup), Wait);
+        // Four hands: raise +€0.43, 3-bet +€0.07, call -€0.06, fold €0. VPIP 3/4, PFR 2/4;
+        // bb/100 is the mean of 21.5, 3.5, -3 and 0 bb, times 100.
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains(string.Format(app.L["analysis.hands_in_period"], 4), cut.Markup);
+            Assert.Equal("+€0.44", Cell(cut, "P&L"));
+            Assert.Equal("550.0", Cell(cut, "Winrate"));
+            Assert.Equal(("75%", "4"), Row(cut, "VPIP"));
+            Assert.Equal(("50%", "4"), Row(cut, "PFR"));
+        }, Wait);
+    }
+
+    private static string Cell(IRenderedComponent<Analisi> cut, string label) =>
+        cut.FindAll(".statbox-cell").Single(c => c.QuerySelector(".statbox-label")!.TextContent == label).QuerySelector(".statbox-value")!.TextContent;
+
+    private static (string Value, string Opportunities) Row(IRenderedComponent<Analisi> cut, string label)
+    {
+        var cells = cut.FindAll("tr").Single(r => r.QuerySelector("td.label")?.TextContent == label).QuerySelectorAll("td");
+        return (cells[1].TextContent, cells[2].TextContent);
     }
 
     [Fact]
@@ -186,6 +256,20 @@ public class PageTests(StandIn server)
         await app.ClickAsync((IRenderedComponent<IComponent>)cut, "bankroll.modal.add");
 
         Assert.Equal(10000, Assert.Single(app.Services.GetRequiredService<BankrollRepository>().ListMovements()).AmountCents);
+    }
+
+    [Fact]
+    public async Task Bankroll_advice_counts_the_buy_ins_of_the_total_at_each_stake()
+    {
+        await using var app = await ReadyAsync();
+        Import(app);
+        app.Services.GetRequiredService<BankrollRepository>().AddMovement(new BankrollMovement("", Stars, "initial", 9950, "EUR", "2024-04-01T00:00:00", null));
+
+        var cut = app.Render<Bankroll>();
+
+        // €99.50 deposited and €0.50 won at the tables make €100: 50 buy-ins of NL2 (€2), 20 of NL5 (€5), and so on.
+        cut.WaitForAssertion(() => Assert.Equal(["NL2 50", "NL5 20", "NL10 10", "NL25 4", "NL50 2", "NL100 1"],
+            cut.FindAll(".bk-adv-table tbody tr").Select(r => r.Children[0].TextContent + " " + r.Children[1].TextContent)), Wait);
     }
 
     [Fact]
