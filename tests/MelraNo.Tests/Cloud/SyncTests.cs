@@ -1,8 +1,10 @@
+using MelraNo.App.Composition;
 using MelraNo.Cloud.Auth;
 using MelraNo.Cloud.Sync;
 using MelraNo.Core.Hands;
+using MelraNo.Core.Metrics;
 using MelraNo.Core.Players;
-using MelraNo.Core.Sync;
+using MelraNo.Data;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MelraNo.Tests.Cloud;
@@ -10,61 +12,50 @@ namespace MelraNo.Tests.Cloud;
 [Collection(StandInCollection.Name)]
 public class SyncTests(StandIn server)
 {
-    /// <summary>The local database side of the sync, in memory.</summary>
-    private sealed class Local : ISyncSnapshotSource, ISyncSnapshotSink
+    private const string Stars = "pokerstars.it";
+    private static readonly string Villain1 = PlayerId.Of(Stars, "Villain1");
+
+    private static string Sample(string name) => Path.Combine(AppContext.BaseDirectory, "Parsing", "Samples", name);
+
+    /// <summary>A device as the app joins it (Cloud and Data over its own folder), signed in and its store open on the account.</summary>
+    private async Task<ServiceProvider> DeviceAsync(string? email = null)
     {
-        public List<SyncContextSnapshot> Contexts = [], External = [];
-        public List<SyncPlayer> Opponents = [];
-        public List<CloudNote> Notes = [];
-        public List<BankrollMovementRow> Movements = [];
-
-        public IReadOnlyList<SyncContextSnapshot> ReadCounterContexts() => Contexts;
-        public IReadOnlySet<string> ReadHeroPlayerKeys() => new HashSet<string>();
-        public IReadOnlyList<CloudNote> ReadLocalNotes() => Notes;
-        public IReadOnlyList<BankrollMovementRow> ReadBankrollMovements() => Movements;
-        public IReadOnlyList<BankrollSnapshotRow> ReadBankrollSnapshots() => [];
-        public void ReplaceExternal(IReadOnlyList<SyncContextSnapshot> external) => External = external.ToList();
-        public void UpsertCloudOpponents(IReadOnlyList<SyncPlayer> opponents) => Opponents.AddRange(opponents);
-        public void ApplyCloudNotes(IReadOnlyList<CloudNote> cloudNotes) => Notes.AddRange(cloudNotes);
-        public void ApplyCloudBankroll(IReadOnlyList<BankrollMovementRow> movements, IReadOnlyList<BankrollSnapshotRow> snapshots) => Movements.AddRange(movements);
-    }
-
-    private ServiceProvider Device(Local local) => server.Services(more: s => s
-        .AddSingleton<ISyncSnapshotSource>(local).AddSingleton<ISyncSnapshotSink>(local).AddSingleton(new StatsRebuildStatus()));
-
-    private static SyncContextSnapshot Villain(long num, long den)
-    {
-        HandFormat.TryParse("cash.nlhe.6", out var format);
-        return new(ContextKey.ForOpponents(format!), [new SyncPlayer("pokerstars.it", "Villain", "villain", false, null,
-            new Dictionary<string, SyncCounter> { ["VPIP"] = new(num, den) })]);
+        var dir = server.NewDataDirectory();
+        var sp = server.Services(dir, s => s.AddMelraNoData(dir));
+        var auth = sp.GetRequiredService<AuthService>();
+        if (email is null) await server.SignedInAsync(sp);
+        else Assert.IsType<AuthResult.Success>(await auth.LoginAsync(email, StandIn.Password));
+        sp.GetRequiredService<AccountStore>().SignIn(auth.Current!.UserId);
+        return sp;
     }
 
     [Fact]
-    public async Task Push_then_pull_brings_one_devices_counters_notes_and_bankroll_to_the_other_until_it_claims()
+    public async Task Push_then_pull_brings_one_devices_counters_notes_and_bankroll_into_the_others_store_until_it_claims()
     {
-        var a = new Local { Contexts = [Villain(3, 10)] };
-        a.Notes.Add(new CloudNote("pokerstars.it", "villain", "Villain", "calls too much", "2026-12-01T10:00:00Z"));
-        a.Movements.Add(new BankrollMovementRow("m-1", "pokerstars.it", "deposit", 5000, "EUR", "2026-12-01T10:00:00Z",
-            null, "2026-12-01T10:00:00Z", "2026-12-01T10:00:00Z", null));
-        using var deviceA = Device(a);
-        var email = (await server.SignedInAsync(deviceA)).Current!.Email;
-        var first = await deviceA.GetRequiredService<SyncOrchestrator>().LoginSyncAsync("device-a");
-        Assert.Equal(new SyncRunResult.Ok(1, 1), first.Push);
+        using var a = await DeviceAsync();
+        a.GetRequiredService<AppConfig>().SetAccountNickname(Stars, "Hero");
+        a.GetRequiredService<ImportCoordinator>().ImportPaths([Sample("HH20240501 Alpha II.txt")]);
+        a.GetRequiredService<PlayersRepository>().SetNote(Villain1, "calls too much");
+        a.GetRequiredService<BankrollRepository>().AddMovement(new BankrollMovement("", Stars, "deposit", 5000, "EUR", "2026-12-01T10:00:00", null));
+        var first = await a.GetRequiredService<SyncOrchestrator>().LoginSyncAsync("device-a");
+        Assert.Equal(2, Assert.IsType<SyncRunResult.Ok>(first.Push).Contexts); // the opponents' and the hero's context
         Assert.IsType<SyncRunResult.Ok>(first.Pull);
 
-        var b = new Local();
-        using var deviceB = Device(b);
-        await deviceB.GetRequiredService<AuthService>().LoginAsync(email, StandIn.Password);
-        var second = await deviceB.GetRequiredService<SyncOrchestrator>().LoginSyncAsync("device-b");
+        using var b = await DeviceAsync(a.GetRequiredService<AuthService>().Current!.Email);
+        var second = await b.GetRequiredService<SyncOrchestrator>().LoginSyncAsync("device-b");
         Assert.IsType<SyncRunResult.Ok>(second.Pull);
-        Assert.Equal(new SyncCounter(3, 10), b.External.Single().Players.Single().Counters["VPIP"]);
-        Assert.Equal("villain", b.Opponents.Single().NicknameNorm);
-        Assert.Equal("calls too much", b.Notes.Single().Note);
-        Assert.Equal(5000, b.Movements.Single().AmountCents);
+        HandFormat.TryParse("cash.nlhe.6", out var format);
+        var stats = b.GetRequiredService<StatsRepository>();
+        Assert.Equal(new MetricCounter(1, 2), stats.OpponentIn(Stars, "Villain1", format!)!.Counters["VPIP"]);
+        Assert.Equal(new MetricCounter(2, 2), stats.HeroIn(format!).Counters["VPIP"]);
+        Assert.Equal("calls too much", b.GetRequiredService<PlayersRepository>().GetNote(Villain1));
+        Assert.Equal(5000, Assert.Single(b.GetRequiredService<BankrollRepository>().ListMovements()).AmountCents);
 
-        // Device B claimed the account: device A can no longer push.
-        a.Contexts = [Villain(4, 12)];
-        var third = await deviceA.GetRequiredService<SyncOrchestrator>().ForceSyncAsync("device-a");
+        // Device B claimed the account: device A can no longer push its new counters.
+        var more = Path.Combine(Directory.CreateDirectory(server.NewDataDirectory()).FullName, "HH20240502 Alpha II.txt");
+        File.WriteAllText(more, File.ReadAllText(Sample("HH20240501 Alpha II.txt")).Replace("#2500", "#2600"));
+        Assert.Equal(2, a.GetRequiredService<ImportCoordinator>().ImportPaths([more]).HandsInserted);
+        var third = await a.GetRequiredService<SyncOrchestrator>().ForceSyncAsync("device-a");
         Assert.IsType<SyncRunResult.DeviceNotActive>(third.Push);
         Assert.Null(third.Pull);
     }
