@@ -39,6 +39,33 @@ public class AuthTests(StandIn server)
     }
 
     [Fact]
+    public async Task A_refused_refresh_ends_the_session_and_one_lost_to_the_network_keeps_it()
+    {
+        // Tokens shorter than the refresh margin: every token asked for is refreshed first.
+        var shortLived = new StandIn { Settings = ["--Stub:AccessTokenSeconds=30"] };
+        await shortLived.InitializeAsync();
+        var data = server.NewDataDirectory();
+        using var sp = shortLived.Services(data);
+        var auth = await shortLived.SignedInAsync(sp);
+        using (var other = shortLived.Services(data))
+        {
+            // The same stored session, signed out from another start.
+            var same = other.GetRequiredService<AuthService>();
+            Assert.Equal(StartupAuth.Authenticated, await same.StartOnlineSessionAsync());
+            await same.LogoutAsync();
+        }
+        Assert.Null(await auth.GetValidAccessTokenAsync());
+        Assert.False(auth.IsAuthenticated);
+
+        await shortLived.SignedInAsync(sp);
+        Assert.NotNull(await auth.GetValidAccessTokenAsync());
+        await shortLived.DisposeAsync();
+        Assert.Null(await auth.GetValidAccessTokenAsync());
+        Assert.True(auth.IsAuthenticated);
+        Assert.True(File.Exists(Path.Combine(data, "session.json")));
+    }
+
+    [Fact]
     public async Task Sign_in_reports_wrong_password_and_unconfirmed_e_mail()
     {
         using var sp = server.Services();
