@@ -1,4 +1,5 @@
 using MelraNo.Core.Notifications;
+using MelraNo.Core.Privacy;
 
 namespace MelraNo.Tests.Core;
 
@@ -22,5 +23,39 @@ public class MailComposerTests
     {
         Assert.StartsWith("Abbiamo ricevuto", SupportMailComposer.ToUser("support@example.org", Submission, "it-CH").Subject);
         Assert.DoesNotContain("Abbiamo ricevuto", SupportMailComposer.ToUser("support@example.org", Submission, "en").Subject);
+    }
+
+    [Fact]
+    public void Renewal_security_purchase_and_contract_mails_carry_their_own_dates_amounts_and_terms()
+    {
+        var legal = new LegalIdentity("Titolare", "Via Roma 1, Milano", "IT00000000000", "privacy@example.org", "+39 02 0000000");
+        var terms = new TermsDocument(new Dictionary<string, byte[]> { [TermsDocument.FileName(true)] = [1], [TermsDocument.FileName(false)] = [2] });
+        var monday = DateTimeOffset.Parse("2026-12-14T10:00:00Z");
+
+        // The period ends at 00:30 of 6 December, Italian time: cancelling is open up to the day before.
+        var notice = new RenewalNotice("app", "gold", "monthly", DateTimeOffset.Parse("2026-12-05T23:30:00Z"));
+        var renewal = RenewalMailComposer.ToUser(legal, "user@example.org", "it-IT", notice);
+        Assert.EndsWith("06/12/2026", renewal.Subject);
+        Assert.Contains("Fino al 05/12/2026 compreso", renewal.Body);
+        Assert.Throws<InvalidOperationException>(() => RenewalMailComposer.ToUser(LegalIdentity.Empty, "user@example.org", "it-IT", notice));
+
+        // Security notices: the time in Italian time, the purge 30 days after the request, nothing for a blank recipient.
+        Assert.Contains("14/12/2026 alle 11:00 (ora italiana)", SecurityMailComposer.Compose(SecurityMailComposer.PasswordChangedKind, "user@example.org", monday, "support@example.org")!.Body);
+        Assert.Contains("definitivamente il 13/01/2027", SecurityMailComposer.Compose(SecurityMailComposer.DeletionRequestedKind, "user@example.org", monday, "support@example.org")!.Body);
+        Assert.Null(SecurityMailComposer.Compose(SecurityMailComposer.PasswordChangedKind, " ", monday, "support@example.org"));
+
+        // A pack of 100 credits bought on a Monday, started at once: 20 analyses, the unused ones refunded, 14 days and a working day to withdraw.
+        var pack = PurchaseMailComposer.ToUser(legal, "user@example.org", "it", new PurchaseSummary(PurchaseMailComposer.KindPack, 2500, "eur",
+            "", "", "", null, null, 100, null, "2026-10-01", monday), terms);
+        Assert.Contains("Un pacchetto di 20 analisi", pack.Body);
+        Assert.Contains("Importo addebitato oggi: 25,00 EUR", pack.Body);
+        Assert.Contains("analisi del pacchetto non ancora utilizzate", pack.Body);
+        Assert.Contains("fino al 29/12/2026 compreso", pack.Body);
+        Assert.Equal(TermsDocument.FileName(true), Assert.Single(pack.Attachments!).FileName);
+
+        // A registration confirmed on a Friday: the 14 days end on Friday 25, the working day of margin is Monday 28.
+        var contract = ContractMailComposer.ToUser(legal, "user@example.org", "en-GB", null, monday.AddDays(-3), terms);
+        Assert.Contains("up to and including 28/12/2026", contract.Body);
+        Assert.Equal(TermsDocument.FileName(false), Assert.Single(contract.Attachments!).FileName);
     }
 }
