@@ -72,8 +72,7 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
     /// </summary>
     private void OnEntitlementChanged() => Post(() =>
     {
-        var snap = entitlements.Current;
-        var open = !(snap.Known && !snap.Entitlement.TrackerEnabled);
+        var open = !entitlements.Current.TrackerBlocked;
         if (open == _windows is not null) return;
         if (open)
         {

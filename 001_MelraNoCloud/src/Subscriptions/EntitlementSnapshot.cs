@@ -18,6 +18,8 @@ public sealed record EntitlementSnapshot(
     public AiAccessGap AiGap => Known ? Entitlement.AiGap : AiAccessGap.App;
     // Неизвестна снимка → null.
     public int? HandCap => Known ? Entitlement.HandCap : null;
+    // The tracker paywall: only a known entitlement with the tracker off closes it.
+    public bool TrackerBlocked => Known && !Entitlement.TrackerEnabled;
     // false = AI линията е заключена: скрий реда с кредитите. Unknown → true.
     public bool ShowsCredits => !Known || Entitlement.AiEnabled;
     // Кодът на периода ('monthly'/'annual'); null, ако е неизвестен.
