@@ -28,6 +28,7 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
     private readonly object _live = new();
     private JsonWindowSource? _windows;
     private bool _signedIn;
+    private int _fetching;
 
     public Task StartAsync(CancellationToken ct)
     {
@@ -69,10 +70,21 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
     /// <summary>
     /// The tracker paywall as the shell applies it (MainLayout): while a known entitlement has the tracker off,
     /// no table window is read and the open tables close; tracking starts again when the entitlement opens it.
+    /// A dropped snapshot changes nothing until it is fetched again (the fetch's own announcement finds it under way).
     /// </summary>
-    private void OnEntitlementChanged() => Post(() =>
+    private void OnEntitlementChanged()
     {
-        var open = !entitlements.Current.TrackerBlocked;
+        if (entitlements.Current.Known) SetTracking(!entitlements.Current.TrackerBlocked);
+        else if (Interlocked.Exchange(ref _fetching, 1) == 0)
+            _ = Run(async () =>
+            {
+                try { SetTracking(!(await entitlements.GetAsync()).TrackerBlocked); }
+                finally { _fetching = 0; }
+            }, "controllo dell'abbonamento");
+    }
+
+    private void SetTracking(bool open) => Post(() =>
+    {
         if (open == _windows is not null) return;
         if (open)
         {

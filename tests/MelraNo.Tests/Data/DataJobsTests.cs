@@ -2,12 +2,14 @@ using MelraNo.App.Composition;
 using MelraNo.Core.Hands;
 using MelraNo.Core.Players;
 using MelraNo.Data;
+using MelraNo.Tests.Cloud;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
 namespace MelraNo.Tests.Data;
 
-public sealed class DataJobsTests : IDisposable
+[Collection(StandInCollection.Name)]
+public sealed class DataJobsTests(StandIn server) : IDisposable
 {
     private const string Stars = "pokerstars.it";
     private readonly string _dir = Directory.CreateTempSubdirectory("melrano-data-").FullName;
@@ -15,11 +17,18 @@ public sealed class DataJobsTests : IDisposable
 
     private static string Sample => Path.Combine(AppContext.BaseDirectory, "Parsing", "Samples", "HH20240501 Alpha II.txt");
 
-    /// <summary>The Data part as the App joins it, signed in to a fresh account file.</summary>
+    /// <summary>The Data part over Cloud as the App joins them.</summary>
+    private ServiceProvider Compose()
+    {
+        var sp = server.Services(_dir, s => s.AddMelraNoData(_dir));
+        _providers.Add(sp);
+        return sp;
+    }
+
+    /// <summary>The composition signed in to a fresh account file.</summary>
     private ServiceProvider Open(string? nickname = "Hero")
     {
-        var sp = new ServiceCollection().AddMelraNoData(_dir).BuildServiceProvider();
-        _providers.Add(sp);
+        var sp = Compose();
         sp.GetRequiredService<AccountStore>().SignIn("user-" + _providers.Count);
         if (nickname is not null) sp.GetRequiredService<AppConfig>().SetAccountNickname(Stars, nickname);
         return sp;
@@ -69,10 +78,13 @@ public sealed class DataJobsTests : IDisposable
     [Fact]
     public async Task Watcher_imports_a_file_written_into_a_watched_folder()
     {
-        var sp = Open();
-        var folder = HhFolder(sp);
+        var sp = Compose();
         foreach (var service in sp.GetServices<IHostedService>()) await service.StartAsync(default);
+        await server.SignedInAsync(sp);
+        sp.GetRequiredService<AppConfig>().SetAccountNickname(Stars, "Hero");
+        var folder = HhFolder(sp);
         var watcher = sp.GetRequiredService<HhFolderWatcher>();
+        watcher.Reload();
         Assert.Equal((1, 1), (watcher.Configured, watcher.Watched));
 
         File.Copy(Sample, Path.Combine(folder, Path.GetFileName(Sample)));
