@@ -20,7 +20,7 @@ public sealed class HhFolderWatcher : IDisposable
     private readonly Func<string, string> _readFile;
     private readonly Func<Task<bool>> _trackerOpen;
     private readonly Dictionary<string, Timer> _pending = new(StringComparer.OrdinalIgnoreCase);
-    private IFileChangeSource? _source;
+    private FileSystemWatcherSource? _source;
     private IReadOnlyList<HhFolder> _folders = [];
 
     public HhFolderWatcher(AppConfig config, HandParserRegistry registry, HandImporter importer,

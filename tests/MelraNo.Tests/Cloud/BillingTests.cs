@@ -94,12 +94,12 @@ public class BillingTests(StandIn server)
             await server.SignedInAsync(owner);
             code = await StandIn.ReferralCodeAsync(owner);
             // A refused code is an outcome the page does not name, shown as an unknown code; not a failure.
-            Assert.IsType<ReferralCodeResult.Ok>(await owner.GetRequiredService<BillingService>().ResolveReferralCodeAsync(code));
+            Assert.Equal("self_code", Assert.IsType<ReferralCodeResult.Ok>(await owner.GetRequiredService<BillingService>().ResolveReferralCodeAsync(code)).Outcome);
         }
         using var sp = server.Services();
         await server.SignedInAsync(sp);
         var billing = sp.GetRequiredService<BillingService>();
-        Assert.IsType<ReferralCodeResult.Ok>(await billing.ResolveReferralCodeAsync("NO-SUCH-CODE"));
+        Assert.Equal("unknown_code", Assert.IsType<ReferralCodeResult.Ok>(await billing.ResolveReferralCodeAsync("NO-SUCH-CODE")).Outcome);
         Assert.Equal("resolved", Assert.IsType<ReferralCodeResult.Ok>(await billing.ResolveReferralCodeAsync(code)).Outcome);
         Assert.Equal("already_resolved", Assert.IsType<ReferralCodeResult.Ok>(await billing.ResolveReferralCodeAsync(code)).Outcome);
         Assert.NotNull((await sp.GetRequiredService<EntitlementService>().GetAsync(forceRefresh: true)).PendingDiscount);

@@ -26,7 +26,7 @@ public class MailComposerTests
     }
 
     [Fact]
-    public void Renewal_security_purchase_and_contract_mails_carry_their_own_dates_amounts_and_terms()
+    public void Renewal_security_purchase_contract_and_withdrawal_texts_carry_their_own_dates_amounts_terms_and_names()
     {
         var legal = new LegalIdentity("Titolare", "Via Roma 1, Milano", "IT00000000000", "privacy@example.org", "+39 02 0000000");
         var terms = new TermsDocument(new Dictionary<string, byte[]> { [TermsDocument.FileName(true)] = [1], [TermsDocument.FileName(false)] = [2] });
@@ -57,5 +57,10 @@ public class MailComposerTests
         var contract = ContractMailComposer.ToUser(legal, "user@example.org", "en-GB", null, monday.AddDays(-3), terms);
         Assert.Contains("up to and including 28/12/2026", contract.Body);
         Assert.Equal(TermsDocument.FileName(false), Assert.Single(contract.Attachments!).FileName);
+
+        // The withdrawal statement: the cleaned name in its place, or without a name its part left out.
+        const string statement = "Io, {{nome}}, recedo dal contratto di registrazione.";
+        Assert.Equal("Io, Mario Rossi, recedo dal contratto di registrazione.", WithdrawalMailComposer.FillTemplate(statement, " Mario \t Rossi "));
+        Assert.Equal("Io, recedo dal contratto di registrazione.", WithdrawalMailComposer.FillTemplate(statement, " "));
     }
 }

@@ -35,17 +35,6 @@ public class PageTests(StandIn server)
         Assert.Equal(2, app.Services.GetRequiredService<ImportCoordinator>().ImportPaths([Sample]).HandsInserted);
 
     [Fact]
-    public async Task Sessione_shows_a_table_window_its_players_and_the_hud_after_a_watched_hand_history()
-    {
-        await using var app = await ReadyAsync();
-        var cut = app.Render<Sessione>();
-
-        await PlayAtTableAsync(app);
-
-        cut.WaitForAssertion(() => ShowsTheTable(app, cut), Wait);
-    }
-
-    [Fact]
     public async Task Sessione_asks_the_nickname_of_held_hands_and_then_shows_them()
     {
         await using var app = new UiApp(server);
@@ -61,12 +50,20 @@ public class PageTests(StandIn server)
     }
 
     [Fact]
-    public async Task Sessione_moves_a_dragged_seat_box_and_keeps_it()
+    public async Task Sessione_shows_a_watched_table_and_its_hud_hidden_while_obscured_and_moved_when_dragged()
     {
         await using var app = await ReadyAsync();
         var cut = app.Render<Sessione>();
         await PlayAtTableAsync(app);
         cut.WaitForAssertion(() => ShowsTheTable(app, cut), Wait);
+        var hidden = $"<span class=\"panel-meta\">{app.L["live.hud.hidden"]}</span>";
+        Assert.DoesNotContain(hidden, cut.Markup);
+
+        TableWindow(app, obscured: true);
+        cut.WaitForAssertion(() => Assert.Contains(hidden, cut.Markup), Wait);
+        TableWindow(app, obscured: false);
+        cut.WaitForAssertion(() => Assert.DoesNotContain(hidden, cut.Markup), Wait);
+
         var overlay = app.Services.GetRequiredService<OverlayManager>();
         var (dragged, other) = (overlay.Views.Single().Seats[0], overlay.Views.Single().Seats[1]);
 
@@ -113,28 +110,34 @@ public class PageTests(StandIn server)
         public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + Ahead;
     }
 
-    /// <summary>A watched folder, a PokerStars table window, then ten copies of the sample's first hand, dated now, in the folder.</summary>
+    private static void TableWindow(UiApp app, bool obscured = false) =>
+        File.WriteAllText(Path.Combine(app.DataDirectory, "table-windows.json"),
+            $$"""[{"title":"Alpha II - €0.01/€0.02 EUR No Limit Hold'em","process":"PokerStars.exe","width":1000,"height":700,"obscured":{{(obscured ? "true" : "false")}}}]""");
+
+    /// <summary>A watched folder, a PokerStars table window, then ten copies of the sample's first hand, dated now, in the folder;
+    /// the last one seats a newcomer in Villain2's place, whom no type fits yet.</summary>
     private static async Task PlayAtTableAsync(UiApp app)
     {
         var folder = Directory.CreateDirectory(Path.Combine(app.DataDirectory, "hh")).FullName;
         app.Services.GetRequiredService<AppConfig>().SetHhFolders([new HhFolder(Stars, folder)]);
         app.Services.GetRequiredService<ILiveSystemsHost>().ReloadHhFolders();
         await app.Services.GetRequiredService<AccountNicknameService>().FoldersChangedAsync();
-        File.WriteAllText(Path.Combine(app.DataDirectory, "table-windows.json"),
-            """[{"title":"Alpha II - €0.01/€0.02 EUR No Limit Hold'em","process":"PokerStars.exe","width":1000,"height":700}]""");
+        TableWindow(app);
         var hand = Regex.Replace(File.ReadAllText(Sample).Split("\n\n\n")[0], @"\d{4}/\d\d/\d\d [\d:]+ CET \[.+?\]",
             DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture));
         File.WriteAllText(Path.Combine(folder, "HH20240501 Alpha II.txt"),
-            string.Concat(Enumerable.Range(10, 10).Select(i => hand.Replace("#250000000001", $"#2500000000{i}") + "\n\n\n")));
+            string.Concat(Enumerable.Range(10, 10).Select(i => (i == 19 ? hand.Replace("Villain2", "Villain4") : hand).Replace("#250000000001", $"#2500000000{i}") + "\n\n\n")));
     }
 
     private static void ShowsTheTable(UiApp app, IRenderedComponent<Sessione> cut)
     {
         Assert.Contains(string.Format(app.L["live.table.hands"], 10), cut.Markup);
         Assert.Contains("<td>100%</td><td>0%</td>", cut.Markup); // Villain1: VPIP, PFR
+        // The opponent types as the Opponents page labels them: Villain1 is a fish, the newcomer has none yet.
+        Assert.Contains("href=\"avversari?player=pokerstars.it%7Cvillain1&amp;format=cash.nlhe.6\"", cut.Markup); // at the table's format
+        Assert.Matches(@"Villain1</a></td>\s*<td>Fish</td>[\s\S]*Villain4</a></td>\s*<td>\?</td>", cut.Markup);
         Assert.Contains("HUD · Alpha II", cut.Markup);
         Assert.Contains("VPIP 100 PFR 0", cut.Markup);
-        Assert.Contains($"<th>{app.L["live.recent.cards"]}</th>", cut.Markup);
         Assert.Contains("<td>Ah Kd</td>", cut.Markup); // Hero's recent hands
         Assert.Contains("<td>Value</td>", cut.Markup);
     }

@@ -6,6 +6,7 @@ using MelraNo.Core.Installer;
 using MelraNo.Tests.Cloud;
 using MelraNo.Ui.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MelraNo.Tests.Ui;
@@ -81,11 +82,16 @@ public class ShellGateTests(StandIn server)
             await app.StartAsync();
             var shell = app.Shell();
 
-            await app.ClickAsync((IRenderedComponent<IComponent>)shell, "layout.update.now");
+            var now = app.L["layout.update.now"];
+            shell.WaitForAssertion(() => Assert.Single(shell.FindAll("button"), b => b.TextContent.Trim() == now), Wait);
+            // The click returns once the installer has answered: the package handed to the OS leaves the screen downloaded.
+            await shell.InvokeAsync(() => shell.FindAll("button").Single(b => b.TextContent.Trim() == now).ClickAsync(new MouseEventArgs()));
 
+            Assert.Contains(string.Format(app.L["layout.update.downloading"], 100), shell.Markup);
+            Assert.DoesNotContain(app.L["layout.update.failed"], shell.Markup);
             var release = app.Services.GetRequiredService<ClientVersionService>().LastRelease!;
             var package = Path.Combine(app.DataDirectory, "updates", "melrano-9.0.0.pkg");
-            shell.WaitForAssertion(() => Assert.Equal(release.PackageSha256, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(package)))), Wait);
+            Assert.Equal(release.PackageSha256, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(package))));
             Assert.Empty(shell.FindAll("#page"));
 
             var forged = release with { Version = "9.0.1", PackageSha256 = new string('0', 64) };
