@@ -74,7 +74,8 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
     /// </summary>
     private void OnEntitlementChanged()
     {
-        if (entitlements.Current.Known) SetTracking(!entitlements.Current.TrackerBlocked);
+        var current = entitlements.Current;
+        if (current.Known) SetTracking(!current.TrackerBlocked);
         else if (Interlocked.Exchange(ref _fetching, 1) == 0)
             _ = Run(async () =>
             {
