@@ -16,7 +16,7 @@ namespace MelraNo.App.Host;
 /// <summary>
 /// What the host runs by itself (the HH folder watcher and the stats rebuild are started by the Data
 /// part on every account switch): the live table tracking from the window source into the seating and
-/// the HUD (only while the tracker paywall is open), the sync at sign-in and the push at exit, and the
+/// the HUD (only while an account is signed in and the tracker paywall is open), the sync at sign-in and the push at exit, and the
 /// periodic server-contact and version check.
 /// </summary>
 public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthService auth, AccountStore store, DeviceInfo device,
@@ -68,24 +68,32 @@ public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthServi
     }
 
     /// <summary>
-    /// The tracker paywall as the shell applies it (MainLayout): while a known entitlement has the tracker off,
-    /// no table window is read and the open tables close; tracking starts again when the entitlement opens it.
-    /// A dropped snapshot changes nothing until it is fetched again (the fetch's own announcement finds it under way).
+    /// The tracker paywall as the shell applies it (MainLayout): table windows are read only while an account is
+    /// signed in and its entitlement does not have the tracker off; otherwise the open tables close. Every sign-in
+    /// and sign-out comes here too (the entitlement is dropped on both). A dropped snapshot of a signed-in account
+    /// changes nothing until it is fetched again (the fetch's own announcement finds it under way).
     /// </summary>
     private void OnEntitlementChanged()
     {
-        var current = entitlements.Current;
-        if (current.Known) SetTracking(!current.TrackerBlocked);
+        if (entitlements.Current.Known || !auth.IsAuthenticated) SetTracking();
         else if (Interlocked.Exchange(ref _fetching, 1) == 0)
             _ = Run(async () =>
             {
-                try { SetTracking(!(await entitlements.GetAsync()).TrackerBlocked); }
+                try
+                {
+                    await entitlements.GetAsync();
+                    SetTracking(fetched: true);
+                }
                 finally { _fetching = 0; }
             }, "controllo dell'abbonamento");
     }
 
-    private void SetTracking(bool open) => Post(() =>
+    /// <summary>Decided under the lock from the snapshot in hand, so announcements on two threads apply in order.</summary>
+    private void SetTracking(bool fetched = false) => Post(() =>
     {
+        var current = entitlements.Current;
+        if (auth.IsAuthenticated && !current.Known && !fetched) return;
+        var open = auth.IsAuthenticated && !current.TrackerBlocked;
         if (open == _windows is not null) return;
         if (open)
         {

@@ -1,5 +1,6 @@
 using System.Text;
 using MelraNo.App.Composition;
+using MelraNo.Cloud.Auth;
 using MelraNo.Cloud.Subscriptions;
 using MelraNo.Core.Configuration;
 using MelraNo.Core.Tracking;
@@ -81,14 +82,17 @@ public class TrackerGateTests(StandIn server)
     }
 
     [Fact]
-    public async Task Expired_trial_tracks_no_table_after_the_entitlement_is_dropped()
+    public async Task Expired_trial_tracks_no_table_after_the_entitlement_is_dropped_or_the_account_signs_in_again()
     {
         var (sp, userId, dir) = await SignedInAsync(ui: true);
         using var _ = sp;
         var entitlements = sp.GetRequiredService<EntitlementService>();
+        var auth = sp.GetRequiredService<AuthService>();
         await UntilAsync(() => entitlements.Current.Known);
         await server.TrialEndedAsync(userId);
         Assert.True((await entitlements.GetAsync(forceRefresh: true)).TrackerBlocked);
+        var appeared = 0;
+        sp.GetRequiredService<LiveTableSet>().TableAppeared += _ => appeared++;
         File.WriteAllText(Path.Combine(dir, "table-windows.json"),
             """[{"title":"Alpha II - €0.01/€0.02 EUR No Limit Hold'em","process":"PokerStars.exe","width":1000,"height":700}]""");
 
@@ -96,9 +100,16 @@ public class TrackerGateTests(StandIn server)
         entitlements.Invalidate();
         await UntilAsync(() => entitlements.Current.Known);
         await Task.Delay(1500); // one poll of the window file
+        // Signed out nothing is read; signed in again, the account's entitlement is read first.
+        var email = auth.Current!.Email;
+        await auth.LogoutAsync();
+        await Task.Delay(1500);
+        Assert.IsType<AuthResult.Success>(await auth.LoginAsync(email, StandIn.Password));
+        await UntilAsync(() => entitlements.Current.Known);
+        await Task.Delay(1500);
 
         Assert.True(entitlements.Current.TrackerBlocked);
-        Assert.Empty(sp.GetRequiredService<LiveTableSet>().Tables);
+        Assert.Equal(0, appeared);
         Assert.Empty(sp.GetRequiredService<LiveSessionService>().Boxes);
     }
 

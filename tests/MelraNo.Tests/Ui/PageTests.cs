@@ -193,6 +193,19 @@ public class PageTests(StandIn server)
     }
 
     [Fact]
+    public async Task Account_syncs_the_counters_now_and_says_what_moved()
+    {
+        await using var app = await ReadyAsync();
+        Import(app);
+        var cut = app.Render<Account>();
+
+        await app.ClickAsync((IRenderedComponent<IComponent>)cut, "account.sync.now");
+
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".bk-feedback"), p =>
+            Regex.IsMatch(p.TextContent, @"^Inviati \d+ contatori in \d+ contesti\. Niente da scaricare\.$")), Wait);
+    }
+
+    [Fact]
     public async Task Piani_asks_before_buying_during_the_trial()
     {
         await using var app = await ReadyAsync();
