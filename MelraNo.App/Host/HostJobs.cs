@@ -16,8 +16,8 @@ namespace MelraNo.App.Host;
 /// <summary>
 /// What the host runs by itself (the HH folder watcher and the stats rebuild are started by the Data
 /// part on every account switch): the live table tracking from the window source into the seating and
-/// the HUD (only while an account is signed in and the tracker paywall is open), the sync at sign-in and the push at exit, and the
-/// periodic server-contact and version check.
+/// the HUD (only while an account is signed in and the tracker paywall is open), the sync at sign-in and
+/// the push at exit, and the periodic server-contact and version check.
 /// </summary>
 public sealed class HostJobs(IServiceProvider sp, LiveTableSet tables, AuthService auth, AccountStore store, DeviceInfo device,
     EntitlementService entitlements, SyncOrchestrator sync, ServerContactWatchdog watchdog, ClientVersionService versions, ClientOutdatedSignal outdated,
