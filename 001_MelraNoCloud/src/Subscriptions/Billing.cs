@@ -157,7 +157,7 @@ public sealed class EntitlementService : IDisposable
         _raw = snapshot;
         _cached = WithHold(snapshot);
         _cachedAt = _time.GetUtcNow();
-        _hasCache = true;
+        _hasCache = snapshot.Known;
         if (snapshot.Known) _everConfirmed = true;
         Changed?.Invoke();
         return _cached;
