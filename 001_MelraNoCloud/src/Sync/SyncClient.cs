@@ -121,7 +121,8 @@ public sealed class SyncClient : ISyncClient
     {
         // Both identifiers are escaped before they are placed into the eq. filter values.
         string url = $"{_config.RestUrl}/device_snapshot_counters" +
-                     $"?device_id=eq.{Uri.EscapeDataString(deviceId)}&context_id=eq.{Uri.EscapeDataString(contextId)}&select={BaselineSelect}";
+                     $"?device_id=eq.{Uri.EscapeDataString(deviceId)}&context_id=eq.{Uri.EscapeDataString(contextId)}&select={BaselineSelect}" +
+                     "&order=player_id,metric_id";
         return PullRowsPaginatedAsync(url, accessToken, "baseline", ct);
     }
 
@@ -129,7 +130,8 @@ public sealed class SyncClient : ISyncClient
         string accessToken, string contextId, CancellationToken ct = default)
     {
         string url = $"{_config.RestUrl}/player_metric_counters" +
-                     $"?context_id=eq.{Uri.EscapeDataString(contextId)}&select={BaselineSelect}";
+                     $"?context_id=eq.{Uri.EscapeDataString(contextId)}&select={BaselineSelect}" +
+                     "&order=player_id,metric_id";
         return PullRowsPaginatedAsync(url, accessToken, "totale", ct);
     }
 
@@ -138,8 +140,8 @@ public sealed class SyncClient : ISyncClient
     {
         var rows = new List<BaselineRow>();
         // Pages of 1000 rows are requested with a PostgREST Range header. A page with fewer than
-        // 1000 counted rows ends the loop. The URL carries no order, so row order across pages
-        // rests on the server. A result that is an exact multiple of 1000 costs one extra request
+        // 1000 counted rows ends the loop. The caller's URL carries the order that keeps pages
+        // stable. A result that is an exact multiple of 1000 costs one extra request
         // that returns an empty page.
         for (int offset = 0; ; offset += BaselinePage)
         {
@@ -280,7 +282,8 @@ public sealed class SyncClient : ISyncClient
     {
         var url = $"{_config.RestUrl}/cloud_players" +
                   $"?note_updated_at=not.is.null" +
-                  $"&select=platform_id,nickname_norm,nickname_raw,note,note_updated_at";
+                  $"&select=platform_id,nickname_norm,nickname_raw,note,note_updated_at" +
+                  $"&order=account_id,platform_id,nickname_norm";
         var notes = new List<CloudNote>();
         for (int offset = 0; ; offset += BaselinePage)
         {
