@@ -218,6 +218,14 @@ public static class ChartGeometry
         // Invariant culture keeps the decimal point a '.', which SVG path data requires in every
         // locale.
         var invariant = CultureInfo.InvariantCulture;
+        // A slice spanning the whole circle has coinciding arc ends, so it is drawn as two half arcs.
+        if (slice.Fraction >= 1)
+        {
+            var opposite = PieEdge(cx, cy, radius, slice.StartAngle + Math.PI);
+            return $"M {start.X.ToString("0.##", invariant)} {start.Y.ToString("0.##", invariant)} " +
+                   $"A {radius.ToString("0.##", invariant)} {radius.ToString("0.##", invariant)} 0 0 1 {opposite.X.ToString("0.##", invariant)} {opposite.Y.ToString("0.##", invariant)} " +
+                   $"A {radius.ToString("0.##", invariant)} {radius.ToString("0.##", invariant)} 0 0 1 {start.X.ToString("0.##", invariant)} {start.Y.ToString("0.##", invariant)} Z";
+        }
         return $"M {cx.ToString("0.##", invariant)} {cy.ToString("0.##", invariant)} " +
                $"L {start.X.ToString("0.##", invariant)} {start.Y.ToString("0.##", invariant)} " +
                $"A {radius.ToString("0.##", invariant)} {radius.ToString("0.##", invariant)} 0 {largeArc} 1 {end.X.ToString("0.##", invariant)} {end.Y.ToString("0.##", invariant)} Z";
