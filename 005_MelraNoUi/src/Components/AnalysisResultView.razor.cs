@@ -208,6 +208,7 @@ namespace MelraNo.Ui.Components
             if (ReferenceEquals(Request, shownReq))
                 return;
             shownReq = Request;
+            var req = Request;
             phase = Phase.None;
             gap = AiAccessGap.None;
             noCredits = false;
@@ -227,7 +228,10 @@ namespace MelraNo.Ui.Components
             if (!Request.PromptOnly || !PromptToolVisible)
             {
                 // Server irraggiungibile: non si avvia nulla.
-                if (await ServerContact.VerifyNowAsync() != ServerContactState.Reachable)
+                var contact = await ServerContact.VerifyNowAsync();
+                if (!ReferenceEquals(shownReq, req))
+                    return;
+                if (contact != ServerContactState.Reachable)
                 {
                     Log.Warn($"Analisi IA non avviata: server non raggiungibile ({Request.Label})");
                     serverUnreachable = true;
@@ -237,6 +241,8 @@ namespace MelraNo.Ui.Components
 
                 // Gate di accesso: servono App e add-on IA; altrimenti blocco e upsell.
                 var entitlement = await Entitlements.GetAsync(false);
+                if (!ReferenceEquals(shownReq, req))
+                    return;
                 gap = entitlement.AiGap;
                 if (gap != AiAccessGap.None)
                 {
@@ -248,6 +254,8 @@ namespace MelraNo.Ui.Components
                 // Pre-check crediti sul costo della richiesta: se non bastano nessuna chiamata, nessun consumo, upsell.
                 var balance = await Credits.GetAsync(false);
                 var costs = await Credits.GetDepthCostsAsync();
+                if (!ReferenceEquals(shownReq, req))
+                    return;
                 // A depth missing from the cost table counts as zero required credits, so the
                 // precheck then rests only on balance, trial and unlimited plan.
                 long required = costs.TryGetValue(AnalysisDepthCodes.ToCode(Request.Depth), out var c) ? c : 0;
