@@ -1,5 +1,7 @@
+using MelraNo.App.Composition;
 using MelraNo.Cloud.Credits;
 using MelraNo.Cloud.Subscriptions;
+using MelraNo.Core.Configuration;
 using MelraNo.Core.Links;
 using MelraNo.Core.Subscriptions;
 using Microsoft.Extensions.DependencyInjection;
@@ -39,6 +41,20 @@ public class BillingTests(StandIn server)
         Assert.False(summary.HasSubscription);
         Assert.True(summary.Profile!.Complete);
         Assert.Empty(Assert.IsType<ReceiptsResult.Ok>(await billing.GetReceiptsAsync()).Receipts);
+    }
+
+    [Fact]
+    public async Task An_entitlement_read_while_the_server_is_unreachable_is_asked_again_once_it_answers()
+    {
+        using var relay = new Relay(server.Url);
+        using var sp = new ServiceCollection().AddMelraNoCloud(AppEnvironment.Development, relay.Url, server.NewDataDirectory()).BuildServiceProvider();
+        await server.SignedInAsync(sp);
+        var entitlement = sp.GetRequiredService<EntitlementService>();
+
+        relay.Cut = true;
+        Assert.False((await entitlement.GetAsync()).Known);
+        relay.Cut = false;
+        Assert.True((await entitlement.GetAsync()).Known);
     }
 
     [Fact]

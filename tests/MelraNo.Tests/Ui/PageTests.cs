@@ -3,10 +3,14 @@ using System.Text.RegularExpressions;
 using Bunit;
 using MelraNo.App.Host;
 using MelraNo.Cloud.Auth;
+using MelraNo.Cloud.Subscriptions;
+using MelraNo.Core.Ai;
+using MelraNo.Core.Diagnostics;
 using MelraNo.Core.Overlay;
 using MelraNo.Core.Parsing;
 using MelraNo.Data;
 using MelraNo.Tests.Cloud;
+using MelraNo.Ui.Components;
 using MelraNo.Ui.Pages;
 using MelraNo.Ui.Services;
 using Microsoft.AspNetCore.Components;
@@ -196,6 +200,9 @@ public class PageTests(StandIn server)
     public async Task Account_syncs_the_counters_now_and_says_what_moved()
     {
         await using var app = await ReadyAsync();
+        // The sign-in's own sync ends first, so the imported counters are the ones the click sends.
+        var log = (IActivityLogReader)app.Services.GetRequiredService<IActivityLog>();
+        Assert.True(SpinWait.SpinUntil(() => log.Snapshot().Any(e => e.Message.StartsWith("Pull")), Wait));
         Import(app);
         var cut = app.Render<Account>();
 
@@ -370,5 +377,27 @@ public class PageTests(StandIn server)
         await app.ClickAsync((IRenderedComponent<IComponent>)cut, "ia.consent.accept");
 
         cut.WaitForAssertion(() => Assert.Contains("ia-analysis-text", cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task A_request_replaced_while_its_checks_run_starts_nothing_of_its_own()
+    {
+        await using var app = await ReadyAsync();
+        app.Services.GetRequiredService<AppConfig>().SetHandSharingConsent(HandSharingConsent.Granted);
+        var conversation = app.Services.GetRequiredService<AiConversation>();
+
+        // Both renders in one turn of the renderer, with the plan to be read again, so the first request's checks are still
+        // awaiting when it is replaced.
+        IRenderedComponent<AnalysisResultView> cut = null!;
+        await app.Renderer.Dispatcher.InvokeAsync(() =>
+        {
+            app.Services.GetRequiredService<EntitlementService>().Invalidate();
+            cut = app.Render<AnalysisResultView>(p => p.Add(x => x.Request, new AiRequest("id 1", AiRequestKind.HandId, "1")));
+            cut.Render(p => p.Add(x => x.Request, new AiRequest("id 2", AiRequestKind.HandId, "2")));
+        });
+
+        cut.WaitForAssertion(() => Assert.NotEmpty(conversation.Items), Wait);
+        await Task.Delay(1000);
+        Assert.Equal("id 2", Assert.Single(conversation.Items).Label);
     }
 }
