@@ -363,6 +363,8 @@ public class PageTests(StandIn server)
         // €99.50 deposited and €0.50 won at the tables make €100: 50 buy-ins of NL2 (€2), 20 of NL5 (€5), and so on.
         cut.WaitForAssertion(() => Assert.Equal(["NL2 50", "NL5 20", "NL10 10", "NL25 4", "NL50 2", "NL100 1"],
             cut.FindAll(".bk-adv-table tbody tr").Select(r => r.Children[0].TextContent + " " + r.Children[1].TextContent)), Wait);
+        // The one room's share is the whole pie, drawn round through its bottom point.
+        Assert.Contains("A 48 48 0 0 1 50 98", cut.Find(".pie-chart path").GetAttribute("d"));
     }
 
     [Fact]
