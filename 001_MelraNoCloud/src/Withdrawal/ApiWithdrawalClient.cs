@@ -6,7 +6,7 @@ using MelraNo.Cloud.Analysis;
 
 namespace MelraNo.Cloud.Withdrawal;
 
-/// <summary>Client HTTP del recesso (#35).</summary>
+/// <summary>Client HTTP del recesso.</summary>
 public sealed class ApiWithdrawalClient : IWithdrawalClient
 {
     private readonly HttpClient _http;
@@ -15,7 +15,7 @@ public sealed class ApiWithdrawalClient : IWithdrawalClient
     /// <summary>camelCase e lettura senza distinzione di maiuscole (JsonSerializerDefaults.Web).</summary>
     private static readonly JsonSerializerOptions Wire = new(JsonSerializerDefaults.Web);
 
-    /// <summary>Codice di rifiuto quando l'identità non è verificata (#35 §6.1.2).</summary>
+    /// <summary>Codice di rifiuto quando l'identità non è verificata.</summary>
     private const string IdentityProofRequiredCode = "identity_proof_required";
 
     /// <summary>Crea il client sull'endpoint noto e sulla connessione fornita.</summary>
@@ -65,8 +65,7 @@ public sealed class ApiWithdrawalClient : IWithdrawalClient
         // for identity proof; any other 401, or a body that cannot be read, is an expired session.
         if (status == HttpStatusCode.Unauthorized)
         {
-            // Sessione scaduta oppure identità non verificata: il server lo indica
-            // (#35 §6.1.2).
+            // Sessione scaduta oppure identità non verificata: il server lo indica.
             return TryRead<WireError>(body)?.Error == IdentityProofRequiredCode
                 ? new WithdrawalSubmitResult.IdentityProofRequired()
                 : new WithdrawalSubmitResult.Failure("unauthorized", "Sessione non valida.");
@@ -76,7 +75,7 @@ public sealed class ApiWithdrawalClient : IWithdrawalClient
             var done = TryRead<WireDone>(body);
             // Istante di invio ed effetto sono la parte vincolante della conferma:
             // assenti o indecifrabili, la prova è malformata — non si dice all'utente
-            // che la dichiarazione è stata registrata (#35 §6 CA-12).
+            // che la dichiarazione è stata registrata.
             return done?.SubmittedAtUtc is { } at && done.Effect is { Length: > 0 } effect
                 ? new WithdrawalSubmitResult.Ok(WireTime.ToUtc(at),
                     done.AlreadySubmitted ?? false, effect,
@@ -92,7 +91,7 @@ public sealed class ApiWithdrawalClient : IWithdrawalClient
 
     /// <summary>Proietta il corpo sull'elenco dell'app. Un contratto senza data di
     /// conclusione non è calcolabile né mostrabile e fa scartare l'intero corpo —
-    /// mai un elenco parziale spacciato per completo (#35 §5.2).</summary>
+    /// mai un elenco parziale spacciato per completo.</summary>
     private static WithdrawalList? ToList(WireList? wire)
     {
         if (wire?.Contracts is not { } wireContracts) { return null; }
@@ -113,8 +112,7 @@ public sealed class ApiWithdrawalClient : IWithdrawalClient
                 || !template.Contains("{{nome}}", StringComparison.Ordinal)
                 || string.IsNullOrWhiteSpace(consequences))
             {
-                // Senza DTC o modello di dichiarazione non c'è un contratto mostrabile
-                // (CFRecedibiliInApp, C-3bis).
+                // Senza DTC o modello di dichiarazione non c'è un contratto mostrabile.
                 return null;
             }
             contracts.Add(new WithdrawalContract(w.Kind, w.Reference,
@@ -122,7 +120,7 @@ public sealed class ApiWithdrawalClient : IWithdrawalClient
                 template, proofRequired, consequences));
         }
         // Un elenco con contratti ma senza l'email dell'account non è attendibile: non si
-        // inventa uno stato locale a sostituzione del server (CFRecedibiliInApp, C-8).
+        // inventa uno stato locale a sostituzione del server.
         if (contracts.Count > 0 && string.IsNullOrWhiteSpace(wire.Email))
         {
             return null;
@@ -131,7 +129,7 @@ public sealed class ApiWithdrawalClient : IWithdrawalClient
     }
 
     /// <summary>Invio a rete e mapping degli errori di trasporto comuni. Restituisce
-    /// o il corpo decodificabile o un fallimento già pronto (§5.4, §6.4).</summary>
+    /// o il corpo decodificabile o un fallimento già pronto.</summary>
     private async Task<(HttpStatusCode Status, string Body,
             (string Code, string Message)? Fail)>
         SendAsync(HttpMethod method, string accessToken, object? payload, CancellationToken ct)
