@@ -1,6 +1,6 @@
 namespace MelraNo.Data;
 
-// L3.1b: la sorgente HH di una mano giocata (hero_player_id, source_file, raw_compressed)
+// La sorgente HH di una mano giocata (hero_player_id, source_file, raw_compressed)
 // letta per id in 1 query PK.
 public sealed record HandRawSource(
     string HeroPlayerId,

@@ -1,6 +1,6 @@
 namespace MelraNo.Data;
 
-/// <summary>US-02 change-event seam.</summary>
+/// <summary>Change-event seam.</summary>
 public interface IFileChangeSource : IDisposable
 {
     /// <summary>

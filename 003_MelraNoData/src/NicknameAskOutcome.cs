@@ -1,4 +1,4 @@
 namespace MelraNo.Data;
 
-/// <summary>US-13 ask sentence outcome.</summary>
+/// <summary>Ask sentence outcome.</summary>
 public enum NicknameAskOutcome { Set, Asked, CloudSilent, NoHands }

@@ -71,7 +71,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
         return list;
     }
 
-    // N5.7b: numero di avversari elencati (con conteggi o con una nota).
+    // Numero di avversari elencati (con conteggi o con una nota).
     public int CountOpponents() => ListOpponentFormats().Count;
 
     /// <summary>
@@ -86,7 +86,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
         return cmd.ExecuteScalar() as string;
     }
 
-    // PR2 GESTIONE AVVERSARI: cancella l'avversario e tutto cio' che gli appartiene, in UNA
+    // GESTIONE AVVERSARI: cancella l'avversario e tutto cio' che gli appartiene, in UNA
     // transazione. Le tre tabelle di conteggio vanno prima di players_local: non lasciare
     // orfani e' l'obiettivo.
     public void Delete(string id)
@@ -123,7 +123,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
         // The note is clamped before storing, so the stored text can differ from the argument.
         note = PlayerNotes.Clamp(note);
         using var cmd = qk.Connection.CreateCommand();
-        // N5.7c: note_updated_at traccia il timestamp dell'aggiornamento effettivo, cosi' la nota
+        // note_updated_at traccia il timestamp dell'aggiornamento effettivo, cosi' la nota
         // ha una versione con cui risolvere i conflitti tra PC con last-write-wins.
         cmd.CommandText = @"UPDATE players_local SET note = $note,
             note_updated_at = strftime('%Y-%m-%dT%H:%M:%fZ','now') WHERE id = $id";
@@ -135,12 +135,11 @@ ORDER BY nickname_raw COLLATE NOCASE";
     }
 
     // Upsert atomico: l'avversario puo' non esistere ancora sul db locale, quando la
-    // nota e' stata impostata dal cloud (N5.7c) verso un device su cui quell'avversario
+    // nota e' stata impostata dal cloud verso un device su cui quell'avversario
     // non e' mai stato visto a tavola.
     // Le due chiamate sotto (INSERT OR IGNORE + UPDATE) stanno in una transazione esplicita:
     // senza, una seconda connessione puo vedere la riga con key presente ma note ancora al valore
-    // sbagliato - finestra di inconsistenza tra i due statement separati (review/PR2-followups
-    // n.4).
+    // sbagliato - finestra di inconsistenza tra i due statement separati.
     public void SetNoteUpsert(string id, string platformCode, string nickname, string note)
     {
         // Clamped the same way as SetNote, so both paths store identical text.

@@ -8,7 +8,7 @@ namespace MelraNo.Data;
 /// </summary>
 public sealed class PokerDatabase : IDisposable
 {
-    // N6.1: l'accesso al db passa dalla property invece che da un campo readonly: il db
+    // L'accesso al db passa dalla property invece che da un campo readonly: il db
     // supporta lo switch runtime verso un altro database (vedi SwitchTo/SwitchToInMemory
     // piu sotto), e serve un punto unico da cui leggere la connessione corrente invece di
     // tenere un riferimento stale alla prima aperta.
@@ -35,7 +35,7 @@ public sealed class PokerDatabase : IDisposable
     /// </summary>
     public static PokerDatabase OpenInMemory() => Open("Data Source=:memory:");
 
-    // N6.1: switch runtime - apre il database mirato su una nuova connessione e sostituisce
+    // Switch runtime - apre il database mirato su una nuova connessione e sostituisce
     // l'esistente, disponendola. Qualunque caller successivo legge la property e vede quella
     // aperta sotto.
     public void SwitchTo(string path)

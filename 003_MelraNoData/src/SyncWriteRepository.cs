@@ -4,15 +4,15 @@ using MelraNo.Core.Sync;
 
 namespace MelraNo.Data;
 
-/// <summary>Write a livello di riga sullo store tuo (Regola 4): importazione atomica della dotazione esterna; purezza intatta. 
-/// SP-C4: upsert atomico degli avversari cloud — solo ignoti lato locale, mai degradano.
-/// SP-C3: ingestione bankroll cloud — upsert atomico con guardia updated_at (LWW).</summary>
+/// <summary>Write a livello di riga sullo store tuo: importazione atomica della dotazione esterna; purezza intatta. 
+/// Upsert atomico degli avversari cloud — solo ignoti lato locale, mai degradano.
+/// Ingestione bankroll cloud — upsert atomico con guardia updated_at (LWW).</summary>
 public sealed class SyncWriteRepository : ISyncSnapshotSink
 {
     private readonly PokerDatabase _db;
     public SyncWriteRepository(PokerDatabase db) { _db = db; }
 
-    /// <summary>SP-C2-β/G-EXT-2: sostituisce in una volta sola la dotazione esterna (esiti già regolati dal chiamante).</summary>
+    /// <summary>Sostituisce in una volta sola la dotazione esterna (esiti già regolati dal chiamante).</summary>
     public void ReplaceExternal(IReadOnlyList<SyncContextSnapshot> external)
     {
         // One transaction covers both deletes and every insert, so a failure before Commit leaves
@@ -64,7 +64,7 @@ public sealed class SyncWriteRepository : ISyncSnapshotSink
         tx.Commit();
     }
 
-    /// <summary>SP-C4: upsert atomico degli avversari cloud — solo ignoti lato locale, mai degradano.</summary>
+    /// <summary>Upsert atomico degli avversari cloud — solo ignoti lato locale, mai degradano.</summary>
     public void UpsertCloudOpponents(IReadOnlyList<SyncPlayer> opponents)
     {
         // An empty list returns before opening a transaction, so it never touches the database.
@@ -173,7 +173,7 @@ WHERE excluded.updated_at > bankroll_movements.updated_at
                     if (conflictNew)
                     {
                         // wins: tombstone the local row, then fall through to the normal
-                        // dated upsert for the new id (one row per timestamp, G4-SIG-A).
+                        // dated upsert for the new id (one row per timestamp).
                         using var kill = _db.Connection.CreateCommand();
                         kill.Transaction = tx;
                         // The local row's updated_at is set to now, so a later sync carrying its
@@ -221,7 +221,7 @@ WHERE excluded.updated_at > bankroll_snapshots.updated_at
     /// </summary>
     private static string UtcNowStamp() => System.DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-    /// <summary>SP-C3: applica le note cloud con la resolver LWW — mai sopprime una
+    /// <summary>Applica le note cloud con la resolver LWW — mai sopprime una
     /// cancellazione né disperde una nota più recente. Incoming nickname_raw/platform_code
     /// only on a brand-new stub; never overwrites existing imported data.</summary>
     public void ApplyCloudNotes(IReadOnlyList<CloudNote> cloudNotes)

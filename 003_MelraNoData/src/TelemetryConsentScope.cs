@@ -3,13 +3,13 @@ using MelraNo.Core.Diagnostics;
 namespace MelraNo.Data;
 
 /// <summary>
-/// The one consent authority (US-/SG-CONS-9). The answer is NEVER cached or
+/// The one consent authority. The answer is NEVER cached or
 /// copied: the account config wins while an account is open and the
 /// installation answers while none is (the boot dialog and a stray path can
 /// run with none). <see cref="Record"/> writes the installation -- always,
 /// the boot dialog always runs -- and the open account too, so the account
 /// keeps its own answer as its preference between publishes
-/// (ACC-CONS-COPY/SYNC: global dialog, account config, default 0).
+/// (global dialog, account config, default 0).
 /// </summary>
 public sealed class TelemetryConsentScope
 {
@@ -34,7 +34,7 @@ public sealed class TelemetryConsentScope
     public void AttachAccount() => AccountOpen = true;
 
     /// <summary>The account wrapper detaches on EVERY close, success and
-    /// failure alike (SG-CONS-9).</summary>
+    /// failure alike.</summary>
     public void DetachAccount() => AccountOpen = false;
 
     public void Record(TelemetryConsent choice)

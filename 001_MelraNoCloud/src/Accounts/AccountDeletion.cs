@@ -2,7 +2,7 @@ using MelraNo.Cloud.Auth;
 
 namespace MelraNo.Cloud.Accounts;
 
-/// <summary>The outcome of the permanent-deletion flow (v26.7).</summary>
+/// <summary>The outcome of the permanent-deletion flow.</summary>
 public abstract record AccountDeletionResult
 {
     /// <summary>

@@ -9,7 +9,7 @@ using MelraNo.Core.Metrics;
 namespace MelraNo.Cloud.Analysis;
 
 /// <summary>
-/// Outcome normalizer of two independent checks (v26.6): no single indicator fences a
+/// Outcome normalizer of two independent checks: no single indicator fences a
 /// payment — the async start can look on service after the result is written, and the
 /// recovery poll can flip from 200 to 409 inside the transition window. Startup retries
 /// and offline-recovery attempts draw their conclusion from this single rule.

@@ -3,15 +3,14 @@ using System.Text.Json.Serialization;
 namespace MelraNo.Cloud.Auth;
 
 /// <summary>
-/// The outcome of the startup session check against the tracker's cloud identity
-/// (ADR-030 §4.4 / sync-design §5.4).
+/// The outcome of the startup session check against the tracker's cloud identity.
 /// </summary>
 public enum StartupAuth
 {
     /// <summary>A valid session — background sync may run and items show cloud state.</summary>
     Authenticated,
 
-    /// <summary>Logged out — the login gate blocks, no background traffic at all (ADR-016).</summary>
+    /// <summary>Logged out — the login gate blocks, no background traffic at all.</summary>
     NeedsLogin,
 
     /// <summary>

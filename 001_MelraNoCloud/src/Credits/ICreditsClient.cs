@@ -6,10 +6,10 @@ namespace MelraNo.Cloud.Credits;
 
 /// <summary>
 /// The client's entitlement read — as read from a billing profile's first consumer
-/// (ADR-023 §5.5) and now from the user-facing <c>GET /api/v1/credits</c> proxy. Returns the
+/// and now from the user-facing <c>GET /api/v1/credits</c> proxy. Returns the
 /// operator's product state: Classificador Elite active-or-not (<c>benefits.ai_analysis</c>),
 /// the plan catalogue (<c>benefits.data_layer.features</c>) and the operator policy read —
-/// support window, PreFlop budget and the stretched sample target (ADR-032 viewer). Wire shapes
+/// support window, PreFlop budget and the stretched sample target. Wire shapes
 /// are snake_case.
 /// </summary>
 public interface ICreditsClient

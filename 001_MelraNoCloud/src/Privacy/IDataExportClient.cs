@@ -1,7 +1,7 @@
 namespace MelraNo.Cloud.Privacy;
 
 /// <summary>
-/// Client dos direitos de titular do cloud service — <c>GET /export</c> (LGPD internalizado, ADR-030).
+/// Client dos direitos de titular do cloud service — <c>GET /export</c> (LGPD internalizado).
 /// O cloud monta o arquivo na hora, sob a chave do titular, de tudo que detém: devices, históricos
 /// dos baselines, notas (em claro, como armazenadas), bankroll e contas vinculadas. Na v1 é o vínculo
 /// igualitário — cada referência vem como subconta + conta de origem, sem atribuição (no agency push

@@ -8,7 +8,7 @@ using MelraNo.Core.Subscriptions;
 
 namespace MelraNo.Cloud.Subscriptions;
 
-/// <summary>Client of melrano-api's subscription surface (US-008): GET /plans lists
+/// <summary>Client of melrano-api's subscription surface: GET /plans lists
 /// what someone can buy, GET /me/entitlement says what the caller can do from the data
 /// the server guarantees fresh.
 /// COUPLED to the app-specific host (SUBSCRIPTIONS_SKELETON — the catalog authority);
@@ -98,7 +98,7 @@ public sealed class ApiSubscriptionClient : ISubscriptionClient
             ToDiscount(wire.PendingDiscount));
     }
 
-    /// <summary>Registers an invite code (US-043, D44) — the same apply core a profile
+    /// <summary>Registers an invite code — the same apply core a profile
     /// claim runs. Never throws: a transport failure is the network-specific stance, a
     /// control-plane refusal carries its code.</summary>
     public async Task<ReferralCodeResult> ResolveReferralCodeAsync(
@@ -205,7 +205,7 @@ public sealed class ApiSubscriptionClient : ISubscriptionClient
     }
 
     /// <summary>Authenticated POST to one of the hosted-page endpoints that all answer
-    /// the same `{url}` envelope (US-007) — shared by the card-update link.</summary>
+    /// the same `{url}` envelope — shared by the card-update link.</summary>
     public Task<CheckoutResult> CreateCardUpdateAsync(
         string accessToken,
         CancellationToken ct = default)
@@ -246,7 +246,7 @@ public sealed class ApiSubscriptionClient : ISubscriptionClient
             : new CheckoutResult.Failure($"http_{(int)status}", "Risposta imprevista dal server.");
     }
 
-    /// <summary>Pure paid-plan change (US-008): upgrade applies now, downgrade at the period
+    /// <summary>Pure paid-plan change: upgrade applies now, downgrade at the period
     /// end (None), leaving is separate. Refusals carry their typed code.</summary>
     public Task<ChangePlanResult> ChangePlanAsync(
         string accessToken,
@@ -370,7 +370,7 @@ public sealed class ApiSubscriptionClient : ISubscriptionClient
     }
 
     /// <summary>Reconciles a successful checkout from the server against Stripe — the
-    /// path that moves the local entitlement without waiting for the webhook (US-013).</summary>
+    /// path that moves the local entitlement without waiting for the webhook.</summary>
     public async Task<ResyncResult> ResyncAsync(
         string accessToken,
         CancellationToken ct = default)
@@ -399,7 +399,7 @@ public sealed class ApiSubscriptionClient : ISubscriptionClient
             : new ResyncResult.Failure($"http_{(int)status}", "Risposta imprevista dal server.");
     }
 
-    /// <summary>The payment mirror (US-012); no subscription is told so because every other
+    /// <summary>The payment mirror; no subscription is told so because every other
     /// field is absent, and the control-plane refusal is the same typed stance as the others.</summary>
     public async Task<BillingSummaryResult> GetBillingSummaryAsync(
         string accessToken,
@@ -463,7 +463,7 @@ public sealed class ApiSubscriptionClient : ISubscriptionClient
             : new BillingSummaryResult.Failure($"http_{(int)status}", "Risposta imprevista dal server.");
     }
 
-    /// <summary>Schedules the subscription to end (US-011); the end stance comes back in the
+    /// <summary>Schedules the subscription to end; the end stance comes back in the
     /// answer, so the chip wording is never derived here.</summary>
     public async Task<CancelSubscriptionResult> CancelSubscriptionAsync(
         string accessToken,
@@ -523,7 +523,7 @@ public sealed class ApiSubscriptionClient : ISubscriptionClient
             : new ReactivateSubscriptionResult.Failure($"http_{(int)status}", "Risposta imprevista dal server.");
     }
 
-    // ----- US-016: receipts and the tax identity (D27) -----
+    // ----- receipts and the tax identity -----
 
     public async Task<ReceiptsResult> GetReceiptsAsync(
         string accessToken,

@@ -5,26 +5,26 @@ using System.Text.Json.Serialization;
 namespace MelraNo.Cloud.Subscriptions;
 
 /// <summary>
-/// Client dos fluxos de venda do cloud (ADR-030/031). Só transporte
+/// Client dos fluxos de venda do cloud. Só transporte
 /// (<see cref="HttpRequestException"/> propaga, 401 é devolvido) — a tradução de erro é de quem
 /// chama, e o soft-fail do levantamento do preço é do PlansCache (uma camada acima).
 /// </summary>
 public interface ISubscriptionClient
 {
-    /// <summary>Catálogo + frotas (frota da conta quando autenticado). Ticket 091.</summary>
+    /// <summary>Catálogo + frotas (frota da conta quando autenticado).</summary>
     Task<PlansResult> GetPlansAsync(string accessToken, CancellationToken ct = default);
 
-    /// <summary>Entitlement ao vivo (reconsulta do pagamento bloqueado). Ticket 092.</summary>
+    /// <summary>Entitlement ao vivo (reconsulta do pagamento bloqueado).</summary>
     Task<EntitlementReadResult> GetEntitlementAsync(string accessToken, CancellationToken ct = default);
 
     /// <summary>A URL externa do RedeCards; só acompanha os estados do checkout.</summary>
     Task<CheckoutResult> CreateCheckoutAsync(
         string accessToken, string kind, string code, string period, string country, string? aiCode = null, CancellationToken ct = default);
 
-    /// <summary>Troca de cartão/CPF (ticket 092).</summary>
+    /// <summary>Troca de cartão/CPF.</summary>
     Task<CheckoutResult> CreateCardUpdateAsync(string accessToken, CancellationToken ct = default);
 
-    /// <summary>Mudança de plano pelo cliente (ticket 093) — a transição cross-kind não tem rota.</summary>
+    /// <summary>Mudança de plano pelo cliente — a transição cross-kind não tem rota.</summary>
     Task<ChangePlanResult> ChangePlanAsync(string accessToken, string code, CancellationToken ct = default);
 
     /// <summary>Cancela uma mudança cliente-first pendente — só acessa uma pendente.</summary>
@@ -36,19 +36,19 @@ public interface ISubscriptionClient
     /// <summary>Confirma a cotação exata (obrigatório com desconto).</summary>
     Task<ChangePlanConfirmResult> ConfirmChangePlanAsync(string accessToken, string quoteId, CancellationToken ct = default);
 
-    /// <summary>Resync do cliente (ticket 096).</summary>
+    /// <summary>Resync do cliente.</summary>
     Task<ResyncResult> ResyncAsync(string accessToken, CancellationToken ct = default);
 
     /// <summary>Grade tipada da frota (seção de billing da UI).</summary>
     Task<BillingSummaryResult> GetBillingSummaryAsync(string accessToken, CancellationToken ct = default);
 
-    /// <summary>Cancelar a assinatura da frota da conta (ADR-031).</summary>
+    /// <summary>Cancelar a assinatura da frota da conta.</summary>
     Task<CancelSubscriptionResult> CancelSubscriptionAsync(string accessToken, CancellationToken ct = default);
 
-    /// <summary>Reverter cancelamento para a frota da conta (ADR-031).</summary>
+    /// <summary>Reverter cancelamento para a frota da conta.</summary>
     Task<ReactivateSubscriptionResult> ReactivateSubscriptionAsync(string accessToken, CancellationToken ct = default);
 
-    /// <summary>Documentos fiscais, sem número de cartão/cheque (ticket 096).</summary>
+    /// <summary>Documentos fiscais, sem número de cartão/cheque.</summary>
     Task<ReceiptsResult> GetReceiptsAsync(string accessToken, CancellationToken ct = default);
 
     /// <summary>Indicação: nome do titular do código antes de assinar. Flag fechada por padrão.</summary>

@@ -6,10 +6,10 @@ using System.Text.Json.Serialization;
 namespace MelraNo.Cloud.Support;
 
 /// <summary>
-/// Envio de ticket de suporte para o serviço operacional (internal/003). Persistência antes
+/// Envio de ticket de suporte para o serviço operacional. Persistência antes
 /// do envio de e-mail. HTTP 201 sempre depois que o ticket está persistido — mesmo se o
 /// e-mail falhar (nesse caso, <c>EmailStatus=Failed</c>). O cliente tenta apenas o primeiro
-/// envio (ADR-026 §5 — sem retentativa em segundo plano).
+/// envio (sem retentativa em segundo plano).
 /// </summary>
 public interface ISupportClient
 {

@@ -6,10 +6,9 @@ using MelraNo.Core.Sync;
 
 namespace MelraNo.Cloud.Sync;
 
-/// <summary>Client HTTP del routing sync verso Supabase (Stage 3).
+/// <summary>Client HTTP del routing sync verso Supabase.
 /// Espone @code{ISyncClient}: registra il device, paginata la baseline via PostgREST Range,
-/// e invia push_deltas. Stateless; il sync state lo orchestra un service separato.
-/// @see C4-Routing-Sync §4 (Stage 3).</summary>
+/// e invia push_deltas. Stateless; il sync state lo orchestra un service separato.</summary>
 public sealed class SyncClient : ISyncClient
 {
     private readonly HttpClient _http;
@@ -21,7 +20,7 @@ public sealed class SyncClient : ISyncClient
         _config = config;
     }
 
-    // === Stage 4 · sync nel normale utilizzo — pull platform map ============
+    // === sync nel normale utilizzo — pull platform map ======================
     /// Carica `platforms(id, code)` per decodificare i `platform_id` numerici ricevuti dal
     /// backend in codici stringa. Usato dal divide-by-in-memory per note + hero nickname.
     public async Task<IReadOnlyDictionary<int, string>> GetPlatformMapAsync(
@@ -46,7 +45,7 @@ public sealed class SyncClient : ISyncClient
         return map;
     }
 
-    // === Stage 4 · sync nel normale utilizzo — resolve context id ============
+    // === sync nel normale utilizzo — resolve context id ======================
     /// Cerca l'id @c stat_contexts.id corrispondente ad un @c contextHash.
     /// @c null se il context non è ancora stato mai creato dal desktop.
     public async Task<string?> ResolveContextIdAsync(
@@ -63,17 +62,16 @@ public sealed class SyncClient : ISyncClient
         // throwing.
         if (root.ValueKind != JsonValueKind.Array || root.GetArrayLength() == 0)
             return null;
-        // `id` di stat_contexts è il JSON-shortid (Stage 13 S2): non è un UUID,
+        // `id` di stat_contexts è il JSON-shortid: non è un UUID,
         // perciò va letto come stringa, non con TryGetGuid.
         return root[0].TryGetProperty("id", out var idEl) ? idEl.GetString() : null;
     }
 
-    // === Bankroll sync sul cloud (Stage 15) — listing dei context cloud ====
+    // === Bankroll sync sul cloud — listing dei context cloud ===============
     /// Tutti i context cloud visibili a questo utente. Il RLS di Supabase filtra
     /// per @c account_id anche senza predicati esplicativi. Usato dal pull iniziale
     /// baseline/totale e dalla soglia hero-bankroll per riscoprire context creati
     /// altrove (mobile/web/altro device).
-    /// @see C4-Routing-Sync §2 (bankroll cloud semantics).
     public async Task<IReadOnlyList<CloudContext>> ListContextsAsync(
         string accessToken, CancellationToken ct = default)
     {
@@ -92,7 +90,7 @@ public sealed class SyncClient : ISyncClient
         return list;
     }
 
-    // === Stage 3 · ISyncClient ==============================================
+    // === ISyncClient ========================================================
     public async Task EnsureDeviceAsync(
         string accessToken, string deviceId, string accountId, CancellationToken ct = default)
     {
@@ -218,7 +216,7 @@ public sealed class SyncClient : ISyncClient
         catch (TaskCanceledException) { return new CloudResult.Failure("timeout", "Richiesta scaduta."); }
     }
 
-    // === Note sync = push bidirezionale (Stage 4) ===========================
+    // === Note sync = push bidirezionale =====================================
     public async Task PushNotesAsync(
         string accessToken,
         string accountId,
@@ -308,7 +306,7 @@ public sealed class SyncClient : ISyncClient
         return notes;
     }
 
-    // === Stage 4 D7: hero nickname propagation (hero_nickname profile setting) ===
+    // === hero nickname propagation (hero_nickname profile setting) ===============
     /// Pull del nickname hero (cloud_players.nickname_raw) per ogni piattaforma
     /// in cui il cloud ha il flag is_hero=true. Tipicamente 0 o 1 riga
     /// (hero_to_cloud_player upsert solo quello della piattaforma corrente);
@@ -342,7 +340,7 @@ public sealed class SyncClient : ISyncClient
         return map;
     }
 
-    // === Stage 4 C7: bankroll cloud sync ======================================
+    // === bankroll cloud sync ==================================================
     /// Push wrapper batch per bankroll_movements + bankroll_snapshots.
     /// LWW on updated_at via PostgREST on_conflict=id (RLS scoped per account_id).
     /// Idempotent: replays of the same row body produce the same row.

@@ -5,7 +5,7 @@ namespace MelraNo.Cloud.Sync;
 
 /// <summary>
 /// Cuce insieme i tre soli punti in cui il cloud fa capolino nel
-/// programma (login spec §6.2 e §12.2): accensione con cloud configurato,
+/// programma: accensione con cloud configurato,
 /// chiusura del programma, voce «Sincronizza» del menu. Tutto il resto
 /// — ogni operazione utente — è locale e non chiama mai il cloud.
 ///
@@ -26,9 +26,9 @@ public sealed class SyncOrchestrator
     }
 
     /// <summary>
-    /// L'accensione con cloud configurato (login spec §6.1): il <b>claim</b>
+    /// L'accensione con cloud configurato: il <b>claim</b>
     /// dichiara questo computer come device attivo; poi <b>push prima,
-    /// pull dopo</b> (§6.2). Un claim fallito non blocca il resto: si
+    /// pull dopo</b>. Un claim fallito non blocca il resto: si
     /// registra e si prosegue.
     /// </summary>
     public async Task<SyncCycleResult> LoginSyncAsync(
@@ -43,7 +43,7 @@ public sealed class SyncOrchestrator
     }
 
     /// <summary>
-    /// Il comando del menu «Sincronizza» (login spec §6.2): push poi pull.
+    /// Il comando del menu «Sincronizza»: push poi pull.
     /// </summary>
     public Task<SyncCycleResult> ForceSyncAsync(
         string deviceId,
@@ -54,7 +54,7 @@ public sealed class SyncOrchestrator
     }
 
     /// <summary>
-    /// Il push alla <b>chiusura</b> del programma (login spec §6.2).
+    /// Il push alla <b>chiusura</b> del programma.
     /// Il pull non è previsto alla chiusura — flusso a un verso.
     /// </summary>
     public async Task<SyncRunResult> ExitPushAsync(
@@ -70,7 +70,7 @@ public sealed class SyncOrchestrator
     }
 
     /// <summary>
-    /// Al termine di una ricostruzione di massa (storage spec §4.4): se i
+    /// Al termine di una ricostruzione di massa: se i
     /// contatori del cloud sono stati rimandati, li invia con un push;
     /// altrimenti restituisce <c>null</c>.
     /// </summary>
@@ -100,7 +100,7 @@ public sealed class SyncOrchestrator
         // here, with Pull left null.
         if (push is not SyncRunResult.Ok)
         {
-            // Il pull non parte mai dopo un push fallito (login spec §6.3).
+            // Il pull non parte mai dopo un push fallito.
             return new SyncCycleResult(push, null);
         }
         var pull = await _sync.PullAsync(deviceId, ct);
@@ -109,7 +109,7 @@ public sealed class SyncOrchestrator
     }
 
     // I bilanci nel registro attività sono solo numeri: nessuna nick, nessun
-    // token, nessun payload (activity-log spec §3.1).
+    // token, nessun payload.
     private void LogClaim(CloudResult result)
     {
         // Only Ok and Failure are handled. Any other CloudResult case is logged as nothing.

@@ -3,7 +3,7 @@ namespace MelraNo.Cloud.Sync;
 /// <summary>
 /// Esito del singolo push di un record. Non è un errore di trasporto:
 /// un push riuscito può comunque <i>rifiutare</i> il record, e non è
-/// lecito appiattire la cosa in «inviato» (login spec §2.4) — né saltarlo.
+/// lecito appiattire la cosa in «inviato» — né saltarlo.
 /// </summary>
 public abstract record SyncPushResult
 {
@@ -18,13 +18,13 @@ public abstract record SyncPushResult
 
     /// <summary>
     /// Riconosciuto ma già applicato. È un «fatto», come
-    /// <see cref="Applied"/> (login spec §2.4).
+    /// <see cref="Applied"/>.
     /// </summary>
     public sealed record AlreadyApplied : SyncPushResult;
 
     /// <summary>
     /// Il backend ha risposto <c>device_not_active</c>: questo computer non
-    /// è più il device attivo (login spec §5.3).
+    /// è più il device attivo.
     /// </summary>
     public sealed record DeviceNotActive : SyncPushResult;
 

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace MelraNo.Cloud.Withdrawal;
 
 /// <summary>
-/// SCO-034 Section 6's keep-or-leave questionnaire. One call on open reads the account's record or
+/// The keep-or-leave questionnaire. One call on open reads the account's record or
 /// learns there is none; one on confirm records the choice, or — when the anonymous download tally
 /// crossed a step while the dialog was open — hands back the step's fact to check before writing it.
 /// No offline cache on purpose: the dialog has no meaning offline, and a cached answer would be the

@@ -1,4 +1,4 @@
 namespace MelraNo.Core.Hands;
 
-/// <summary>Quel che si deriva dai passi precedenti (modello §8); nessun campo è ancora letto.</summary>
+/// <summary>Quel che si deriva dai passi precedenti; nessun campo è ancora letto.</summary>
 public sealed record Derived;

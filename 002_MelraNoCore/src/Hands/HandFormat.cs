@@ -4,32 +4,32 @@ using System.Globalization;
 namespace MelraNo.Core.Hands;
 
 /// <summary>
-/// La specializzazione del gioco (ADR-0009): limite e variante non sono un terzo asse,
+/// La specializzazione del gioco: limite e variante non sono un terzo asse,
 /// sono inclusi nel codice del gioco. <paramref name="Game"/> e <paramref name="Type"/>
 /// governano come il motore chiude il piatto e sono quelli che contano; la
 /// <see cref="Label"/> (<c>cash.nlhe.9</c>) è una decorazione derivata, buona per una
-/// chiave di raggruppamento ma non per una portability key (ADR-0009 §2): chi volesse
+/// chiave di raggruppamento ma non per una portability key: chi volesse
 /// alimentare un downstream esterno una chiave libera di capacità deve partire da
 /// <see cref="Game"/> e <see cref="Type"/>, non dalla sola etichetta.
 /// <para>
 /// L'etichetta si legge <c>type.game.N</c>: il limite non ha un token proprio, esce
 /// già dallo <c>stake</c> su cui la mano cade e dice da solo se c'è un ante. Un
 /// eventuale disallineamento fra etichetta e valuta non è un card-conflict: il CG
-/// ipotizza la valuta come inferita, non come dichiarata (ADR-0004), e vale nel
-/// registro ipotesi da ADR-0007.
+/// ipotizza la valuta come inferita, non come dichiarata, e vale nel
+/// registro ipotesi.
 /// </para>
 /// </summary>
 public sealed record HandFormat
 {
     /// <summary>
-    /// Il formato minimo del motore è heads-up (ADR-0009): NLHE heads-up è il formato
+    /// Il formato minimo del motore è heads-up: NLHE heads-up è il formato
     /// su cui si costruisce la pipeline NLHE, la stessa chiusura dei seat in due giri
     /// di blind è quella di ogni tavolo.
     /// </summary>
     public const int MinTableSize = 2;
 
     /// <summary>
-    /// Il limite è il plafond dimostrato dal giocatore (ADR-0009 §1): 10-max qui. La
+    /// Il limite è il plafond dimostrato dal giocatore: 10-max qui. La
     /// pipeline copre 2–10 posti; un tavolo più grande resta <c>NotDeterministic</c>
     /// fino a una specializzazione dedicata.
     /// </summary>
@@ -48,7 +48,7 @@ public sealed record HandFormat
     public GameType Type { get; }
 
     /// <summary>
-    /// Il limite come tavolo dichiarato e rispettato (ADR-0009 §1): il numero di posti
+    /// Il limite come tavolo dichiarato e rispettato: il numero di posti
     /// è l'anchor del CG e una delle chiavi di raggruppamento, quindi dichiarato e
     /// verificato contro i seat osservati — mai un fattore scalabile.
     /// </summary>

@@ -18,7 +18,7 @@ namespace MelraNo.Core.Hands;
 /// </summary>
 public sealed record HandModel
 {
-    /// <summary>Identificativo nativo stabile (F8).</summary>
+    /// <summary>Identificativo nativo stabile.</summary>
     public required string HandId { get; init; }
 
     /// <summary>La piattaforma sorgente.</summary>
@@ -31,7 +31,7 @@ public sealed record HandModel
     public required string TableName { get; init; }
 
     /// <summary>
-    /// La modalità del tavolo (<c>cash</c> in V0, F7): un tavolo MTT non è un cash
+    /// La modalità del tavolo (<c>cash</c> in V0): un tavolo MTT non è un cash
     /// game, e il resto del blocco linguaggio lo presuppone. <c>null</c> quando il tavolo
     /// non la dichiara: l'ignoto resta riconoscibile, mai un default silenzioso verso il
     /// CG.
@@ -49,21 +49,20 @@ public sealed record HandModel
 
     /// <summary>
     /// La valuta del tavolo, quel che il protocollo mette in <c>stake</c> con il taglio
-    /// decomposto: il simbolo qui, il taglio numerico in <see cref="Bb"/> (F7, ADR-0004).
+    /// decomposto: il simbolo qui, il taglio numerico in <see cref="Bb"/>.
     /// <c>null</c> se il tavolo non la porta, o la porta in un formato che non si
     /// decompone.
     /// </summary>
     public Currency? Currency { get; init; }
 
     /// <summary>
-    /// Il grande cieco del tavolo, come il tavolo lo dichiara (F7, F8).
+    /// Il grande cieco del tavolo, come il tavolo lo dichiara.
     /// </summary>
     public required decimal Bb { get; init; }
 
     /// <summary>
     /// Quanti posti il tavolo ha, quelli <em>verificati</em>. <c>null</c> quando il
-    /// tavolo non li dichiara: l'ignoto non si ripara senza un'ipotesi esplicita
-    /// (ADR-0008).
+    /// tavolo non li dichiara: l'ignoto non si ripara senza un'ipotesi esplicita.
     /// </summary>
     public required int? MaxPlayers { get; init; }
 
@@ -84,7 +83,7 @@ public sealed record HandModel
     public required string Hero { get; init; }
 
     /// <summary>
-    /// I posti con la posizione ricalcolata (F9).
+    /// I posti con la posizione ricalcolata.
     /// </summary>
     public required IReadOnlyList<Seat> Seats { get; init; }
 
@@ -105,7 +104,7 @@ public sealed record HandModel
     /// </summary>
     public required Showdown? Showdown { get; init; }
 
-    /// <summary>Tutto derivato dai passi precedenti (modello §8).</summary>
+    /// <summary>Tutto derivato dai passi precedenti.</summary>
     public required Derived Derived { get; init; }
 }
 

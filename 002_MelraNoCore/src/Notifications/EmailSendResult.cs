@@ -1,7 +1,7 @@
 namespace MelraNo.Core.Notifications;
 
 /// <summary>
-/// Pure delivery outcome for the email pipeline (server spec §15). Boundary code maps the
+/// Pure delivery outcome for the email pipeline. Boundary code maps the
 /// provider's reply — a Resend message id, a bounce, a throttle — into one of these;
 /// everything above the sending boundary reasons about the outcome rather than the
 /// provider's wire shape.

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace MelraNo.Core.Notifications;
 
 /// <summary>
-/// Italian civil time for instructions that go out to Italian users (server spec §10.5 / §11).
+/// Italian civil time for instructions that go out to Italian users.
 /// Not Greenwich: the server stores instants, and a UTC instant printed with no offset tells
 /// an Italian user a time sixty minutes out.
 ///
@@ -41,13 +41,13 @@ public static class ItalianTime
     /// <summary>The Italian calendar day the instant falls in.</summary>
     public static DateOnly Day(DateTimeOffset instant) => DateOnly.FromDateTime(Of(instant));
 
-    /// <summary>The Italian calendar day, as the app shows dates — <c>23/11/2023</c> (server spec §21.4).</summary>
+    /// <summary>The Italian calendar day, as the app shows dates — <c>23/11/2023</c>.</summary>
     public static string Date(DateTimeOffset instant) =>
         Of(instant).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Italian civil date and time of an instant — <c>dd/MM/yyyy 'at' HH:mm (Italian time)</c>
-    /// or the Italian spelling under it, per the user's language (server spec §11, §21.4).
+    /// or the Italian spelling under it, per the user's language.
     /// </summary>
     public static string DateAndTime(DateTimeOffset instant, bool italian)
     {

@@ -1,7 +1,7 @@
 namespace MelraNo.Core.Notifications;
 
 /// <summary>
-/// The shared text of the mail corpus (server spec §15.2–15.3). The two transactional senders —
+/// The shared text of the mail corpus. The two transactional senders —
 /// receipts, and license certificates — carried the same legal-identity signature and the same
 /// scheme-stripping independently; one copy of each, shared, serves both.
 /// </summary>
@@ -14,8 +14,8 @@ public static class MailText
     const string Scheme = "https://";
 
     /// <summary>
-    /// The legal identity of the owner — the signature every consumer mail and receipt carries
-    /// (§15.2), in the reader's language. The owner facts arrive as runtime settings.
+    /// The legal identity of the owner — the signature every consumer mail and receipt carries,
+    /// in the reader's language. The owner facts arrive as runtime settings.
     /// </summary>
     public static string Signature(LegalIdentity legal, bool italian)
     {
@@ -29,7 +29,7 @@ public static class MailText
 
     /// <summary>
     /// A URL with its scheme removed — how it reads on paper. An address without the scheme
-    /// washed out: a mail client, correctly, leaves a non-link alone (§0).
+    /// washed out: a mail client, correctly, leaves a non-link alone.
     /// </summary>
     public static string Address(string url)
     {

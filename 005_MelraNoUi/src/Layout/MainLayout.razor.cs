@@ -620,7 +620,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Contenuto della sezione: paywall del tracker dove serve, blocco del contatto col server (Sez. 6) al posto della pagina,
+    /// Contenuto della sezione: paywall del tracker dove serve, blocco del contatto col server al posto della pagina,
     /// altrimenti la pagina con lo stato del tracker in cascata.
     /// </summary>
     private void RenderSection(RenderTreeBuilder builder)
@@ -768,7 +768,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     private bool FlushSection => currentPath == "coaching";
 
     /// <summary>
-    /// Pagine raggiungibili anche col contatto col server bloccato (Sez. 6): account, impostazioni e contatti, non i piani.
+    /// Pagine raggiungibili anche col contatto col server bloccato: account, impostazioni e contatti, non i piani.
     /// </summary>
     private bool AllowedWhileContactBlocked
     {
@@ -781,7 +781,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         }
     }
 
-    /// <summary>Le due iniziali dell'avatar nella chip account (TODO.md 2.16.4.4.3): le prime due lettere dello username.</summary>
+    /// <summary>Le due iniziali dell'avatar nella chip account: le prime due lettere dello username.</summary>
     private string AcctInitials
     {
         get
@@ -946,7 +946,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Registra l'accettazione del consenso diagnostica (Sez. 5) e procede al gate di login/account.
+    /// Registra l'accettazione del consenso diagnostica e procede al gate di login/account.
     /// </summary>
     private async Task AcceptTelemetry()
     {
@@ -1018,7 +1018,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         // earlier attempt after a success.
         verifyFailureCode = null;
 
-        // Consenso diagnostica (Sez. 5): va chiesto in tutti i casi, non solo con username assente.
+        // Consenso diagnostica: va chiesto in tutti i casi, non solo con username assente.
         if (TelemetryConsentSvc.State == TelemetryConsent.Unknown)
             return Gate.ConsentPrompt;
 
@@ -1049,7 +1049,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     });
 
     /// <summary>
-    /// Tempo residuo prima del blocco automatico (Sez. 6) in minuti e secondi, mai negativo.
+    /// Tempo residuo prima del blocco automatico in minuti e secondi, mai negativo.
     /// </summary>
     private string Countdown()
     {
@@ -1062,7 +1062,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Il timer di stato del server è un osservatore PASSIVO (Sez. 6): il ticker del conto alla rovescia deve esistere solo
+    /// Il timer di stato del server è un osservatore PASSIVO: il ticker del conto alla rovescia deve esistere solo
     /// mentre lo stato è <c>Warn</c>, altrimenti gira per l'intera sessione.
     /// </summary>
     private void SyncWarnTicker()
@@ -1122,7 +1122,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     private void CloseAcctMenu() => acctMenuOpen = false;
 
     /// <summary>
-    /// Badge del piano nella chip dell'header (TODO.md 2.16.4.4.3), o <c>null</c> se l'entitlement non è noto: nessun badge sopra stime.
+    /// Badge del piano nella chip dell'header, o <c>null</c> se l'entitlement non è noto: nessun badge sopra stime.
     /// Senza tracker niente piano, a prescindere dallo stato dell'abbonamento.
     /// </summary>
     private string? PlanBadge
@@ -1147,7 +1147,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Riga di piano del menu a tendina (TODO.md 3.0.8.3.4): nome del piano attivo + eventuale AI, <c>null</c> se l'entitlement non è
+    /// Riga di piano del menu a tendina: nome del piano attivo + eventuale AI, <c>null</c> se l'entitlement non è
     /// noto.
     /// </summary>
     private string? PlanSummary
@@ -1272,9 +1272,9 @@ public class MainLayout : LayoutComponentBase, IDisposable
         // The path is updated before rendering, since the page checks and the flush layout depend
         // on it.
         UpdateLabel();
-        // Navigazione utente = attività (Sez. 6).
+        // Navigazione utente = attività.
         ServerContact.NotifyActivity();
-        sectionBoundary?.Recover(); // navigating away clears the per-section safety-net (2.16.4.8.4)
+        sectionBoundary?.Recover(); // navigating away clears the per-section safety-net
         StateHasChanged();
     }
 
@@ -1328,7 +1328,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         Config.SetLogDrawerWidth(logDrawerWidth);
     }
 
-    // CSS-Klassen, nicht auslokalisierte Tags (akzeptiert, v2.16.4.8.5, Begründung dort).
+    // CSS-Klassen, nicht auslokalisierte Tags (akzeptiert).
     private static string LevelClass(LogLevel level) => level switch
     {
         LogLevel.Ok => "ok",

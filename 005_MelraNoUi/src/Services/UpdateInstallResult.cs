@@ -6,7 +6,7 @@ using MelraNo.Core.Updates;
 namespace MelraNo.Ui.Services;
 
 /// <summary>
-/// What the install step of the story 16198 flow did with a downloaded
+/// What the install step did with a downloaded
 /// release — the verify-then-apply outcome, with no UI talk in it.
 /// A closed hierarchy so callers switch on the case instead of
 /// comparing strings: the concrete cases sit alongside their payload
@@ -39,7 +39,7 @@ public abstract record UpdateInstallResult
 
     /// <summary>
     /// The release did not survive the local pin — tampered or not one
-    /// the hookup trusts (story 16190). The payload says why; nothing
+    /// the hookup trusts. The payload says why; nothing
     /// was applied, and the ready state keeps its one-tap install.
     /// </summary>
     /// <param name="Reason">The verdict the pin reached.</param>
