@@ -312,20 +312,20 @@ public static class BankrollAdvice
                 VerdictNote: verdict?.Note));
         }
 
-        // Because the rows follow the ladder order, lo ends up as the highest winning rung and hi
-        // as the highest rung in the regular band.
-        AdviceRow lo = null, hi = null;
+        // Because the rows follow the ladder order, topWinning ends up as the highest winning rung
+        // and topRegular as the highest rung in the regular band.
+        AdviceRow topWinning = null, topRegular = null;
         foreach (AdviceRow r in rows)
         {
-            if (r.Winning) lo = r;
-            if (r.BandBR == "regular") hi = r;
+            if (r.Winning) topWinning = r;
+            if (r.BandBR == "regular") topRegular = r;
         }
         List<LocalizedText> parts = new();
-        if (lo != null)
+        if (topWinning != null)
         {
             // Actionable headline: a clear next step (regular at this stake, or
             // accumulate toward the next one up and work the weak fundamentals).
-            AdviceRow row = lo;
+            AdviceRow row = topWinning;
             // The headline branches on the bankroll band of the highest winning rung.
             if (row.BandBR == "regular")
             {
@@ -370,10 +370,9 @@ public static class BankrollAdvice
                 // Money.Of with the input currency.
                 string shotStake = MoneyText.Whole(Money.Of(brm.Regular * row.Buyin * 100L, input.Currency));
                 parts.Add(new("bankroll.summary.winning_shot_only", row.Nl, brm.Regular, shotStake));
-                if (hi != null)
+                if (topRegular != null)
                 {
-                    AdviceRow r = hi;
-                    parts.Add(new("bankroll.summary.stable_stake", r.Nl, row.Nl));
+                    parts.Add(new("bankroll.summary.stable_stake", topRegular.Nl, row.Nl));
                 }
                 // The fundamentals part appears only when the effective index is below 50. Without
                 // any index it is skipped.
@@ -390,11 +389,10 @@ public static class BankrollAdvice
         }
         else
         {
-            if (hi != null)
+            if (topRegular != null)
             {
-                AdviceRow row = hi;
                 // Bankroll exists for a regular stake, but no rung is winning yet.
-                parts.Add(new("bankroll.summary.not_winning_yet", row.Nl, minHands));
+                parts.Add(new("bankroll.summary.not_winning_yet", topRegular.Nl, minHands));
             }
             else
             {

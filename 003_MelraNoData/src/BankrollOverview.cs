@@ -48,7 +48,7 @@ public static class BankrollOverview
             heroResults, anchors, BankrollRoomCatalog.SourceOf);
         // Only the second element of the join result is used here; rooms in it are flagged on the
         // view.
-        var dev = BankrollRoomJoin.Resolve(anchors.Keys, BankrollRoomCatalog.SourceOf).Item2;
+        var sharedRooms = BankrollRoomJoin.Resolve(anchors.Keys, BankrollRoomCatalog.SourceOf).Item2;
 
         var rooms = new List<BankrollRoomView>(byRoom.Count);
         foreach (var (code, roomMoves) in byRoom)
@@ -69,7 +69,7 @@ public static class BankrollOverview
                 anchor.HasInitial,
                 breakdown,
                 snap,
-                dev.Contains(code)));
+                sharedRooms.Contains(code)));
         }
 
         // Highest balance first; equal balances fall back to ordinal room code so the order is

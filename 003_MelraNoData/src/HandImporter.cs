@@ -275,7 +275,7 @@ public sealed class HandImporter
             // Cards are stored space-separated, and an empty deal is stored as NULL rather than an
             // empty string.
             string? cardsStr = cardsDealt is { Count: > 0 } ? string.Join(' ', cardsDealt) : null;
-            var posAcc = heroSeat is null ? null : PositionName.Of(heroSeat.Position);
+            var heroPosition = heroSeat is null ? null : PositionName.Of(heroSeat.Position);
             var resultCents = HeroResult.Cents(hand);
             int foldPre = hand.Actions.Preflop.Any(a => a.Player == hand.Hero && a.Action == ActionType.Fold) ? 1 : 0;
             int wtsd = HandDerivations.WentToShowdown(hand, hand.Hero) ? 1 : 0;
@@ -290,7 +290,7 @@ public sealed class HandImporter
             insertHand.Parameters["$game"].Value = (object?)hand.GameType?.ToString().ToLowerInvariant() ?? DBNull.Value;
             insertHand.Parameters["$bb"].Value = bbCents;
             insertHand.Parameters["$cards"].Value = (object?)cardsStr ?? DBNull.Value;
-            insertHand.Parameters["$pos"].Value = (object?)posAcc ?? DBNull.Value;
+            insertHand.Parameters["$pos"].Value = (object?)heroPosition ?? DBNull.Value;
             insertHand.Parameters["$net"].Value = resultCents;
             insertHand.Parameters["$foldpre"].Value = foldPre;
             insertHand.Parameters["$wtsd"].Value = wtsd;

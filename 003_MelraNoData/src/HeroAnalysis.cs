@@ -48,15 +48,15 @@ public static class HeroAnalysis
         Money seed = Money.Sum(total.PresentCurrencies.Select(c => Money.Of(0, c)));
         Money running = Money.Zero;
         Money Run(IEnumerable<HeroResultRow> part) => seed + Money.Sum(part.Select(r => r.Net));
-        Money totalEur = Run(filtered.Where(r => r.NetCents > 0));
-        Money totalBb = -Run(filtered.Where(r => r.NetCents < 0));
+        Money wins = Run(filtered.Where(r => r.NetCents > 0));
+        Money losses = -Run(filtered.Where(r => r.NetCents < 0));
 
         // Null when there are no hands or either total has no Cents value. With no losses it is
         // infinity if winnings are positive, otherwise null.
-        double? netEur = hands != 0 && totalEur.Cents is long eur && totalBb.Cents is long bbc
-            ? (bbc != 0 ? eur / (double)bbc : eur > 0 ? double.PositiveInfinity : null)
+        double? profitFactor = hands != 0 && wins.Cents is long winCents && losses.Cents is long lossCents
+            ? (lossCents != 0 ? winCents / (double)lossCents : winCents > 0 ? double.PositiveInfinity : null)
             : null;
-        double? netBb100 = hands > 0 ? 100.0 * showdown / hands : null;
+        double? showdownPct = hands > 0 ? 100.0 * showdown / hands : null;
         int showdownWins = filtered.Count(r => r.WentToShowdown && r.NetCents > 0);
         double? wsd = showdown > 0 ? 100.0 * showdownWins / showdown : null;
 
@@ -93,7 +93,7 @@ public static class HeroAnalysis
             .ToList();
 
         return new HeroAnalysisResult(
-            new HeroKpis(total, hands, bb100, netEur, netBb100, totalEur, totalBb, wsd),
+            new HeroKpis(total, hands, bb100, profitFactor, showdownPct, wins, losses, wsd),
             curve, byPosition, byType);
     }
 

@@ -7,9 +7,9 @@ namespace MelraNo.Data;
 // note personali ed eliminazione.
 public sealed class PlayersRepository
 {
-    private readonly PokerDatabase qk;
+    private readonly PokerDatabase _db;
 
-    public PlayersRepository(PokerDatabase db) { qk = db; }
+    public PlayersRepository(PokerDatabase db) { _db = db; }
 
     /// <summary>
     /// Lists every opponent with their per-format totals, where each total is the local counter
@@ -18,11 +18,11 @@ public sealed class PlayersRepository
     /// </summary>
     public IReadOnlyList<OpponentFormatsRow> ListOpponentFormats()
     {
-        using var gate = qk.Gate.EnterScope();
+        using var gate = _db.Gate.EnterScope();
         // Tutte le metriche, per avversario e formato, da SOMMARE in lettura: locale + cache del
-        // cloud (CTX.6). Le righe esterne di chi e' hero di qualche mano restano fuori.
+        // cloud. Le righe esterne di chi e' hero di qualche mano restano fuori.
         var avversari = new Dictionary<string, List<(string Format, string Metric, long Num, long Den)>>(System.StringComparer.Ordinal);
-        using (var sumCmd = qk.Connection.CreateCommand())
+        using (var sumCmd = _db.Connection.CreateCommand())
         {
             // UNION ALL keeps duplicate rows from both tables so SUM adds them. For example, local
             // num 3 and den 10 plus external num 2 and den 5 gives 5 and 15. The hero filter is
@@ -44,7 +44,7 @@ public sealed class PlayersRepository
             }
         }
         var list = new List<OpponentFormatsRow>();
-        using var cmd = qk.Connection.CreateCommand();
+        using var cmd = _db.Connection.CreateCommand();
         // A player is listed if they have local counters, external counters or a non-empty note,
         // so someone with only a note still appears. The IS NOT NULL guard matters because NOT IN
         // against a set containing NULL matches no row at all.
@@ -79,8 +79,8 @@ ORDER BY nickname_raw COLLATE NOCASE";
     /// </summary>
     public string? GetNote(string id)
     {
-        using var gate = qk.Gate.EnterScope();
-        using var cmd = qk.Connection.CreateCommand();
+        using var gate = _db.Gate.EnterScope();
+        using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT note FROM players_local WHERE id = $id";
         cmd.Parameters.Add(new SqliteParameter("$id", id));
         return cmd.ExecuteScalar() as string;
@@ -94,8 +94,8 @@ ORDER BY nickname_raw COLLATE NOCASE";
         // Foreign keys are on, and the counter table references players_local, so the child rows
         // must go before the parent row. If any statement throws, the transaction is disposed
         // without a commit and nothing is deleted.
-        using var gate = qk.Gate.EnterScope();
-        using var tx = qk.Connection.BeginTransaction();
+        using var gate = _db.Gate.EnterScope();
+        using var tx = _db.Connection.BeginTransaction();
         foreach (var sql in new[]
         {
             "DELETE FROM player_stat_counters WHERE player_id = $id",
@@ -104,7 +104,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
             "DELETE FROM players_local WHERE id = $id",
         })
         {
-            using var cmd = qk.Connection.CreateCommand();
+            using var cmd = _db.Connection.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = sql;
             cmd.Parameters.Add(new SqliteParameter("$id", id));
@@ -119,10 +119,10 @@ ORDER BY nickname_raw COLLATE NOCASE";
     /// </summary>
     public void SetNote(string id, string note)
     {
-        using var gate = qk.Gate.EnterScope();
+        using var gate = _db.Gate.EnterScope();
         // The note is clamped before storing, so the stored text can differ from the argument.
         note = PlayerNotes.Clamp(note);
-        using var cmd = qk.Connection.CreateCommand();
+        using var cmd = _db.Connection.CreateCommand();
         // note_updated_at traccia il timestamp dell'aggiornamento effettivo, cosi' la nota
         // ha una versione con cui risolvere i conflitti tra PC con last-write-wins.
         cmd.CommandText = @"UPDATE players_local SET note = $note,
@@ -144,9 +144,9 @@ ORDER BY nickname_raw COLLATE NOCASE";
     {
         // Clamped the same way as SetNote, so both paths store identical text.
         note = PlayerNotes.Clamp(note);
-        using var gate = qk.Gate.EnterScope();
-        using var tx = qk.Connection.BeginTransaction();
-        using (var insertCmd = qk.Connection.CreateCommand())
+        using var gate = _db.Gate.EnterScope();
+        using var tx = _db.Connection.BeginTransaction();
+        using (var insertCmd = _db.Connection.CreateCommand())
         {
             insertCmd.Transaction = tx;
             // OR IGNORE leaves an existing row untouched, including its nickname. The id and the
@@ -161,7 +161,7 @@ ORDER BY nickname_raw COLLATE NOCASE";
             insertCmd.ExecuteNonQuery();
         }
 
-        using (var updateCmd = qk.Connection.CreateCommand())
+        using (var updateCmd = _db.Connection.CreateCommand())
         {
             updateCmd.Transaction = tx;
             updateCmd.CommandText = @"UPDATE players_local SET note = $note,

@@ -5,9 +5,9 @@ namespace MelraNo.Data;
 
 public sealed class RawHandRepository
 {
-    private readonly PokerDatabase qp;
+    private readonly PokerDatabase _db;
 
-    public RawHandRepository(PokerDatabase db) { qp = db; }
+    public RawHandRepository(PokerDatabase db) { _db = db; }
 
     /// <summary>
     /// Clears cached raw text of hands played before nowLocal minus days. It returns only the
@@ -15,11 +15,11 @@ public sealed class RawHandRepository
     /// </summary>
     public int EvictOlderThan(DateTime nowLocal, int days = 30)
     {
-        using var gate = qp.Gate.EnterScope();
+        using var gate = _db.Gate.EnterScope();
         // The "s" format gives yyyy-MM-ddTHH:mm:ss, and the cutoff is compared as text. This
         // ordering is correct only while played_at is stored in the same ISO layout.
         var cutoff = nowLocal.AddDays(-days).ToString("s", CultureInfo.InvariantCulture);
-        using var cmd = qp.Connection.CreateCommand();
+        using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "UPDATE hands SET raw_compressed = NULL WHERE raw_compressed IS NOT NULL AND played_at < $cutoff";
         cmd.Parameters.Add(new SqliteParameter("$cutoff", cutoff));
         return cmd.ExecuteNonQuery();
@@ -27,8 +27,8 @@ public sealed class RawHandRepository
 
     public HandRawSource? ReadSource(string id)
     {
-        using var gate = qp.Gate.EnterScope();
-        using var cmd = qp.Connection.CreateCommand();
+        using var gate = _db.Gate.EnterScope();
+        using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT hero_player_id, source_file, raw_compressed FROM hands WHERE id = $id";
         cmd.Parameters.Add(new SqliteParameter("$id", id));
         using var r = cmd.ExecuteReader();
@@ -43,8 +43,8 @@ public sealed class RawHandRepository
 
     public void BackfillRaw(string id, byte[] blob)
     {
-        using var gate = qp.Gate.EnterScope();
-        using var cmd = qp.Connection.CreateCommand();
+        using var gate = _db.Gate.EnterScope();
+        using var cmd = _db.Connection.CreateCommand();
         // Fills the blob only when it is empty, so an existing cached text is never overwritten.
         cmd.CommandText = "UPDATE hands SET raw_compressed = $raw WHERE id = $id AND raw_compressed IS NULL";
         cmd.Parameters.Add(new SqliteParameter("$id", id));
@@ -59,10 +59,10 @@ public sealed class RawHandRepository
     /// </summary>
     public string? ResolveId(string input)
     {
-        using var gate = qp.Gate.EnterScope();
+        using var gate = _db.Gate.EnterScope();
         var s = input?.Trim();
         if (string.IsNullOrEmpty(s)) return null;
-        using var cmd = qp.Connection.CreateCommand();
+        using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT id FROM hands WHERE id = $key OR id LIKE $suffix ESCAPE '\\' "
                         + "ORDER BY (id = $key) DESC, played_at DESC LIMIT 1";
         cmd.Parameters.Add(new SqliteParameter("$key", s));

@@ -440,14 +440,14 @@ public class LoginGate : ComponentBase
         // The closure receipt can be taken only once, so the notice appears on the first visit
         // after closure and not on later ones. The closed account's email is forgotten before the
         // list is read, so it is neither suggested nor used to prefill the field.
-        bool implemented = Closure.TryConsume(out AccountClosureReceipt receipt);
-        if (implemented) Recent.Forget(receipt.Email);
+        bool hasReceipt = Closure.TryConsume(out AccountClosureReceipt receipt);
+        if (hasReceipt) Recent.Forget(receipt.Email);
         recentEmails = Recent.List();
         // The first remembered email prefills the field, in every mode, before the early return.
         // With no remembered emails the field starts empty.
         email = recentEmails.FirstOrDefault() ?? "";
         // With no receipt, both closure fields stay null and the notice block is not rendered.
-        if (!implemented) return;
+        if (!hasReceipt) return;
 
         // The purge date uses the current culture, so the month name follows the interface
         // language. It is null when the receipt has no purge date.
