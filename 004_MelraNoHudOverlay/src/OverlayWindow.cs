@@ -32,9 +32,9 @@ internal sealed class OverlayWindow : Window
     private static readonly SolidColorBrush GreenBrush = Frozen(0x7D, 0xA8, 0x70, 1.0);
     private static readonly SolidColorBrush RedBrush = Frozen(0xC4, 0x72, 0x72, 1.0);
     private static readonly SolidColorBrush WhiteBrush = Frozen(0xFF, 0xFF, 0xFF, 1.0);
-    private static readonly SolidColorBrush GreenDim = Frozen(0x7D, 0xA8, 0x70, 0.5);
-    private static readonly SolidColorBrush RedDim = Frozen(0xC4, 0x72, 0x72, 0.5);
-    private static readonly SolidColorBrush WhiteDim = Frozen(0xFF, 0xFF, 0xFF, 0.5);
+    private static readonly SolidColorBrush GreenDim = Frozen(0x7D, 0xA8, 0x70, DimOpacity);
+    private static readonly SolidColorBrush RedDim = Frozen(0xC4, 0x72, 0x72, DimOpacity);
+    private static readonly SolidColorBrush WhiteDim = Frozen(0xFF, 0xFF, 0xFF, DimOpacity);
     /// <summary>
     /// Shared with every overlay of the renderer, so toggling calibration flips all tables at once.
     /// </summary>

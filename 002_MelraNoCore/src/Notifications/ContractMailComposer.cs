@@ -165,12 +165,12 @@ public static class ContractMailComposer
     /// The trial hand cap with the thousands separator of the language: "1.500" in Italian,
     /// "1,500" in English.
     /// </summary>
-    private static string TrialHandsIt => Thousands(1500, ".");
+    private static string TrialHandsIt => Thousands(LegalSite.TrialHands, ".");
 
     /// <summary>
     /// One figure, 1500, feeds both languages, so they cannot disagree on the cap.
     /// </summary>
-    private static string TrialHandsEn => Thousands(1500, ",");
+    private static string TrialHandsEn => Thousands(LegalSite.TrialHands, ",");
 
     /// <summary>
     /// A fresh NumberFormatInfo keeps the output independent of the server culture. N0 gives no

@@ -67,7 +67,7 @@ public sealed record TierIdentity(string Accent, int Level) {
         "silver" => new("silver", 2),
         "gold" => new("gold", 3),
         "diamond" => new("diamond", 4),
-        "challenger" => new("challenger", 5),
+        "challenger" => new("challenger", TopLevel),
         "app" => new("app", OutsideLadder),
         _ => null,
     };

@@ -39,7 +39,7 @@ public class AnalyzeButton: ComponentBase
             __builder.AddAttribute(5, "class", (Compact ? "lv-r-analyze" : "btn primary") + " analyze-main" + (Busy ? " is-busy" : ""));
             // Busy also disables the button, so a second click cannot start another run while one
             // is in progress.
-            __builder.AddAttribute(6, "disabled", (bool)(Disabled || Busy));
+            __builder.AddAttribute(6, "disabled", Disabled || Busy);
             // While busy the tooltip gives the busy text instead of the caller's title.
             __builder.AddAttribute(7, "title", Busy ? L["ia.analyze.busy"] : Title);
             __builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RunAsync));

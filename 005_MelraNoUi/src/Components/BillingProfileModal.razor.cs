@@ -61,7 +61,7 @@ public class BillingProfileModal: ComponentBase
         __builder.OpenElement(17, "input");
         __builder.AddAttribute(18, "class", "input");
         __builder.AddAttribute(19, "type", "text");
-        __builder.AddAttribute(20, "maxlength", 80);
+        __builder.AddAttribute(20, "maxlength", BillingName.MaxLength);
         __builder.AddAttribute(21, "autocomplete", "given-name");
         __builder.AddAttribute(22, "spellcheck", "false");
         __builder.AddAttribute(23, "disabled", busy);
@@ -81,7 +81,7 @@ public class BillingProfileModal: ComponentBase
         __builder.OpenElement(32, "input");
         __builder.AddAttribute(33, "class", "input");
         __builder.AddAttribute(34, "type", "text");
-        __builder.AddAttribute(35, "maxlength", 80);
+        __builder.AddAttribute(35, "maxlength", BillingName.MaxLength);
         __builder.AddAttribute(36, "autocomplete", "family-name");
         __builder.AddAttribute(37, "spellcheck", "false");
         __builder.AddAttribute(38, "disabled", busy);

@@ -1324,7 +1324,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     {
         // The width is kept within 280 to 760 px before it is stored. A drag to 900 saves 760, and
         // a drag to 100 saves 280.
-        logDrawerWidth = Math.Clamp(px, 280, 760);
+        logDrawerWidth = Math.Clamp(px, AppConfig.LogDrawerWidthMin, AppConfig.LogDrawerWidthMax);
         Config.SetLogDrawerWidth(logDrawerWidth);
     }
 
@@ -1425,7 +1425,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     /// <summary>
     /// This default is used only until the saved width is read in OnInitializedAsync.
     /// </summary>
-    private int logDrawerWidth = 320;
+    private int logDrawerWidth = AppConfig.LogDrawerWidthDefault;
     private const int LogViewCap = 500;
 
     private readonly List<LogEntry> logEntries = [];

@@ -54,7 +54,7 @@ public class Coaching : ComponentBase, IDisposable
     }
 
     /// <summary>«Crea prompt»: sempre visibile nell'ambiente predefinito, altrove solo agli admin.</summary>
-    private bool PromptToolVisible => Env == default(AppEnvironment) || Auth.Current?.IsAdmin == true;
+    private bool PromptToolVisible => Env == AppEnvironment.Development || Auth.Current?.IsAdmin == true;
     private bool Empty => string.IsNullOrWhiteSpace(input);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
