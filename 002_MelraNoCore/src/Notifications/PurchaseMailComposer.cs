@@ -105,7 +105,7 @@ public static class PurchaseMailComposer
     private static string BodyIt(LegalIdentity l, PurchaseSummary p)
     {
         var every = p.BillingPeriod == "annual" ? "anno" : "mese";
-        var ogni = p.BillingPeriod == "annual" ? "annuale" : "mensile";
+        var periodAdjective = p.BillingPeriod == "annual" ? "annuale" : "mensile";
         // Without a monthly credit figure the tier is described as uncapped; with one, the count
         // is whole analyses, e.g. 52 credits gives 10 analyses, the remaining 2 credits are
         // dropped.
@@ -114,7 +114,7 @@ public static class PurchaseMailComposer
         switch (p.Kind)
         {
             case KindSubscription:
-                oggi = "Abbonamento " + ogni + " a PokerImprove" + (p.AiTierName is not null
+                oggi = "Abbonamento " + periodAdjective + " a PokerImprove" + (p.AiTierName is not null
                         ? ", con le analisi con intelligenza artificiale del gradino " + p.AiTierNameIn(true) + " (" + analyses + "): comprati insieme, applicazione e analisi formano un solo contratto."
                         : ", con le analisi con intelligenza artificiale del gradino gratuito Bronzo, compreso nell'abbonamento.")
                     + "\nImporto addebitato oggi: " + Money(p, true) + " (IVA inclusa)." + Rinnovo(p, every, true);
@@ -189,7 +189,7 @@ public static class PurchaseMailComposer
     /// Returns an empty string when there is no recurring amount, so the renewal line is omitted
     /// entirely rather than printed without a price.
     /// </summary>
-    private static string Rinnovo(PurchaseSummary p, string ogni, bool it)
+    private static string Rinnovo(PurchaseSummary p, string every, bool it)
     {
         if (p.RecurringCents is not { } cents) return "";
         // A missing renewal date is stated as the end of the current period instead of leaving the
@@ -200,11 +200,11 @@ public static class PurchaseMailComposer
         // code stops applying, not as the next charge.
         if (p.Discounted)
             return it
-                ? $"\nProssimo rinnovo: {when}. Il pagamento di oggi comprende lo sconto di un codice: i rinnovi lo applicano finché dura, poi si paga il prezzo di listino, oggi {Money(cents, p.Currency, true)} ogni {ogni}, finché non disdice."
-                : $"\nNext renewal: {when}. Today's payment includes a discount code: renewals apply it while it lasts, then the list price applies, currently {Money(cents, p.Currency, false)} every {ogni}, until you cancel.";
+                ? $"\nProssimo rinnovo: {when}. Il pagamento di oggi comprende lo sconto di un codice: i rinnovi lo applicano finché dura, poi si paga il prezzo di listino, oggi {Money(cents, p.Currency, true)} ogni {every}, finché non disdice."
+                : $"\nNext renewal: {when}. Today's payment includes a discount code: renewals apply it while it lasts, then the list price applies, currently {Money(cents, p.Currency, false)} every {every}, until you cancel.";
         return it
-            ? $"\nProssimo rinnovo: {when}, {Money(cents, p.Currency, true)} ogni {ogni}, finché non disdice."
-            : $"\nNext renewal: {when}, {Money(cents, p.Currency, false)} every {ogni}, until you cancel.";
+            ? $"\nProssimo rinnovo: {when}, {Money(cents, p.Currency, true)} ogni {every}, finché non disdice."
+            : $"\nNext renewal: {when}, {Money(cents, p.Currency, false)} every {every}, until you cancel.";
     }
 
     /// <summary>
@@ -214,13 +214,13 @@ public static class PurchaseMailComposer
     private static string BodyEn(LegalIdentity l, PurchaseSummary p)
     {
         var every = p.BillingPeriod == "annual" ? "year" : "month";
-        var ogni = p.BillingPeriod == "annual" ? "yearly" : "monthly";
+        var periodAdjective = p.BillingPeriod == "annual" ? "yearly" : "monthly";
         var analyses = p.AiCredits is { } q ? $"{Analyses(q)} analyses per month" : "analyses with no monthly cap, for personal use within the thresholds in section 5 of the Terms";
         string oggi;
         switch (p.Kind)
         {
             case KindSubscription:
-                oggi = $"A {ogni} PokerImprove subscription"
+                oggi = $"A {periodAdjective} PokerImprove subscription"
                     + (p.AiTierName is not null
                         ? $", with the AI analyses of the {p.AiTierNameIn(false)} tier ({analyses}): bought together, the application and the analyses form a single contract."
                         : ", with the AI analyses of the free Bronze tier included in the subscription.")

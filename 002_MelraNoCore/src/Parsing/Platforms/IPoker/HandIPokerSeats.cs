@@ -30,11 +30,11 @@ public static class HandIPokerSeats
             if (idx >= 0) return idx;
         }
         // Seat 10 at a 6-max table with no layout match clamps to slot 5, the last slot.
-        return System.Math.Clamp(seatNumber - 1, 0, Maxes(maxPlayers));
+        return System.Math.Clamp(seatNumber - 1, 0, LastSeatIndex(maxPlayers));
     }
 
     /// <summary>
     /// A maxPlayers of zero or less clamps every fallback slot to 0.
     /// </summary>
-    private static int Maxes(int maxPlayers) => maxPlayers > 0 ? maxPlayers - 1 : 0;
+    private static int LastSeatIndex(int maxPlayers) => maxPlayers > 0 ? maxPlayers - 1 : 0;
 }
