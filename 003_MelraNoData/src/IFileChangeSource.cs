@@ -7,7 +7,7 @@ namespace MelraNo.Data;
 /// real implementation wraps <see cref="FileSystemWatcher"/>; tests can
 /// substitute a fake that fires <see cref="Changed"/> directly.
 /// </summary>
-public interface IFileChangeSource
+public partial interface IFileChangeSource
 {
     /// <summary>Raised with the full path of a file created, modified, or renamed under a watched folder.</summary>
     event Action<string> Changed;

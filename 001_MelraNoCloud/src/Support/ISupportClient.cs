@@ -52,7 +52,7 @@ public abstract record SupportSendResult
     public sealed record Failure(string Code, string Message) : SupportSendResult;
 }
 
-public interface ISupportClient
+public partial interface ISupportClient
 {
     Task<SupportSendResult> SendAsync(SupportDraft draft, string accessToken, CancellationToken ct = default);
 }
